@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace RentaZa.Mac;
+
+public partial class AnaPencere : Window
+{
+}

@@ -1,0 +1,14 @@
+using RentaZa.Client.Dbo;
+using RentaZa.Client.Entities;
+using RentaZa.Client.Services;
+using RentaZa.Client.Yardimcilar;
+
+namespace RentaZa.Mac
+{
+
+    /// <summary>
+    /// Equality covers all three fields, so differing tokens make results unequal.
+    /// </summary>
+    public sealed record UyeGirisSonuc(string Email, string Ad, string Token);
+
+}
