@@ -28,6 +28,7 @@ public static class TestAppBuilder
         sunucu.StartAsync().GetAwaiter().GetResult();
         Depo = sunucu.Services.GetRequiredService<Depo>();
         Ortam("RENTAZA_SUNUCU", "127.0.0.1:" + new Uri(sunucu.Urls.First()).Port);
+        // The app's own start loads its settings from here, not from ~/.rentaza.
         Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.GetDirectoryName(pem));
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont();
     }
