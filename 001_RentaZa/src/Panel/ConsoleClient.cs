@@ -849,7 +849,7 @@ public sealed class ConsoleClient : IAsyncDisposable
     /// Waits up to 200 × 25 ms = 5 s for the key. After that the request is sent anyway and dropped
     /// if the key is still missing.
     /// </summary>
-    public async Task RequestFileListAsync(Guid sid, string path)
+    public async Task RequestFileListAsync(Guid sid, string? path = null)
     {
         for (int i = 0; i < 200; i++)
         {
@@ -918,7 +918,7 @@ public sealed class ConsoleClient : IAsyncDisposable
     }
     
     public Guid UploadFile(Guid sid, string localPath, string remoteTargetPath, CancellationToken ct = default,
-        bool overwrite = false, Guid? yenidenTransferId = null)
+        bool uzerineYaz = false, Guid? yenidenTransferId = null)
     {
         var transferId = yenidenTransferId ?? Guid.NewGuid();
         FileStarted?.Invoke(transferId, Path.GetFileName(localPath.TrimEnd('\\', '/')), false);
@@ -928,7 +928,7 @@ public sealed class ConsoleClient : IAsyncDisposable
             return transferId;
         }
         _uploadSessions[transferId] = sid;
-        _ = YuklemeyiSurdurAsync(sid, transferId, localPath, remoteTargetPath, overwrite, ct);
+        _ = YuklemeyiSurdurAsync(sid, transferId, localPath, remoteTargetPath, uzerineYaz, ct);
         return transferId;
     }
     
