@@ -1,0 +1,34 @@
+using System.Runtime.InteropServices;
+using Microsoft.AspNetCore.Builder;
+using RentaZaSunucu;
+using Xunit;
+
+namespace RentaZa.Hub.Tests;
+
+/// <summary>
+/// The stand-in hosted in this process on a free loopback port; RENTAZA_SUNUCU sends
+/// hub.example there. .NET reads SSL_CERT_FILE from the native environment at the first TLS of the
+/// process, so it is set through libc before the stand-in starts.
+/// </summary>
+public sealed partial class HubSunucusu : IAsyncLifetime
+{
+    [LibraryImport("libc", StringMarshalling = StringMarshalling.Utf8)]
+    private static partial int setenv(string ad, string deger, int ustuneYaz);
+
+    private WebApplication? _app;
+
+    public async Task InitializeAsync()
+    {
+        var pem = Path.Combine(Path.GetTempPath(), "rentaza-hub-tests.pem");
+        setenv("SSL_CERT_FILE", pem, 1);
+        _app = Sunucu.Olustur(0, pem, null);
+        await _app.StartAsync();
+        Environment.SetEnvironmentVariable("RENTAZA_SUNUCU", $"127.0.0.1:{new Uri(_app.Urls.First()).Port}");
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _app!.StopAsync();
+        await _app.DisposeAsync();
+    }
+}
