@@ -1,5 +1,5 @@
 // Stand-in for the real RentaZa servers: builds the one ASP.NET Core app that answers for every
-// *.example host (membership, billing, licence, support, updates) on 127.0.0.1 over HTTPS.
+// *.example host (membership, billing, licence, support, updates, hub) on 127.0.0.1 over HTTPS.
 using System.Net;
 using Microsoft.Extensions.FileProviders;
 
@@ -33,6 +33,7 @@ public static class Sunucu
         app.UyelikUclariniEkle();
         app.LisansUclariniEkle();
         app.DestekUclariniEkle();
+        Hub.Ekle(app);
         return app;
     }
 }
