@@ -444,7 +444,7 @@ public sealed class KonsolMotor : IAsyncDisposable
                 var nm = Codec.DecodePeer<NoticeMessage>(payload);
                 if (nm.Kind == "uac-blocked-elev" && !string.IsNullOrEmpty(nm.Arg))
                     NoticeReceived?.Invoke(sid, "elev-hint", false, nm.Arg);
-                NoticeReceived?.Invoke(sid, nm.Kind ?? "", nm.On, nm.Kind == "elev-hint" ? nm.Arg : nm.Text);
+                NoticeReceived?.Invoke(sid, nm.Kind, nm.On, nm.Kind == "elev-hint" ? nm.Arg : nm.Text);
                 break;
             }
             case PeerType.Chat:

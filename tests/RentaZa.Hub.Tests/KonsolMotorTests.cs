@@ -83,54 +83,125 @@ public class KonsolMotorTests : IClassFixture<HubSunucusu>
         Assert.Equal((false, "offline", hedef), (r.Ok, r.Reason, r.TargetDeviceId));
     }
 
+    /// <summary>Console and agent as the two ends of an accepted session whose keys are set.</summary>
+    private sealed class Oturum : IAsyncDisposable
+    {
+        public const string Sifre = "482913";
+        public readonly List<ConnectResultMessage> Sonuclar = new();
+        public KonsolMotor Konsol = null!;
+        public RentaZaConnection Ajan = null!;
+        public Guid Sid;
+        public readonly SessionCrypto Kripto = new();
+
+        /// <summary>The next encrypted frame the agent gets, opened.</summary>
+        public async Task<ReadOnlyMemory<byte>> AjanAl()
+            => Kripto.UnwrapPeer((await Al(Ajan, f => f.Channel == Channel.Peer)).Payload) ?? throw new InvalidDataException();
+
+        public Task AjanGonder(byte[] ic) => Ajan.SendPeerRawAsync(Sid, Kripto.WrapPeer(ic));
+
+        public async ValueTask DisposeAsync()
+        {
+            await Konsol.DisposeAsync();
+            await Ajan.DisposeAsync();
+            Kripto.Dispose();
+        }
+    }
+
+    private static async Task<Oturum> OturumKur(Action<KonsolMotor> olaylar)
+    {
+        var o = new Oturum();
+        var ajanId = DeviceSecurity.GenerateDeviceId();
+        var sonuc = new TaskCompletionSource<ConnectResultMessage>();
+        o.Ajan = await Baglan(ClientRole.Agent, ajanId);
+        o.Konsol = await KonsolAc(m =>
+        {
+            m.ConnectResult += r => { lock (o.Sonuclar) o.Sonuclar.Add(r); sonuc.TrySetResult(r); };
+            olaylar(m);
+        });
+        await o.Konsol.ConnectToDeviceAsync(ajanId, Oturum.Sifre);
+        var gelen = Codec.DecodeControl<IncomingConnectMessage>((await Al(o.Ajan, f => Kontrol(f, ControlType.IncomingConnect))).Payload);
+        Assert.Equal((Oturum.Sifre, "Konsol"), (gelen.Password, gelen.FromName));
+        await o.Ajan.SendControlAsync(ControlType.ConnectAccept, new ConnectAcceptMessage { SessionId = gelen.SessionId, Accepted = true });
+        var r = await Bekle(sonuc);
+        Assert.Equal((true, gelen.SessionId, ajanId), (r.Ok, r.SessionId, r.TargetDeviceId));
+        o.Sid = Guid.Parse(r.SessionId);
+
+        // The console's key comes in clear; both ends derive with the password.
+        var keCerceve = await Al(o.Ajan, f => f.Channel == Channel.Peer);
+        Assert.Equal(o.Sid, keCerceve.SessionId);
+        var ke = Codec.DecodePeer<KeyExchangeMessage>(keCerceve.Payload);
+        o.Kripto.DeriveKey(ke.PublicKey, Oturum.Sifre, ke.Kdf);
+        await o.Ajan.SendPeerAsync(o.Sid, PeerType.KeyExchange, new KeyExchangeMessage { PublicKey = o.Kripto.ExportPublicKey(), Kdf = o.Kripto.IlanEdilenKdf });
+        return o;
+    }
+
     [Fact]
     public async Task Kabul_edilen_oturum_tek_sonuc_verir_sifreli_cerceveler_yalniz_iki_uc_arasinda_gider()
     {
-        const string sifre = "482913";
-        var ajanId = DeviceSecurity.GenerateDeviceId();
-        var sonuclar = new List<ConnectResultMessage>();
-        var sonuc = new TaskCompletionSource<ConnectResultMessage>();
         var sohbet = new TaskCompletionSource<(Guid, string, string)>();
         var kapandi = new TaskCompletionSource<string>();
-        var ajan = await Baglan(ClientRole.Agent, ajanId);
         await using var yabanci = await Baglan(ClientRole.Console, DeviceSecurity.GenerateDeviceId());
-        await using var konsol = await KonsolAc(m =>
+        await using var o = await OturumKur(m =>
         {
-            m.ConnectResult += r => { lock (sonuclar) sonuclar.Add(r); sonuc.TrySetResult(r); };
             m.ChatReceived += (s, kimden, metin) => sohbet.TrySetResult((s, kimden, metin));
             m.SessionClosed += (s, _) => kapandi.TrySetResult(s);
         });
-
-        await konsol.ConnectToDeviceAsync(ajanId, sifre);
-        var gelen = Codec.DecodeControl<IncomingConnectMessage>((await Al(ajan, f => Kontrol(f, ControlType.IncomingConnect))).Payload);
-        Assert.Equal((sifre, "Konsol"), (gelen.Password, gelen.FromName));
-        await ajan.SendControlAsync(ControlType.ConnectAccept, new ConnectAcceptMessage { SessionId = gelen.SessionId, Accepted = true });
-        var r = await Bekle(sonuc);
-        Assert.Equal((true, gelen.SessionId, ajanId), (r.Ok, r.SessionId, r.TargetDeviceId));
-        var sid = Guid.Parse(r.SessionId);
-
-        // The console's key comes in clear; both ends derive with the password.
-        var keCerceve = await Al(ajan, f => f.Channel == Channel.Peer);
-        Assert.Equal(sid, keCerceve.SessionId);
-        var ke = Codec.DecodePeer<KeyExchangeMessage>(keCerceve.Payload);
-        using var kripto = new SessionCrypto();
-        kripto.DeriveKey(ke.PublicKey, sifre, ke.Kdf);
-        await ajan.SendPeerAsync(sid, PeerType.KeyExchange, new KeyExchangeMessage { PublicKey = kripto.ExportPublicKey(), Kdf = kripto.IlanEdilenKdf });
-        await ajan.SendPeerRawAsync(sid, kripto.WrapPeer(Codec.EncodePeer(PeerType.Chat, new ChatMessage { From = "Ajan", Text = "merhaba" })));
-        Assert.Equal((sid, "Ajan", "merhaba"), await Bekle(sohbet));
+        await o.AjanGonder(Codec.EncodePeer(PeerType.Chat, new ChatMessage { From = "Ajan", Text = "merhaba" }));
+        Assert.Equal((o.Sid, "Ajan", "merhaba"), await Bekle(sohbet));
 
         // A console that does not own the session neither gets its frames nor reaches the agent.
-        await yabanci.SendPeerRawAsync(sid, Codec.EncodePeer(PeerType.Chat, new ChatMessage { Text = "araya" }));
+        await yabanci.SendPeerRawAsync(o.Sid, Codec.EncodePeer(PeerType.Chat, new ChatMessage { Text = "araya" }));
         await yabanci.SendControlAsync(ControlType.DeviceListRequest, new DeviceListRequest());
         Assert.Equal(Channel.Control, (await Al(yabanci, f => f.Channel == Channel.Peer || Kontrol(f, ControlType.DeviceList))).Channel);
-        await konsol.SendChat(sid, "Konsol", "selam");
-        var ic = kripto.UnwrapPeer((await Al(ajan, f => f.Channel == Channel.Peer)).Payload);
-        Assert.Equal("selam", Codec.DecodePeer<ChatMessage>(ic!).Text);
+        await o.Konsol.SendChat(o.Sid, "Konsol", "selam");
+        Assert.Equal("selam", Codec.DecodePeer<ChatMessage>(await o.AjanAl()).Text);
 
-        ajan.Abort();
-        Assert.Equal(gelen.SessionId, await Bekle(kapandi));
-        await ajan.DisposeAsync();
-        Assert.Single(sonuclar);
+        o.Ajan.Abort();
+        Assert.Equal(o.Sid.ToString("D"), await Bekle(kapandi));
+        Assert.Single(o.Sonuclar);
+    }
+
+    /// <summary>Hands the packet back as the picture, so the test sees what reached the decoder.</summary>
+    private sealed class SahteCozucu : IH264Cozucu
+    {
+        public IReadOnlyList<(byte[] bgra, int w, int h)> Coz(byte[] paket, int w, int h, bool key) => [(paket, w, h)];
+        public void Dispose() { }
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task H264_yalniz_cozucu_varsa_istenir_yoksa_JPEG_karolari_gelir(bool cozucuVar)
+    {
+        var video = new TaskCompletionSource<VideoFrameData>();
+        var karo = new TaskCompletionSource<(int X, int Y, int W, int H, byte[] Jpeg)>();
+        KonsolMotor.H264Ac = (_, _) => cozucuVar ? new SahteCozucu() : null;
+        try
+        {
+            await using var o = await OturumKur(m => m.FrameReceived += (_, x, y, w, h, jpeg) => karo.TrySetResult((x, y, w, h, jpeg)));
+            o.Konsol.SetVideoSink(o.Sid, v => video.TrySetResult(v));
+            await o.AjanGonder(Codec.EncodePeer(PeerType.ScreenInfo, new ScreenInfoMessage { Width = 64, Height = 32, Codec = "jpeg" }));
+            if (cozucuVar)
+            {
+                Assert.Equal("h264", Codec.DecodePeer<SelectCodecMessage>(await o.AjanAl()).Codec);
+                await o.AjanGonder(Codec.EncodeVideoFrame(true, 64, 32, [0, 0, 0, 1, 0x65]));
+                Assert.Equal(PeerType.FrameAck, Codec.PeekPeerType(await o.AjanAl()));
+                var v = await Bekle(video);
+                Assert.Equal((o.Sid, 64, 32), (v.SessionId, v.Width, v.Height));
+                Assert.Equal([0, 0, 0, 1, 0x65], v.Bgra);
+            }
+            else
+            {
+                await o.AjanGonder(Codec.EncodeFrame(0, 0, 64, 32, [0xFF, 0xD8]));
+                var k = await Bekle(karo);
+                Assert.Equal((0, 0, 64, 32), (k.X, k.Y, k.W, k.H));
+                Assert.Equal([0xFF, 0xD8], k.Jpeg);
+                // Nothing was asked for before the answer to this request.
+                await o.AjanGonder(Codec.EncodePeer(PeerType.FrameAckRequest, new EmptyMessage()));
+                Assert.Equal(PeerType.FrameAck, Codec.PeekPeerType(await o.AjanAl()));
+            }
+        }
+        finally { KonsolMotor.H264Ac = null; }
     }
 
     [Theory]
