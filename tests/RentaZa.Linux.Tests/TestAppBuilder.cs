@@ -30,7 +30,9 @@ public static class TestAppBuilder
         Ortam("RENTAZA_SUNUCU", "127.0.0.1:" + new Uri(sunucu.Urls.First()).Port);
         // The app's own start loads its settings from here, not from ~/.rentaza.
         Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.GetDirectoryName(pem));
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).WithInterFont();
+        // Skia drawing, as in the app: with the headless drawing stub, window creation now and then
+        // failed with "fonts:SystemFonts was not present" (about 1 run in 10).
+        return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).WithInterFont();
     }
 
     /// <summary>
