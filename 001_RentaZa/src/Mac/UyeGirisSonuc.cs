@@ -1,8 +1,3 @@
-using RentaZa.Client.Dbo;
-using RentaZa.Client.Entities;
-using RentaZa.Client.Services;
-using RentaZa.Client.Yardimcilar;
-
 namespace RentaZa.Mac
 {
 
