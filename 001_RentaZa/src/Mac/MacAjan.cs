@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using RentaZa.Client;
+using RentaZa.Core.Protocol;
+using RentaZa.Core.Wire;
+
+namespace RentaZa.Mac;
+
+/// <summary>
+/// Bu Mac'in ajanı: hub'a ajan olarak bağlanır (SRP destekli), gelen bağlantıları MacOturum ile
+/// karşılar, LAN dinleyicisini açar ve gelen oturumları masaüstünün kapsülüne bildirir. Hub
+/// bağlantısı düşerse oturumlar biter ve 5 sn sonra yeniden bağlanılır.
+/// </summary>
+public sealed class MacAjan : IDisposable
+{
+    private const int YenidenDenemeMs = 5000;
+
+    private readonly MacMasaustu _masaustu;
+    private readonly ConcurrentDictionary<Guid, MacOturum> _oturumlar = new();
+    private readonly CancellationTokenSource _cts = new();
+    private readonly string _ad = Environment.MachineName;
+    private YerelAyar _ayar;
+    private MacLanDinleyici? _lan;
+    private Task? _calisma;
+    private volatile bool _cevrimici;
+
+    /// <summary>Hub'a bağlı mı.</summary>
+    public bool Cevrimici => _cevrimici;
+
+    /// <summary>Cevrimici değişince (iş parçacığı belirsiz).</summary>
+    public event Action? DurumDegisti;
+
+    /// <summary>Kabul edilmiş gelen oturumların bağlanan adları.</summary>
+    public IReadOnlyList<string> GelenOturumAdlari =>
+        _oturumlar.Values.Where(o => o.Kabul).Select(o => o.KarsiAd).ToList();
+
+    public MacAjan(YerelAyar ayar, MacMasaustu masaustu)
+    {
+        _ayar = ayar;
+        _masaustu = masaustu;
+        _masaustu.Kapsul?.GondericiBagla(metin => _ = SohbetGonderAsync(metin));
+    }
+
+    public void Baslat()
+    {
+        _lan = new MacLanDinleyici(id => _oturumlar.TryGetValue(id, out var o) ? o : null);
+        _lan.Baslat();
+        _calisma = Task.Run(() => CalisAsync(_cts.Token));
+    }
+
+    private async Task CalisAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                var ws = await SoketKurucu.BaglanAsync(KonsolMotor.VarsayilanSunucu, false, ct).ConfigureAwait(false);
+                await using var hub = new RentaZaConnection(ws);
+                await hub.SendControlAsync(ControlType.Hello, new HelloMessage
+                {
+                    Role = ClientRole.Agent,
+                    DisplayName = _ad,
+                    DeviceId = _ayar.DeviceId,
+                    OsVersion = Environment.OSVersion.VersionString,
+                    Platform = "mac",
+                    AppVersion = "1.19.86",
+                    MemberToken = _ayar.MemberToken,
+                    SupportsSrp = true
+                }, ct).ConfigureAwait(false);
+                DurumYaz(true);
+                while (await hub.ReceiveFrameAsync(ct).ConfigureAwait(false) is { } f)
+                {
+                    // One bad message must not drop the hub connection.
+                    try { await IsleAsync(hub, f).ConfigureAwait(false); }
+                    catch { }
+                }
+            }
+            catch { }
+            DurumYaz(false);
+            // Sessions ride on the hub socket, so they end with it.
+            foreach (var o in _oturumlar.Values) o.KarsiKapatti();
+            try { await Task.Delay(YenidenDenemeMs, ct).ConfigureAwait(false); }
+            catch { break; }
+        }
+    }
+
+    private async Task IsleAsync(RentaZaConnection hub, RentaZaFrame f)
+    {
+        MacOturum? o;
+        if (f.Channel == Channel.Peer)
+        {
+            if (_oturumlar.TryGetValue(f.SessionId, out o)) await o.PeerAsync(f.Payload).ConfigureAwait(false);
+            return;
+        }
+        switch (Codec.PeekControlType(f.Payload))
+        {
+            case ControlType.IncomingConnect:
+                var gelen = Codec.DecodeControl<IncomingConnectMessage>(f.Payload);
+                if (!Guid.TryParse(gelen.SessionId, out var sid)) return;
+                // The launchd agent is another process than the window that renews the PIN or
+                // sets the fixed password, so the saved settings are read again for each connect.
+                _ayar = YerelAyar.Yukle();
+                o = new MacOturum(gelen, _ayar, hub, _masaustu.OturumAc(), _ad);
+                o.Basladi += _ => OturumlarDegisti();
+                o.SohbetGeldi += (oturum, kimden, metin) =>
+                    _masaustu.Kapsul?.GelenMesajGoster(kimden, metin, yanit => _ = oturum.SohbetGonderAsync(yanit));
+                o.Kapandi += oturum =>
+                {
+                    _oturumlar.TryRemove(oturum.Id, out _);
+                    _ = oturum.DisposeAsync().AsTask();
+                    OturumlarDegisti();
+                };
+                _oturumlar[sid] = o;
+                await o.BaslatAsync().ConfigureAwait(false);
+                break;
+            case ControlType.SrpProof:
+                var kanit = Codec.DecodeControl<SrpProofMessage>(f.Payload);
+                if (Guid.TryParse(kanit.SessionId, out var ks) && _oturumlar.TryGetValue(ks, out o))
+                    await o.SrpKanitAsync(kanit).ConfigureAwait(false);
+                break;
+            case ControlType.SessionClosed:
+                var kapanan = Codec.DecodeControl<SessionClosedMessage>(f.Payload);
+                if (Guid.TryParse(kapanan.SessionId, out var kid) && _oturumlar.TryGetValue(kid, out o))
+                    o.KarsiKapatti();
+                break;
+        }
+    }
+
+    private void OturumlarDegisti()
+    {
+        var adlar = GelenOturumAdlari;
+        if (_masaustu.Kapsul is not { } kapsul) return;
+        if (adlar.Count == 0) kapsul.OturumBitti();
+        else kapsul.OturumlariGuncelle(adlar);
+    }
+
+    private void DurumYaz(bool cevrimici)
+    {
+        if (_cevrimici == cevrimici) return;
+        _cevrimici = cevrimici;
+        DurumDegisti?.Invoke();
+    }
+
+    /// <summary>Kapsülden yazılan mesaj kabul edilmiş tüm oturumlara gider.</summary>
+    private Task SohbetGonderAsync(string metin) =>
+        Task.WhenAll(_oturumlar.Values.Where(o => o.Kabul).Select(o => o.SohbetGonderAsync(metin)));
+
+    /// <summary>Gelen tüm oturumları bu taraftan kapatır (kapsülün kes düğmesi).</summary>
+    public Task TumOturumlariKapatAsync() =>
+        Task.WhenAll(_oturumlar.Values.Select(o => o.KapatAsync()));
+
+    public void Dispose()
+    {
+        _cts.Cancel();
+        _lan?.Dispose();
+        foreach (var o in _oturumlar.Values) o.KarsiKapatti();
+        // The hub loop closes its socket on the way out; waiting keeps the desktop alive until then.
+        try { _calisma?.Wait(TimeSpan.FromSeconds(3)); } catch { }
+    }
+}
