@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using RentaZa.Client;
+using RentaZa.Core.Protocol;
 
 namespace RentaZa.Mac;
 
@@ -70,7 +71,9 @@ public partial class AnaPencere : Window
         {
             App.Ayar.MergeConnectionsInTabs = chkSekme.IsChecked ?? false;
             App.Ayar.Kaydet();
+            UzakPencere.SekmeBirlestirmeAyariDegisti();
         };
+        BaglantiDugmeleriniBagla();
 
         AjaniBaslat();
         KimligiYenile();
@@ -83,6 +86,8 @@ public partial class AnaPencere : Window
             _zamanlayici.Start();
             await UyeDogrulaAsync();
             await SunucuyaBaglanAsync();
+            await ListeyiYukleAsync();
+            await LisansEtiketiAsync();
             await GuncellemeDenetleAsync();
             await DestekRozetiAsync();
         };
@@ -174,6 +179,7 @@ public partial class AnaPencere : Window
             if (_motor != null) await _motor.DisposeAsync();
             var m = new KonsolMotor();
             _motor = m;
+            MotorOlaylariniBagla(m);
             m.DeviceListReceived += l => Dispatcher.UIThread.Post(() =>
             {
                 _kendiCevrimici = l.Any(d => d.Online && AyniCihazKimligi(d.DeviceId, App.Ayar.DeviceId));
@@ -193,6 +199,7 @@ public partial class AnaPencere : Window
             });
             await m.ConnectAsync(KonsolMotor.VarsayilanSunucu, BaglantiGorunenAdi(), myDeviceId: App.Ayar.DeviceId, memberToken: _token);
             await m.RequestDeviceListAsync();
+            UzakPencere.MotorDegisti(m);
         }
         catch { }
         finally { _baglaniyor = false; }
@@ -234,6 +241,7 @@ public partial class AnaPencere : Window
         dotUye.Background = uye ? Yesil : Gri;
         btnCikis.Content = uye ? "Çıkış" : "Giriş Yap";
         bdrGirisBosDurum.IsVisible = !uye;
+        AgaciKur();
     }
 
     /// <summary>Üyeyse onay alıp çıkar, değilse giriş penceresini açar (AyarlarPencere de bunu çağırır).</summary>
@@ -259,6 +267,8 @@ public partial class AnaPencere : Window
         _token = r.Token;
         UyeKartiniYenile();
         await DestekRozetiAsync();
+        await ListeyiYukleAsync();
+        await LisansEtiketiAsync();
         return true;
     }
 
@@ -267,10 +277,11 @@ public partial class AnaPencere : Window
         App.Ayar.UyeSil();
         App.Lisans.UyeToken = null;
         _email = _ad = _token = null;
-        lstCihaz.Items.Clear();
-        lstCihaz.IsVisible = false;
+        _cihazlarim = new();
+        _gruplar = new();
         bdrMenuRozet.IsVisible = false;
         UyeKartiniYenile();
+        _ = LisansEtiketiAsync();
     }
 
     private async Task<bool> OnayAsync(string metin)
@@ -441,6 +452,7 @@ public partial class AnaPencere : Window
         var r = await new GrubaEklePencere(gruplar, satir.DeviceId, satir.Ad).ShowDialog<GrubaEkleSonuc?>(this);
         if (r == null) return;
         var (ok, hata, mesaj) = await App.Uye.AddConnectionToGroupAsync(_token!, r.GrupAdi, satir.DeviceId, r.Etiket);
+        if (ok) await ListeyiYukleAsync();
         Flash(ok ? "\"" + r.GrupAdi + "\" grubuna eklendi." : mesaj ?? hata ?? "Gruba eklenemedi.");
     }
 
@@ -448,7 +460,7 @@ public partial class AnaPencere : Window
     {
         if ((sender as Control)?.Tag is not CihazSatir satir) return;
         App.Ayar.GecmisCikar(satir.DeviceId);
-        lstCihaz.Items.Remove(satir);
+        AgaciKur();
     }
 
     // ---------------- Kapanış ----------------
@@ -466,9 +478,335 @@ public partial class AnaPencere : Window
     private void OnClosed(object? sender, EventArgs e)
     {
         _zamanlayici.Stop();
+        _hizSayaci.Stop();
+        UzakPencere.HepsiniKapat();
         MacGuncelleme.Durum -= OnGuncelleDurum;
         _ajan?.Dispose();
         _masaustu?.Dispose();
         if (_motor != null) _ = _motor.DisposeAsync().AsTask();
+    }
+
+    // ================ İkinci kısım: bağlanma, cihaz ağacı, lisans ================
+
+    /// <summary>Bağlanma isteği: sonucu gelene kadar tutulur (elle = kimlik kutusundan).</summary>
+    private sealed record BekleyenBaglanti(string Id, string Ad, string Sifre, bool Elle, bool Srp);
+
+    private const string CihazlarimGrubu = "Cihazlarım";
+
+    /// <summary>Hub'ın çevrimiçi bildirdiği cihazlar (yalnız rakamlar).</summary>
+    private readonly Dictionary<string, DeviceInfo> _cevrimici = new();
+    private List<UyeIstemci.MyDevice> _cihazlarim = new();
+    private ConnectionsData _gruplar = new();
+    /// <summary>Hız sınırına takılan cihazların bekleme bitişi (TickCount64).</summary>
+    private readonly Dictionary<string, long> _hizSiniri = new();
+    private readonly DispatcherTimer _hizSayaci = new() { Interval = TimeSpan.FromSeconds(1) };
+    private BekleyenBaglanti? _bekleyen;
+
+    private static string Rakam(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
+
+    private void BaglantiDugmeleriniBagla()
+    {
+        btnBaglan.Click += async (_, _) => await KimlikleBaglanAsync();
+        txtKimlik.KeyDown += async (_, e) => { if (e.Key == Key.Enter) await KimlikleBaglanAsync(); };
+        txtSifre.KeyDown += async (_, e) => { if (e.Key == Key.Enter) await KimlikleBaglanAsync(); };
+        txtAra.TextChanged += (_, _) => AgaciKur();
+        btnListeYenile.Click += async (_, _) =>
+        {
+            await ListeyiYukleAsync();
+            if (_motor is { IsConnected: true } m) await m.RequestDeviceListAsync();
+        };
+        lstCihaz.DoubleTapped += async (_, e) =>
+        {
+            if ((e.Source as Control)?.DataContext is CihazSatir satir) await SatirdanBaglanAsync(satir);
+        };
+        _hizSayaci.Tick += (_, _) => HizSiniriniGoster();
+    }
+
+    /// <summary>SunucuyaBaglanAsync her yeni motor için çağırır; eski motorun geç olayları yok sayılır.</summary>
+    private void MotorOlaylariniBagla(KonsolMotor m)
+    {
+        m.DeviceListReceived += l => Dispatcher.UIThread.Post(() =>
+        {
+            if (!ReferenceEquals(m, _motor)) return;
+            _cevrimici.Clear();
+            foreach (var d in l.Where(d => d.Online)) _cevrimici[Rakam(d.DeviceId)] = d;
+            AgaciKur();
+        });
+        m.PresenceChanged += p => Dispatcher.UIThread.Post(() =>
+        {
+            if (!ReferenceEquals(m, _motor)) return;
+            var id = Rakam(p.DeviceId);
+            if (!p.Online) _cevrimici.Remove(id);
+            else
+            {
+                // Presence carries no SRP flag; a fresh list brings it.
+                _cevrimici.TryAdd(id, new DeviceInfo { DeviceId = id, Online = true });
+                _ = m.RequestDeviceListAsync();
+                UzakPencere.CihazCevrimiciOldu(id);
+            }
+            AgaciKur();
+        });
+        m.ConnectResult += r => Dispatcher.UIThread.Post(() => BaglanmaSonucu(m, r));
+        m.Disconnected += _ => Dispatcher.UIThread.Post(() =>
+        {
+            if (!ReferenceEquals(m, _motor)) return;
+            _cevrimici.Clear();
+            _bekleyen = null;
+            AgaciKur();
+        });
+    }
+
+    // ---------------- Cihaz ağacı ----------------
+
+    /// <summary>Üyenin cihazları ve grupları sunucudan okunur, ağaç yeniden kurulur.</summary>
+    private async Task ListeyiYukleAsync()
+    {
+        if (!string.IsNullOrEmpty(_token))
+        {
+            var token = _token;
+            var cihazlar = await App.Uye.MyDevicesAsync(token);
+            var gruplar = await App.Uye.GetConnectionsAsync(token);
+            if (token != _token) return;
+            _cihazlarim = cihazlar;
+            _gruplar = gruplar;
+        }
+        AgaciKur();
+    }
+
+    /// <summary>
+    /// Tek liste, ağaç sırasıyla: "Cihazlarım", kayıtlı gruplar, sonra gruba kaydedilmemiş son
+    /// bağlantılar; her bölümde çevrimiçiler önce. Arama kutusu grup adı, ad ve kimliğe bakar.
+    /// </summary>
+    private void AgaciKur()
+    {
+        bool uye = !string.IsNullOrEmpty(_token);
+        bool Cevrimici(string id, bool sunucu = false) => sunucu || _cevrimici.ContainsKey(Rakam(id));
+        bool Srp(string id) => _cevrimici.TryGetValue(Rakam(id), out var d) && d.SupportsSrp;
+        string Limit(string id) => HizSiniriKalan(id) is > 0 and var sn ? "⏳ Çok fazla deneme · " + DakikaSaniye(sn) + " sonra yeniden deneyin" : "";
+        static IEnumerable<CihazSatir> Sirala(IEnumerable<CihazSatir> l) =>
+            l.OrderByDescending(c => c.Online).ThenBy(c => c.Ad, StringComparer.CurrentCultureIgnoreCase);
+
+        var satirlar = new List<CihazSatir>();
+        var kayitli = new HashSet<string>();
+        if (uye)
+        {
+            var benim = _cihazlarim.Where(d => !AyniCihazKimligi(d.DeviceId, App.Ayar.DeviceId)).ToList();
+            satirlar.AddRange(Sirala(benim.Select(d => new CihazSatir(d.DeviceId,
+                string.IsNullOrWhiteSpace(d.Ad) ? d.DeviceId : d.Ad, CihazlarimGrubu, Cevrimici(d.DeviceId, d.Online), Srp(d.DeviceId), Limit(d.DeviceId)))));
+            kayitli.UnionWith(benim.Select(d => Rakam(d.DeviceId)));
+            foreach (var g in _gruplar.Groups)
+            {
+                satirlar.AddRange(Sirala(g.Items.Select(i => new CihazSatir(i.DeviceId,
+                    string.IsNullOrWhiteSpace(i.Label) ? i.DeviceId : i.Label, g.Name ?? "", Cevrimici(i.DeviceId), Srp(i.DeviceId), Limit(i.DeviceId)))));
+                kayitli.UnionWith(g.Items.Select(i => Rakam(i.DeviceId)));
+            }
+        }
+        var sonlar = (App.Ayar.RecentDeviceIds ?? new())
+            .Where(id => !kayitli.Contains(Rakam(id)) && !AyniCihazKimligi(id, App.Ayar.DeviceId))
+            .Select(id => new CihazSatir(id, App.Ayar.GecmisEtiketGetir(id) ?? GrupRakam(id), "Son Bağlantı",
+                Cevrimici(id), Srp(id), Limit(id), isUnsavedRecent: true, canAddToGroup: true));
+        satirlar.AddRange(Sirala(sonlar));
+
+        var ara = (txtAra.Text ?? "").Trim();
+        var araRakam = Rakam(ara);
+        var gorunen = ara.Length == 0 ? satirlar : satirlar.Where(c =>
+            c.Ad.Contains(ara, StringComparison.CurrentCultureIgnoreCase)
+            || c.GrupAdi.Contains(ara, StringComparison.CurrentCultureIgnoreCase)
+            || (araRakam.Length > 0 && araRakam.Length == ara.Replace(" ", "").Length && Rakam(c.DeviceId).Contains(araRakam))).ToList();
+        lstCihaz.Items.Clear();
+        foreach (var c in gorunen) lstCihaz.Items.Add(c);
+
+        int cevrimici = satirlar.Count(c => c.Online);
+        lblCihazOzet.Text = satirlar.Count == 0
+            ? (uye ? "Kayıtlı cihaz yok" : "Üye girişi yapıldığında cihazlarınız listelenir")
+            : satirlar.Count + " cihaz · " + cevrimici + " çevrimiçi";
+        bool bos = satirlar.Count == 0;
+        lstCihaz.IsVisible = !bos;
+        txtAra.IsVisible = !bos;
+        btnListeYenile.IsVisible = uye;
+        bdrListeBosDurum.IsVisible = uye && bos;
+        bdrGirisBosDurum.IsVisible = !uye && bos;
+        bdrUyeIpucuBanner.IsVisible = !uye && !bos;
+    }
+
+    /// <summary>Satırdaki ya da kayıtlı addan okunaklı etiket; yoksa verilen ad.</summary>
+    private string EtiketBul(string id, string ad)
+    {
+        var r = Rakam(id);
+        var kayitli = _gruplar.Groups.SelectMany(g => g.Items).FirstOrDefault(i => Rakam(i.DeviceId) == r && !string.IsNullOrWhiteSpace(i.Label))?.Label
+            ?? _cihazlarim.FirstOrDefault(d => Rakam(d.DeviceId) == r && !string.IsNullOrWhiteSpace(d.Ad))?.Ad
+            ?? App.Ayar.GecmisEtiketGetir(id);
+        if (!string.IsNullOrWhiteSpace(kayitli) && Rakam(kayitli) != r) return kayitli!;
+        if (Rakam(ad) != r && !string.IsNullOrWhiteSpace(ad)) return ad;
+        return _cevrimici.TryGetValue(r, out var d2) && !string.IsNullOrWhiteSpace(d2.DisplayName) ? d2.DisplayName! : GrupRakam(id);
+    }
+
+    // ---------------- Bağlanma ----------------
+
+    private async Task KimlikleBaglanAsync()
+    {
+        var id = Rakam(txtKimlik.Text);
+        var sifre = (txtSifre.Text ?? "").Trim();
+        if (Rakam(sifre).Length > 0 && Rakam(sifre).Length == sifre.Replace(" ", "").Length) sifre = Rakam(sifre);
+        if (id.Length == 0) { Flash("Uzak bilgisayarın kimliğini girin."); txtKimlik.Focus(); return; }
+        if (AyniCihazKimligi(id, App.Ayar.DeviceId)) { Flash("Bu, bu bilgisayarın kendi kimliği."); return; }
+        if (sifre.Length == 0) { Flash("Uzak bilgisayarın erişim şifresini girin."); txtSifre.Focus(); return; }
+        await BaglanAsync(id, id, sifre, elle: true);
+    }
+
+    /// <summary>Listeden: çevrimdışıysa bildirir; hesapta kayıtlı şifre varsa onunla, yoksa şifre kutusuna yönlendirir.</summary>
+    private async Task SatirdanBaglanAsync(CihazSatir satir)
+    {
+        if (!satir.Online) { Flash(satir.Ad + " çevrimdışı."); return; }
+        string? sifre = null;
+        if (!string.IsNullOrEmpty(_token)) sifre = await App.Uye.GetConnPasswordAsync(_token, satir.DeviceId);
+        if (string.IsNullOrEmpty(sifre))
+        {
+            txtKimlik.Text = GrupRakam(satir.DeviceId);
+            txtSifre.Text = "";
+            txtSifre.Focus();
+            Flash(satir.Ad + " için erişim şifresini girin.");
+            return;
+        }
+        await BaglanAsync(satir.DeviceId, satir.Ad, sifre, elle: false);
+    }
+
+    private async Task BaglanAsync(string id, string ad, string sifre, bool elle)
+    {
+        id = Rakam(id);
+        if (HizSiniriKalan(id) > 0) { HizSiniriniGoster(id); return; }
+        if (_motor is not { IsConnected: true }) await SunucuyaBaglanAsync();
+        if (_motor is not { IsConnected: true } m) { Flash("Sunucuya bağlı değil; yeniden deneniyor…"); return; }
+        bool srp = _cevrimici.TryGetValue(id, out var d) && d.SupportsSrp;
+        var b = new BekleyenBaglanti(id, ad, sifre, elle, elle && srp);
+        _bekleyen = b;
+        Flash(EtiketBul(id, ad) + " · bağlanıyor…");
+        try { await m.ConnectToDeviceAsync(id, sifre, elle, srp, false); }
+        catch (Exception ex)
+        {
+            _bekleyen = null;
+            Flash(ex.Message);
+            return;
+        }
+        // The hub answers within 15 s; this only clears a request whose answer never came.
+        DispatcherTimer.RunOnce(() =>
+        {
+            if (_bekleyen != b) return;
+            _bekleyen = null;
+            Flash("Bağlantı isteği yanıtsız kaldı.");
+        }, TimeSpan.FromSeconds(30));
+    }
+
+    private void BaglanmaSonucu(KonsolMotor m, ConnectResultMessage r)
+    {
+        if (!ReferenceEquals(m, _motor)) return;
+        var b = _bekleyen;
+        bool bizim = b != null && Rakam(r.TargetDeviceId) == b.Id;
+        // A tab waiting to reconnect takes the result of its own request.
+        if (!bizim && UzakPencere.YenidenBaglanmaSonucu(r)) return;
+        if (b == null || !bizim)
+        {
+            if (r.Ok && Guid.TryParse(r.SessionId, out var sapan)) _ = m.CloseSessionAsync(sapan, "duplicate-reconnect");
+            return;
+        }
+        _bekleyen = null;
+        if (r.Ok && Guid.TryParse(r.SessionId, out var sid))
+        {
+            _hizSiniri.Remove(b.Id);
+            var ad = EtiketBul(b.Id, b.Ad);
+            App.Ayar.GecmisEkle(b.Id, ad);
+            if (!string.IsNullOrEmpty(_token)) _ = App.Uye.SaveConnPasswordAsync(_token, b.Id, b.Sifre);
+            if (b.Elle) txtSifre.Text = "";
+            UzakPencere.OturumAc(m, sid, b.Id, b.Sifre, ad, b.Srp, BaglantiGorunenAdi());
+            AgaciKur();
+            Flash(ad + " · bağlandı.");
+            return;
+        }
+        var etiket = EtiketBul(b.Id, b.Ad);
+        switch (r.Reason)
+        {
+            case "rate-limited":
+                _hizSiniri[b.Id] = Environment.TickCount64 + (r.RetryAfterSeconds ?? 150) * 1000L;
+                _hizSayaci.Start();
+                AgaciKur();
+                HizSiniriniGoster(b.Id);
+                break;
+            case "wrong-password":
+                // No password dialog on the Mac: the ID stays, the password box is cleared for a new try.
+                txtKimlik.Text = GrupRakam(b.Id);
+                txtSifre.Text = "";
+                txtSifre.Focus();
+                Flash(etiket + " · şifre hatalı; yeniden girin.");
+                break;
+            case "offline":
+                _cevrimici.Remove(b.Id);
+                AgaciKur();
+                Flash(etiket + " çevrimdışı.");
+                break;
+            case "timeout":
+                Flash(etiket + " yanıt vermedi (zaman aşımı).");
+                break;
+            default:
+                Flash(etiket + " · bağlanılamadı: " + NedenMetni(r.Reason));
+                break;
+        }
+    }
+
+    private static string NedenMetni(string? neden) => neden switch
+    {
+        "rejected" => "uzak kullanıcı reddetti",
+        "unattended-disabled" => "gözetimsiz erişim kapalı",
+        "not-authorized" => "yetki yok",
+        "srp-m2-mismatch" => "sunucu kimliği doğrulanamadı",
+        "trial-expired" => "deneme süresi doldu",
+        "trial-channel" or "license-channel" => "lisans kanal sınırı",
+        _ => neden ?? "bilinmeyen hata"
+    };
+
+    // ---------------- Hız sınırı geri sayımı ----------------
+
+    private int HizSiniriKalan(string id) =>
+        _hizSiniri.TryGetValue(Rakam(id), out var bitis) ? (int)Math.Max(0, Math.Ceiling((bitis - Environment.TickCount64) / 1000.0)) : 0;
+
+    private static string DakikaSaniye(int sn) => $"{sn / 60}:{sn % 60:00}";
+
+    /// <summary>Her saniye: satırlardaki ve durum satırındaki geri sayım; süresi bitenler silinir.</summary>
+    private void HizSiniriniGoster(string? id = null)
+    {
+        foreach (var k in _hizSiniri.Where(kv => kv.Value <= Environment.TickCount64).Select(kv => kv.Key).ToList())
+            _hizSiniri.Remove(k);
+        foreach (var satir in lstCihaz.Items.OfType<CihazSatir>())
+            satir.RateLimitText = HizSiniriKalan(satir.DeviceId) is > 0 and var sn ? "⏳ Çok fazla deneme · " + DakikaSaniye(sn) + " sonra yeniden deneyin" : "";
+        var goster = id ?? (_hizSiniri.ContainsKey(Rakam(txtKimlik.Text)) ? Rakam(txtKimlik.Text) : _hizSiniri.Keys.FirstOrDefault());
+        if (goster != null && HizSiniriKalan(goster) is > 0 and var kalan)
+        {
+            lblDurum.Text = GrupRakam(goster) + " · çok fazla deneme, " + DakikaSaniye(kalan) + " sonra yeniden deneyin";
+            lblDurum.IsVisible = true;
+        }
+        else if (lblDurum.Text?.Contains("çok fazla deneme") == true) lblDurum.IsVisible = false;
+        if (_hizSiniri.Count == 0) _hizSayaci.Stop();
+    }
+
+    // ---------------- Lisans / paket ----------------
+
+    /// <summary>Misafirde lisans sunucusunun deneme durumu, üyede paket durumu.</summary>
+    private async Task LisansEtiketiAsync()
+    {
+        if (string.IsNullOrEmpty(_token))
+        {
+            var l = await App.Lisans.StatusAsync(App.Ayar.DeviceId);
+            if (!string.IsNullOrEmpty(_token)) return;
+            lblLisans.Text = l.Tur == "LISANSLI"
+                ? "✅ Lisanslı" + (l.BitisUtc is { } b ? " · " + b.ToLocalTime().ToString("dd.MM.yyyy") + " tarihine kadar" : "")
+                : l.KalanSaniye < 0 ? "🎫 Deneme sürümü"
+                : l.Aktif ? "🎫 Deneme · " + l.KalanSaniye / 60 + " dk kaldı"
+                : "⛔ " + (string.IsNullOrWhiteSpace(l.Mesaj) ? "Deneme süresi doldu." : l.Mesaj);
+            return;
+        }
+        var p = await App.Uye.GetPackageStatusAsync(_token);
+        if (string.IsNullOrEmpty(_token)) return;
+        lblLisans.Text = p is { Active: true }
+            ? "✅ Paket etkin · " + p.UsedSeats + "/" + (p.Seats ?? 0) + " cihaz" + (p.ExpiresUtc is { } e ? " · " + e.ToLocalTime().ToString("dd.MM.yyyy") + " tarihine kadar" : "")
+            : "⛔ Etkin paket yok · Paket satın alın";
     }
 }
