@@ -385,6 +385,8 @@ public partial class AnaPencere : Window
 
     private Control CihazSatirSablonu(CihazSatir satir)
     {
+        // The ListBox calls the template with null while it clears a recycled row.
+        if (satir is null) return new Panel();
         var nokta = new Border { Width = 9, Height = 9, CornerRadius = new CornerRadius(5), Background = satir.NoktaRengi, VerticalAlignment = VerticalAlignment.Center };
         var ad = new TextBlock { Text = satir.Ad, Foreground = satir.SatirRengi, FontSize = 14, FontWeight = FontWeight.SemiBold };
         var grup = new Border
