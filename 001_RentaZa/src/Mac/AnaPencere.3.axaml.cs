@@ -548,7 +548,9 @@ public partial class AnaPencere : Window
             }
             AgaciKur();
         });
-        m.ConnectResult += r => Dispatcher.UIThread.Post(() => BaglanmaSonucu(m, r));
+        // Waited for: the session's first peer frames (screen info, the one full frame) come right
+        // after on this receive loop, and the remote window must hold the session before then.
+        m.ConnectResult += r => Dispatcher.UIThread.Invoke(() => BaglanmaSonucu(m, r));
         m.Disconnected += _ => Dispatcher.UIThread.Post(() =>
         {
             if (!ReferenceEquals(m, _motor)) return;
@@ -677,6 +679,8 @@ public partial class AnaPencere : Window
     {
         id = Rakam(id);
         if (HizSiniriKalan(id) > 0) { HizSiniriniGoster(id); return; }
+        // A connect already under way (start-up or the 5 s retry) is waited for, up to 5 s.
+        for (int i = 0; i < 50 && _baglaniyor; i++) await Task.Delay(100);
         if (_motor is not { IsConnected: true }) await SunucuyaBaglanAsync();
         if (_motor is not { IsConnected: true } m) { Flash("Sunucuya bağlı değil; yeniden deneniyor…"); return; }
         bool srp = _cevrimici.TryGetValue(id, out var d) && d.SupportsSrp;
