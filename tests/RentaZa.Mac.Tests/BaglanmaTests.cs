@@ -61,7 +61,8 @@ public class BaglanmaTests
         Baglan(ana, ev.Ayar.DeviceId, ev.Ayar.AccessPassword);
         var uzak = UzakBekle();
         var img = uzak.FindControl<Image>("imgEkran")!;
-        Bekle(() => img.Source is WriteableBitmap && img.Bounds.Width > 0);
+        // Fitted to the window once laid out.
+        Bekle(() => img.Source is WriteableBitmap && img.Bounds.Width > 0 && Math.Abs(img.Bounds.Width - img.Width) < 1);
 
         var orta = img.TranslatePoint(new Point(img.Bounds.Width / 2, img.Bounds.Height / 2), uzak)!.Value;
         uzak.MouseDown(orta, MouseButton.Left);
@@ -86,6 +87,24 @@ public class BaglanmaTests
 
         uzak.Close();
         Sonuc(ev.Kapandi);
+    }
+
+    [AvaloniaFact]
+    public void Sessions_share_one_window_as_tabs_while_merging_and_split_when_it_is_turned_off()
+    {
+        using var ev1 = new Ev();
+        using var ev2 = new Ev();
+        var ana = Baslat();
+        Baglan(ana, ev1.Ayar.DeviceId, ev1.Ayar.AccessPassword);
+        UzakBekle();
+        Baglan(ana, ev2.Ayar.DeviceId, ev2.Ayar.AccessPassword);
+        // The recent entry is written in the same step that opens the session's tab.
+        Bekle(() => App.Ayar.RecentDeviceIds.Count == 2);
+        Assert.Single(Acik.OfType<UzakPencere>());
+
+        ana.FindControl<CheckBox>("chkSekme")!.IsChecked = false;
+        Bekle(() => Acik.OfType<UzakPencere>().Count() == 2);
+        Assert.False(YerelAyar.Yukle().MergeConnectionsInTabs);
     }
 
     [AvaloniaFact]

@@ -330,11 +330,9 @@ public partial class UzakPencere : Window
         if (App.Ayar.MergeConnectionsInTabs)
         {
             var hedef = Pencereler[0];
+            // A window left without tabs closes itself.
             foreach (var p in Pencereler.Skip(1).ToList())
-            {
                 foreach (var s in p._sekmeler.ToList()) Tasi(p, s, hedef);
-                p.Close();
-            }
             return;
         }
         foreach (var p in Pencereler.ToList())
