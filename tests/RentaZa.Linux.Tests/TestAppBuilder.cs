@@ -8,6 +8,7 @@ using RentaZa.Linux.Tests;
 using RentaZaSunucu;
 
 [assembly: AvaloniaTestApplication(typeof(TestAppBuilder))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace RentaZa.Linux.Tests;
 

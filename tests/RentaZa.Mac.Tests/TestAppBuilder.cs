@@ -8,6 +8,7 @@ using RentaZa.Mac.Tests;
 using RentaZaSunucu;
 
 [assembly: AvaloniaTestApplication(typeof(TestAppBuilder))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace RentaZa.Mac.Tests;
 
