@@ -8,8 +8,10 @@ using Xunit;
 namespace RentaZa.Hub.Tests;
 
 /// <summary>
-/// KonsolMotor against MacOturum through the stand-in hub. The agent's loop is the part of MacAjan
-/// that hands hub frames to sessions; the desktop records the input it is given.
+/// Input from KonsolMotor reaching the desktop of a MacOturum through the stand-in hub. The rest
+/// of a session is tested through MacAjan itself in RentaZa.Mac.Tests; off macOS MacGiris drops
+/// input, so only a desktop that records what it is given shows it arriving. The agent's loop is
+/// the part of MacAjan that hands hub frames to sessions.
 /// </summary>
 public class MacOturumTests : IClassFixture<HubSunucusu>, IDisposable
 {
@@ -17,14 +19,11 @@ public class MacOturumTests : IClassFixture<HubSunucusu>, IDisposable
     private readonly YerelAyar _ayar;
     private readonly ConcurrentDictionary<Guid, MacOturum> _oturumlar = new();
     private readonly Masaustu _masaustu = new();
-    private readonly TaskCompletionSource<(MacOturum, string)> _sohbet = new();
-    private readonly TaskCompletionSource<MacOturum> _kapandi = new();
 
     public MacOturumTests()
     {
         Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", _klasor);
         _ayar = YerelAyar.Yukle();
-        _ayar.SabitSifreAyarla("sabit-parola");
     }
 
     public void Dispose() => Directory.Delete(_klasor, true);
@@ -70,8 +69,6 @@ public class MacOturumTests : IClassFixture<HubSunucusu>, IDisposable
                     case ControlType.IncomingConnect:
                         var g = Codec.DecodeControl<IncomingConnectMessage>(f.Payload);
                         var o = new MacOturum(g, _ayar, hub, _masaustu, "Mac");
-                        o.SohbetGeldi += (s, _, metin) => _sohbet.TrySetResult((s, metin));
-                        o.Kapandi += s => _kapandi.TrySetResult(s);
                         _oturumlar[o.Id] = o;
                         await o.BaslatAsync();
                         break;
@@ -88,67 +85,26 @@ public class MacOturumTests : IClassFixture<HubSunucusu>, IDisposable
         return hub;
     }
 
-    private async Task<(KonsolMotor, ConnectResultMessage)> Baglan(string sifre, bool elle, TaskCompletionSource<(int, int, int)>? kare = null)
-    {
-        var sonuc = new TaskCompletionSource<ConnectResultMessage>();
-        var m = new KonsolMotor();
-        m.ConnectResult += r => sonuc.TrySetResult(r);
-        if (kare != null) m.FrameReceived += (_, x, y, w, _, _) => kare.TrySetResult((x, y, w));
-        await m.ConnectAsync(KonsolMotor.VarsayilanSunucu, "Konsol", DeviceSecurity.GenerateDeviceId());
-        await m.ConnectToDeviceAsync(_ayar.DeviceId, sifre, manuallyEntered: elle, targetSupportsSrp: elle);
-        return (m, await Bekle(sonuc));
-    }
-
     [Fact]
-    public async Task Pin_ile_oturum_kareler_giris_sohbet_ve_kapanis()
+    public async Task Fare_ve_tus_masaustune_ulasir()
     {
         await using var ajan = await AjanAc();
-        var kare = new TaskCompletionSource<(int, int, int)>();
-        var sohbet = new TaskCompletionSource<string>();
-        var (konsol, sonuc) = await Baglan(_ayar.AccessPassword, elle: false, kare);
-        await using var _ = konsol;
-        konsol.ChatReceived += (_, _, metin) => sohbet.TrySetResult(metin);
-        Assert.True(sonuc.Ok);
-        Assert.Equal((0, 0, 128), await Bekle(kare));
+        var sonuc = new TaskCompletionSource<ConnectResultMessage>();
+        var kare = new TaskCompletionSource();
+        await using var konsol = new KonsolMotor();
+        konsol.ConnectResult += r => sonuc.TrySetResult(r);
+        konsol.FrameReceived += (_, _, _, _, _, _) => kare.TrySetResult();
+        await konsol.ConnectAsync(KonsolMotor.VarsayilanSunucu, "Konsol", DeviceSecurity.GenerateDeviceId());
+        await konsol.ConnectToDeviceAsync(_ayar.DeviceId, _ayar.AccessPassword);
+        var r = await Bekle(sonuc);
+        Assert.True(r.Ok);
+        // Input goes out encrypted, so only once the key exchange is done (a frame has come).
+        await kare.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
-        var sid = Guid.Parse(sonuc.SessionId);
+        var sid = Guid.Parse(r.SessionId);
         await konsol.SendMouseMove(sid, 100, 200);
         await konsol.SendKey(sid, 0x41, true, false);
         Assert.Equal((100, 200), await Bekle(_masaustu.Fare));
         Assert.Equal(0x41, await Bekle(_masaustu.Tuslar));
-
-        await konsol.SendChat(sid, "Konsol", "merhaba");
-        var (oturum, gelen) = await Bekle(_sohbet);
-        Assert.Equal("merhaba", gelen);
-        await oturum.SohbetGonderAsync("selam");
-        Assert.Equal("selam", await Bekle(sohbet));
-
-        await konsol.CloseSessionAsync(sid);
-        Assert.Same(oturum, await Bekle(_kapandi));
-    }
-
-    [Fact]
-    public async Task Srp_ile_sabit_parola_kabul_edilir()
-    {
-        await using var ajan = await AjanAc();
-        var kare = new TaskCompletionSource<(int, int, int)>();
-        var (konsol, sonuc) = await Baglan("sabit-parola", elle: true, kare);
-        await using var _ = konsol;
-        Assert.True(sonuc.Ok);
-        Assert.False(string.IsNullOrEmpty(sonuc.SrpM2));
-        // Frames only decrypt when both ends derived the key from the same password.
-        Assert.Equal((0, 0, 128), await Bekle(kare));
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Yanlis_parola_reddedilir(bool srp)
-    {
-        await using var ajan = await AjanAc();
-        var (konsol, sonuc) = await Baglan("000000", srp);
-        await using var _ = konsol;
-        Assert.False(sonuc.Ok);
-        Assert.Equal("wrong-password", sonuc.Reason);
     }
 }
