@@ -30,7 +30,9 @@ static class Arac
     /// </summary>
     public static IDisposable Baslat()
     {
-        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Directory.CreateTempSubdirectory("rentaza-mac-").FullName);
+        // Inside the run's own folder: late handlers of a closed window may still save there.
+        var klasor = Path.Combine(TestAppBuilder.Klasor, Guid.NewGuid().ToString("N")[..8]);
+        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", klasor);
         Application.Current!.OnFrameworkInitializationCompleted();
         return new Kapatici();
     }

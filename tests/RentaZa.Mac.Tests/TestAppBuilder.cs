@@ -21,17 +21,20 @@ namespace RentaZa.Mac.Tests;
 public static class TestAppBuilder
 {
     public static Depo Depo { get; private set; } = null!;
+    /// <summary>This run's folder: the stand-in's certificate and the tests' settings folders.</summary>
+    public static string Klasor { get; private set; } = null!;
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        var pem = Path.Combine(Directory.CreateTempSubdirectory("rentaza-mac-test-").FullName, "stub.pem");
+        Klasor = Directory.CreateTempSubdirectory("rentaza-mac-test-").FullName;
+        var pem = Path.Combine(Klasor, "stub.pem");
         // Before the stand-in starts: Kestrel's TLS setup already loads the trust store.
         Ortam("SSL_CERT_FILE", pem);
         var sunucu = Sunucu.Olustur(0, pem, null);
         sunucu.StartAsync().GetAwaiter().GetResult();
         Depo = sunucu.Services.GetRequiredService<Depo>();
         Ortam("RENTAZA_SUNUCU", "127.0.0.1:" + new Uri(sunucu.Urls.First()).Port);
-        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.GetDirectoryName(pem));
+        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Klasor);
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).WithInterFont();
     }
 
