@@ -8,12 +8,17 @@ using Avalonia.Threading;
 using RentaZa.Client;
 using Xunit;
 
+// The tests share RENTAZA_CONFIG_DIR (the self-test moves it) and the agent's LAN port.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RentaZa.Mac.Tests;
 
 /// <summary>Starting the app, finding the controls of the code-built windows, waiting.</summary>
 static class Arac
 {
     public const string Sifre = "gizli-123";
+    /// <summary>The run's folder that TestAppBuilder gave the app (the stand-in's certificate is there).</summary>
+    static readonly string Kok = Environment.GetEnvironmentVariable("RENTAZA_CONFIG_DIR")!;
     /// <summary>The windows open now, in the order they opened.</summary>
     public static readonly List<Window> Acik = [];
 
@@ -31,7 +36,7 @@ static class Arac
     public static IDisposable Baslat()
     {
         // Inside the run's own folder: late handlers of a closed window may still save there.
-        var klasor = Path.Combine(TestAppBuilder.Klasor, Guid.NewGuid().ToString("N")[..8]);
+        var klasor = Path.Combine(Kok, Guid.NewGuid().ToString("N")[..8]);
         Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", klasor);
         Application.Current!.OnFrameworkInitializationCompleted();
         return new Kapatici();

@@ -6,11 +6,8 @@ using Microsoft.Extensions.DependencyInjection;
 using RentaZa.Mac;
 using RentaZa.Mac.Tests;
 using RentaZaSunucu;
-using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(TestAppBuilder))]
-// The tests share RENTAZA_CONFIG_DIR (the self-test moves it) and the agent's LAN port.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RentaZa.Mac.Tests;
 
@@ -21,20 +18,20 @@ namespace RentaZa.Mac.Tests;
 public static class TestAppBuilder
 {
     public static Depo Depo { get; private set; } = null!;
-    /// <summary>This run's folder: the stand-in's certificate and the tests' settings folders.</summary>
-    public static string Klasor { get; private set; } = null!;
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        Klasor = Directory.CreateTempSubdirectory("rentaza-mac-test-").FullName;
-        var pem = Path.Combine(Klasor, "stub.pem");
+        var pem = Path.Combine(Directory.CreateTempSubdirectory("rentaza-mac-test-").FullName, "stub.pem");
         // Before the stand-in starts: Kestrel's TLS setup already loads the trust store.
         Ortam("SSL_CERT_FILE", pem);
         var sunucu = Sunucu.Olustur(0, pem, null);
         sunucu.StartAsync().GetAwaiter().GetResult();
         Depo = sunucu.Services.GetRequiredService<Depo>();
         Ortam("RENTAZA_SUNUCU", "127.0.0.1:" + new Uri(sunucu.Urls.First()).Port);
-        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Klasor);
+        // The app's own start loads its settings from here, not from ~/.rentaza.
+        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.GetDirectoryName(pem));
+        // Skia drawing, as in the app: with the headless drawing stub, window creation now and then
+        // failed with "fonts:SystemFonts was not present" (about 1 run in 10).
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).WithInterFont();
     }
 
