@@ -8,8 +8,12 @@ namespace RentaZa.Hub.Tests;
 /// <summary>
 /// The stand-in hosted in this process on a free loopback port; RENTAZA_SUNUCU sends
 /// hub.example there. .NET reads SSL_CERT_FILE from the native environment at the first TLS of the
-/// process, so it is set through libc before the stand-in starts.
+/// process, so it is set through libc before the stand-in starts. One for the whole assembly:
+/// RENTAZA_SUNUCU is process-wide, so two stand-ins would point each other's tests astray.
 /// </summary>
+[CollectionDefinition(nameof(HubSunucusu))]
+public sealed class HubKoleksiyonu : ICollectionFixture<HubSunucusu> { }
+
 public sealed partial class HubSunucusu : IAsyncLifetime
 {
     [LibraryImport("libc", StringMarshalling = StringMarshalling.Utf8)]

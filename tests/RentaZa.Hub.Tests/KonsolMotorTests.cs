@@ -11,7 +11,8 @@ namespace RentaZa.Hub.Tests;
 /// KonsolMotor against the stand-in hub. The agent side is a bare RentaZaConnection driven by the
 /// test, as an agent would drive it.
 /// </summary>
-public class KonsolMotorTests : IClassFixture<HubSunucusu>
+[Collection(nameof(HubSunucusu))]
+public class KonsolMotorTests
 {
     private static Task<T> Bekle<T>(TaskCompletionSource<T> tcs) => tcs.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
