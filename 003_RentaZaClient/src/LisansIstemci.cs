@@ -29,5 +29,19 @@ public sealed class LisansIstemci
         catch { return Offline(); }
     }
 
+    /// <summary>Giden oturumlar açıkken geçen saniyeler bildirilir; yanıt güncel durumdur (Panel'deki gibi).</summary>
+    public async Task<LicenseStatusResponse> HeartbeatAsync(string deviceId, int saniye)
+    {
+        try
+        {
+            using var m = new HttpRequestMessage(HttpMethod.Post, Base + "/license/heartbeat")
+            { Content = JsonContent.Create(new LicenseHeartbeatRequest { DeviceId = deviceId, Saniye = saniye }) };
+            if (!string.IsNullOrEmpty(UyeToken)) m.Headers.Authorization = new("Bearer", UyeToken);
+            var r = await Http.SendAsync(m);
+            return await r.Content.ReadFromJsonAsync<LicenseStatusResponse>() ?? Offline();
+        }
+        catch { return Offline(); }
+    }
+
     private static LicenseStatusResponse Offline() => new() { Ok = true, Tur = "DENEME", Aktif = true, KalanSaniye = -1, Mesaj = null };
 }

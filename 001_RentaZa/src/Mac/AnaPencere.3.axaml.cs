@@ -482,6 +482,7 @@ public partial class AnaPencere : Window
         _zamanlayici.Stop();
         _hizSayaci.Stop();
         UzakPencere.HepsiniKapat();
+        UzakPencere.HepsiKapandi -= GidenlerKapandi;
         MacGuncelleme.Durum -= OnGuncelleDurum;
         _ajan?.Dispose();
         _masaustu?.Dispose();
@@ -503,6 +504,9 @@ public partial class AnaPencere : Window
     private readonly Dictionary<string, long> _hizSiniri = new();
     private readonly DispatcherTimer _hizSayaci = new() { Interval = TimeSpan.FromSeconds(1) };
     private BekleyenBaglanti? _bekleyen;
+    /// <summary>Giden oturumlar açıkken 60 sn'de bir lisans kalp atışı (Panel'deki gibi).</summary>
+    private readonly DispatcherTimer _kalpAtisi = new() { Interval = TimeSpan.FromSeconds(60) };
+    private DateTime _sonAtis;
 
     private static string Rakam(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
 
@@ -522,6 +526,8 @@ public partial class AnaPencere : Window
             if ((e.Source as Control)?.DataContext is CihazSatir satir) await SatirdanBaglanAsync(satir);
         };
         _hizSayaci.Tick += (_, _) => HizSiniriniGoster();
+        _kalpAtisi.Tick += async (_, _) => await KalpAtisiAsync();
+        UzakPencere.HepsiKapandi += GidenlerKapandi;
     }
 
     /// <summary>SunucuyaBaglanAsync her yeni motor için çağırır; eski motorun geç olayları yok sayılır.</summary>
@@ -687,6 +693,12 @@ public partial class AnaPencere : Window
         var b = new BekleyenBaglanti(id, ad, sifre, elle, elle && srp);
         _bekleyen = b;
         Flash(EtiketBul(id, ad) + " · bağlanıyor…");
+        // Licence pre-check: with no right left the refusal shows and no connect is sent.
+        if (!await LisansUygunMuAsync() || _bekleyen != b)
+        {
+            if (_bekleyen == b) _bekleyen = null;
+            return;
+        }
         try { await m.ConnectToDeviceAsync(id, sifre, elle, srp, false); }
         catch (Exception ex)
         {
@@ -724,6 +736,11 @@ public partial class AnaPencere : Window
             if (!string.IsNullOrEmpty(_token)) _ = App.Uye.SaveConnPasswordAsync(_token, b.Id, b.Sifre);
             if (b.Elle) txtSifre.Text = "";
             UzakPencere.OturumAc(m, sid, b.Id, b.Sifre, ad, b.Srp, BaglantiGorunenAdi());
+            if (!_kalpAtisi.IsEnabled)
+            {
+                _sonAtis = DateTime.UtcNow;
+                _kalpAtisi.Start();
+            }
             AgaciKur();
             Flash(ad + " · bağlandı.");
             return;
@@ -800,13 +817,7 @@ public partial class AnaPencere : Window
     {
         if (string.IsNullOrEmpty(_token))
         {
-            var l = await App.Lisans.StatusAsync(App.Ayar.DeviceId);
-            if (!string.IsNullOrEmpty(_token)) return;
-            lblLisans.Text = l.Tur == "LISANSLI"
-                ? "✅ Lisanslı" + (l.BitisUtc is { } b ? " · " + b.ToLocalTime().ToString("dd.MM.yyyy") + " tarihine kadar" : "")
-                : l.KalanSaniye < 0 ? "🎫 Deneme sürümü"
-                : l.Aktif ? "🎫 Deneme · " + l.KalanSaniye / 60 + " dk kaldı"
-                : "⛔ " + (string.IsNullOrWhiteSpace(l.Mesaj) ? "Deneme süresi doldu." : l.Mesaj);
+            LisansGoster(await App.Lisans.StatusAsync(App.Ayar.DeviceId));
             return;
         }
         var p = await App.Uye.GetPackageStatusAsync(_token);
@@ -814,5 +825,50 @@ public partial class AnaPencere : Window
         lblLisans.Text = p is { Active: true }
             ? "✅ Paket etkin · " + p.UsedSeats + "/" + (p.Seats ?? 0) + " cihaz" + (p.ExpiresUtc is { } e ? " · " + e.ToLocalTime().ToString("dd.MM.yyyy") + " tarihine kadar" : "")
             : "⛔ Etkin paket yok · Paket satın alın";
+    }
+
+    /// <summary>Lisans durumu etikete yazılır; üyede etiket paket durumunu gösterir.</summary>
+    private void LisansGoster(LicenseStatusResponse l)
+    {
+        if (!string.IsNullOrEmpty(_token)) return;
+        lblLisans.Text = l.Tur == "LISANSLI"
+            ? "✅ Lisanslı" + (l.BitisUtc is { } b ? " · " + b.ToLocalTime().ToString("dd.MM.yyyy") + " tarihine kadar" : "")
+            : l.KalanSaniye < 0 ? "🎫 Deneme sürümü"
+            : l.Aktif ? "🎫 Deneme · " + l.KalanSaniye / 60 + " dk kaldı"
+            : "⛔ " + LisansRetMetni(l);
+    }
+
+    private static string LisansRetMetni(LicenseStatusResponse l) =>
+        string.IsNullOrWhiteSpace(l.Mesaj) ? "Deneme süresi doldu." : l.Mesaj;
+
+    /// <summary>Bağlanmadan önce taze lisans durumu; hak yoksa ret gösterilir ve false döner.</summary>
+    private async Task<bool> LisansUygunMuAsync()
+    {
+        var l = await App.Lisans.StatusAsync(App.Ayar.DeviceId);
+        LisansGoster(l);
+        if (!l.Aktif) Flash("⛔ Bağlanılamadı · " + LisansRetMetni(l));
+        return l.Aktif;
+    }
+
+    /// <summary>Son giden oturum kapandı: kalp atışı durur, son dilim bildirilir.</summary>
+    private void GidenlerKapandi()
+    {
+        if (!_kalpAtisi.IsEnabled) return;
+        _kalpAtisi.Stop();
+        _ = KalpAtisiAsync();
+    }
+
+    /// <summary>Son atıştan beri geçen süre bildirilir; hak bittiyse giden oturumların hepsi kapatılır.</summary>
+    private async Task KalpAtisiAsync()
+    {
+        var simdi = DateTime.UtcNow;
+        int sn = (int)Math.Round((simdi - _sonAtis).TotalSeconds);
+        _sonAtis = simdi;
+        var l = await App.Lisans.HeartbeatAsync(App.Ayar.DeviceId, Math.Max(0, sn));
+        LisansGoster(l);
+        if (l.Aktif) return;
+        _kalpAtisi.Stop();
+        UzakPencere.HepsiniKapat();
+        Flash("⛔ Oturumlar kapatıldı · " + LisansRetMetni(l));
     }
 }

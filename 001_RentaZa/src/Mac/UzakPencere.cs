@@ -135,6 +135,8 @@ public partial class UzakPencere : Window
 
     /// <summary>Açık uzak pencereler; sekme birleştirme ve yeniden bağlanma bunlar üzerinden yürür.</summary>
     private static readonly List<UzakPencere> Pencereler = new();
+    /// <summary>Son uzak pencere kapandı, giden oturum kalmadı (AnaPencere'nin lisans kalp atışı durur).</summary>
+    public static event Action? HepsiKapandi;
 
     private KonsolMotor _motor;
     private readonly string _benimAdim;
@@ -283,6 +285,7 @@ public partial class UzakPencere : Window
             _saniye.Stop();
             Pencereler.Remove(this);
             MotordanAyril();
+            if (Pencereler.Count == 0) HepsiKapandi?.Invoke();
         };
 
         Pencereler.Add(this);
