@@ -9,6 +9,7 @@ using RentaZa.Client;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
 using Xunit;
+using static RentaZa.Tests.Ortak.TestOrtami;
 
 namespace RentaZa.Linux.Tests;
 
@@ -200,19 +201,7 @@ public class LinuxUygulamaTests
         return ana!;
     }
 
-    static void Bekle(Func<bool> kosul)
-    {
-        var son = DateTime.UtcNow.AddSeconds(20);
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (kosul()) return;
-            if (DateTime.UtcNow > son) throw new TimeoutException("Koşul 20 saniyede sağlanmadı.");
-            Thread.Sleep(10);
-        }
-    }
 
-    static string YeniEposta() => "uye-" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
     static string Metin(Window w, string ad) => w.FindControl<TextBlock>(ad)!.Text ?? "";
     static void Yaz(Window w, string ad, string metin) => w.FindControl<TextBox>(ad)!.Text = metin;
     static void Tikla(Window w, string ad) => w.FindControl<Button>(ad)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -7,6 +7,8 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using RentaZa.Client;
 using Xunit;
+using RentaZa.Tests.Ortak;
+using static RentaZa.Tests.Ortak.TestOrtami;
 
 // The tests share RENTAZA_CONFIG_DIR (the self-test moves it) and the agent's LAN port.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,34 +71,22 @@ static class Arac
         return r.Token!;
     }
 
-    public static string YeniEposta() => "uye-" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
 
     /// <summary>Off the UI thread, so the client's awaits do not wait for the dispatcher this test holds.</summary>
     public static T Calistir<T>(Func<Task<T>> is_) => Task.Run(is_).GetAwaiter().GetResult();
     public static void Calistir(Func<Task> is_) => Task.Run(is_).GetAwaiter().GetResult();
 
-    public static void Bekle(Func<bool> kosul)
-    {
-        var son = DateTime.UtcNow.AddSeconds(20);
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (kosul()) return;
-            if (DateTime.UtcNow > son) throw new TimeoutException("Koşul 20 saniyede sağlanmadı.");
-            Thread.Sleep(10);
-        }
-    }
 
     public static T Bekle<T>(TaskCompletionSource<T> tcs)
     {
-        Bekle(() => tcs.Task.IsCompleted);
+        TestOrtami.Bekle(() => tcs.Task.IsCompleted);
         return tcs.Task.Result;
     }
 
     public static T PencereyiBekle<T>(Func<T, bool>? kosul = null) where T : Window
     {
         T? w = null;
-        Bekle(() => (w = Acik.OfType<T>().LastOrDefault(x => kosul?.Invoke(x) ?? true)) != null);
+        TestOrtami.Bekle(() => (w = Acik.OfType<T>().LastOrDefault(x => kosul?.Invoke(x) ?? true)) != null);
         return w!;
     }
 

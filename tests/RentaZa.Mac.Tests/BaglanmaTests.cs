@@ -9,6 +9,7 @@ using RentaZa.Client;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
 using Xunit;
+using static RentaZa.Mac.Tests.Arac;
 
 namespace RentaZa.Mac.Tests;
 
@@ -124,10 +125,6 @@ public class BaglanmaTests
     }
 
     static string Metin(Window w, string ad) => w.FindControl<TextBlock>(ad)!.Text ?? "";
-
-    /// <summary>Off the UI thread, so the client's awaits do not wait for the dispatcher this test holds.</summary>
-    static T Calistir<T>(Func<Task<T>> is_) => Task.Run(is_).GetAwaiter().GetResult();
-    static void Calistir(Func<Task> is_) => Task.Run(is_).GetAwaiter().GetResult();
 
     static void Bekle(Func<bool> kosul)
     {

@@ -4,6 +4,7 @@ using RentaZa.Client;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Security;
 using Xunit;
+using static RentaZa.Tests.Ortak.TestOrtami;
 using static RentaZa.Mac.Tests.Arac;
 
 namespace RentaZa.Mac.Tests;

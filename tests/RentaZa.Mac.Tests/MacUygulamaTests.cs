@@ -5,6 +5,7 @@ using Avalonia.Media;
 using OtpNet;
 using RentaZa.Client;
 using Xunit;
+using static RentaZa.Tests.Ortak.TestOrtami;
 using static RentaZa.Mac.Tests.Arac;
 
 namespace RentaZa.Mac.Tests;

@@ -1,0 +1,57 @@
+using System.Runtime.InteropServices;
+using Avalonia.Threading;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using RentaZaSunucu;
+
+namespace RentaZa.Tests.Ortak;
+
+/// <summary>
+/// Shared by the headless app test projects (each compiles this file): the stand-in hosted in the
+/// test process on a free loopback port, and waiting on the UI thread.
+/// </summary>
+public static class TestOrtami
+{
+    /// <summary>
+    /// Starts the stand-in and points the app at it before the app (and so any HttpClient) exists;
+    /// the app's own start then loads its settings from the run's folder, not from ~/.rentaza.
+    /// </summary>
+    public static Depo SunucuyuBaslat(string ad)
+    {
+        var pem = Path.Combine(Directory.CreateTempSubdirectory("rentaza-" + ad + "-test-").FullName, "stub.pem");
+        // Before the stand-in starts: Kestrel's TLS setup already loads the trust store.
+        Ortam("SSL_CERT_FILE", pem);
+        var sunucu = Sunucu.Olustur(0, pem, null);
+        sunucu.StartAsync().GetAwaiter().GetResult();
+        Ortam("RENTAZA_SUNUCU", "127.0.0.1:" + new Uri(sunucu.Urls.First()).Port);
+        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.GetDirectoryName(pem));
+        return sunucu.Services.GetRequiredService<Depo>();
+    }
+
+    public static void Bekle(Func<bool> kosul)
+    {
+        var son = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (kosul()) return;
+            if (DateTime.UtcNow > son) throw new TimeoutException("Koşul 20 saniyede sağlanmadı.");
+            Thread.Sleep(10);
+        }
+    }
+
+    public static string YeniEposta() => "uye-" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
+
+    /// <summary>
+    /// OpenSSL reads SSL_CERT_FILE with the C library's getenv, which does not see
+    /// Environment.SetEnvironmentVariable on Unix, so the variable is set in both.
+    /// </summary>
+    static void Ortam(string ad, string deger)
+    {
+        Environment.SetEnvironmentVariable(ad, deger);
+        if (setenv(ad, deger, 1) != 0) throw new InvalidOperationException("setenv " + ad);
+    }
+
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+}
