@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Avalonia.Headless;
 using Avalonia.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,6 +35,8 @@ public static class TestOrtami
         while (true)
         {
             Dispatcher.UIThread.RunJobs();
+            // Layout and hit-testing (a click at a row's place) wait for a render tick.
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             if (kosul()) return;
             if (DateTime.UtcNow > son) throw new TimeoutException("Koşul 20 saniyede sağlanmadı.");
             Thread.Sleep(10);

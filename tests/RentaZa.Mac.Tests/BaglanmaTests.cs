@@ -3,12 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
 using RentaZa.Client;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
 using Xunit;
+using static RentaZa.Tests.Ortak.TestOrtami;
 using static RentaZa.Mac.Tests.Arac;
 
 namespace RentaZa.Mac.Tests;
@@ -19,14 +18,6 @@ namespace RentaZa.Mac.Tests;
 /// </summary>
 public class BaglanmaTests
 {
-    static readonly List<Window> Acik = [];
-
-    static BaglanmaTests()
-    {
-        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => Acik.Add((Window)s!));
-        Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => Acik.Remove((Window)s!));
-    }
-
     /// <summary>
     /// The licence stand-in always refuses, so the connect stops at the licence pre-check: the
     /// refusal shows and the online host is never asked.
@@ -35,7 +26,8 @@ public class BaglanmaTests
     public void Connect_by_id_and_pin_is_stopped_by_the_licence_check()
     {
         using var ev = new Ev();
-        var ana = Baslat();
+        using var _ = Baslat();
+        var ana = AnaAc();
         Baglan(ana, ev.Ayar.DeviceId, ev.Ayar.AccessPassword);
         LisansReddiniBekle(ana, ev);
     }
@@ -43,7 +35,8 @@ public class BaglanmaTests
     [AvaloniaFact]
     public void Guest_licence_label_shows_what_the_licence_server_says()
     {
-        var ana = Baslat();
+        using var _ = Baslat();
+        var ana = AnaAc();
         Bekle(() => Metin(ana, "lblLisans") == "⛔ Deneme süresi etkin değil.");
     }
 
@@ -56,20 +49,17 @@ public class BaglanmaTests
     public void Member_tree_orders_and_filters_rows_and_a_rows_connect_stops_at_the_licence_check()
     {
         using var ev = new Ev();
-        Baslat();
-        var email = "uye-" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
-        var kayit = Calistir(() => App.Uye.RegisterAsync(new() { Email = email, Ad = "Ayşe", Soyad = "Yılmaz", Password = "gizli-123" }));
-        var token = kayit.Token!;
+        using var _ = Baslat();
+        var email = YeniEposta();
+        var token = UyeOl(email);
         Assert.True(TestAppBuilder.Depo.PaketVer(email));
         Assert.True(Calistir(() => App.Uye.ClaimDeviceAsync(token, "123123123", "Ofis")).ok);
         Assert.True(Calistir(() => App.Uye.AddConnectionToGroupAsync(token, "Müşteriler", "555666777", "Depo PC")).ok);
         Assert.True(Calistir(() => App.Uye.AddConnectionToGroupAsync(token, "Müşteriler", ev.Ayar.DeviceId, "Kasa")).ok);
-        Calistir(async () => { await App.Uye.SaveConnPasswordAsync(token, ev.Ayar.DeviceId, ev.Ayar.AccessPassword); return 0; });
+        Calistir(() => App.Uye.SaveConnPasswordAsync(token, ev.Ayar.DeviceId, ev.Ayar.AccessPassword));
         App.Ayar.GecmisEkle("888999000", "Eski");
-        App.Ayar.UyeYaz(email, "Ayşe Yılmaz", token);
 
-        var ana = new AnaPencere(email, "Ayşe Yılmaz", token);
-        ana.Show();
+        var ana = AnaAc();
         var liste = ana.FindControl<ListBox>("lstCihaz")!;
         string Satirlar() => string.Join(" | ", liste.Items.OfType<CihazSatir>().Select(c => c.Ad + "/" + c.GrupAdi + (c.Online ? "/on" : "")));
         Bekle(() => Satirlar() == "Ofis/Cihazlarım | Kasa/Müşteriler/on | Depo PC/Müşteriler | Eski/Son Bağlantı");
@@ -93,22 +83,11 @@ public class BaglanmaTests
         Assert.StartsWith("✅ Paket etkin", Metin(ana, "lblLisans"));
     }
 
-    /// <summary>Fresh settings folder, App's start as the program does it, then the main window.</summary>
-    static AnaPencere Baslat()
-    {
-        foreach (var w in Acik.ToList()) w.Close();
-        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Directory.CreateTempSubdirectory("rentaza-mac-").FullName);
-        Application.Current!.OnFrameworkInitializationCompleted();
-        var ana = new AnaPencere(null, null, null);
-        ana.Show();
-        return ana;
-    }
-
     static void Baglan(AnaPencere ana, string id, string sifre)
     {
-        ana.FindControl<TextBox>("txtKimlik")!.Text = id;
-        ana.FindControl<TextBox>("txtSifre")!.Text = sifre;
-        ana.FindControl<Button>("btnBaglan")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Yaz(ana, "txtKimlik", id);
+        Yaz(ana, "txtSifre", sifre);
+        Tikla(ana, "btnBaglan");
     }
 
     /// <summary>
@@ -122,21 +101,6 @@ public class BaglanmaTests
         Bekle(() => DateTime.UtcNow > son);
         Assert.Empty(Acik.OfType<UzakPencere>());
         Assert.False(ev.Istendi.Task.IsCompleted);
-    }
-
-    static string Metin(Window w, string ad) => w.FindControl<TextBlock>(ad)!.Text ?? "";
-
-    static void Bekle(Func<bool> kosul)
-    {
-        var son = DateTime.UtcNow.AddSeconds(20);
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            if (kosul()) return;
-            if (DateTime.UtcNow > son) throw new TimeoutException("Koşul 20 saniyede sağlanmadı.");
-            Thread.Sleep(10);
-        }
     }
 
     /// <summary>The host: its own settings and an agent socket on the hub that records an incoming connect.</summary>
