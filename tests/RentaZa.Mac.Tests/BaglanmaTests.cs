@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using RentaZa.Client;
 using RentaZa.Core.Protocol;
+using RentaZa.Core.Security;
 using RentaZa.Core.Wire;
 using Xunit;
 using static RentaZa.Tests.Ortak.TestOrtami;
@@ -81,6 +82,25 @@ public class BaglanmaTests
         ana.MouseUp(nokta, MouseButton.Left);
         LisansReddiniBekle(ana, ev);
         Assert.StartsWith("✅ Paket etkin", Metin(ana, "lblLisans"));
+    }
+
+    /// <summary>
+    /// A remote tab tries again when AnaPencere hands the windows a new hub connection; that
+    /// reconnect opens an outgoing session too, so the licence check stops it as well.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Reconnect_of_a_remote_tab_is_stopped_by_the_licence_check()
+    {
+        using var ev = new Ev();
+        using var _ = Baslat();
+        await using var eski = new KonsolMotor();
+        await using var yeni = new KonsolMotor();
+        Calistir(() => yeni.ConnectAsync(KonsolMotor.VarsayilanSunucu, "Konsol", DeviceSecurity.GenerateDeviceId()));
+        UzakPencere.OturumAc(eski, Guid.NewGuid(), ev.Ayar.DeviceId, ev.Ayar.AccessPassword, "Ev", false, "Konsol");
+        UzakPencere.MotorDegisti(yeni);
+        var son = DateTime.UtcNow.AddSeconds(2);
+        Bekle(() => DateTime.UtcNow > son);
+        Assert.False(ev.Istendi.Task.IsCompleted);
     }
 
     static void Baglan(AnaPencere ana, string id, string sifre)

@@ -609,13 +609,20 @@ public partial class UzakPencere : Window
         KartiYenile(s);
     }
 
-    /// <summary>Sunucuya bağlıysa aynı şifreyle yeniden bağlanma isteği gönderir (SRP'yi hedef destekliyorsa).</summary>
+    /// <summary>
+    /// Sunucuya bağlıysa aynı şifreyle yeniden bağlanma isteği gönderir (SRP'yi hedef destekliyorsa).
+    /// Yeniden bağlanma da giden bir oturum açar: AnaPencere'deki gibi önce lisans durumu Aktif olmalı.
+    /// </summary>
     private void YenidenDene(OturumSekme s)
     {
         if (!s.YenidenBaglaniyor || !_motor.IsConnected || string.IsNullOrEmpty(s.DeviceId)) return;
         s.SonOtoBaglanmaDenemeTick = Environment.TickCount64;
         var m = _motor;
-        Yut(() => m.ConnectToDeviceAsync(s.DeviceId!, s.SonSifre, s.SrpDestekli, s.SrpDestekli, isReconnect: true));
+        Yut(async () =>
+        {
+            if ((await App.Lisans.StatusAsync(App.Ayar.DeviceId)).Aktif)
+                await m.ConnectToDeviceAsync(s.DeviceId!, s.SonSifre, s.SrpDestekli, s.SrpDestekli, isReconnect: true);
+        });
     }
 
     private void Rebind(OturumSekme s, Guid sid)
