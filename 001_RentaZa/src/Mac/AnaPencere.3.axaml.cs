@@ -180,23 +180,6 @@ public partial class AnaPencere : Window
             var m = new KonsolMotor();
             _motor = m;
             MotorOlaylariniBagla(m);
-            m.DeviceListReceived += l => Dispatcher.UIThread.Post(() =>
-            {
-                _kendiCevrimici = l.Any(d => d.Online && AyniCihazKimligi(d.DeviceId, App.Ayar.DeviceId));
-                KimligiYenile();
-            });
-            m.PresenceChanged += p => Dispatcher.UIThread.Post(() =>
-            {
-                if (!AyniCihazKimligi(p.DeviceId, App.Ayar.DeviceId)) return;
-                _kendiCevrimici = p.Online;
-                KimligiYenile();
-            });
-            m.ServerError += (kod, metin) => Dispatcher.UIThread.Post(async () => await SunucuHatasiAsync(kod, metin));
-            m.Disconnected += _ => Dispatcher.UIThread.Post(() =>
-            {
-                _kendiCevrimici = false;
-                KimligiYenile();
-            });
             await m.ConnectAsync(KonsolMotor.VarsayilanSunucu, BaglantiGorunenAdi(), myDeviceId: App.Ayar.DeviceId, memberToken: _token);
             await m.RequestDeviceListAsync();
             UzakPencere.MotorDegisti(m);
@@ -205,7 +188,7 @@ public partial class AnaPencere : Window
         finally { _baglaniyor = false; }
     }
 
-    private async Task SunucuHatasiAsync(string kod, string metin)
+    private void SunucuHatasi(string kod, string metin)
     {
         if (kod == "account-removed")
         {
@@ -214,7 +197,6 @@ public partial class AnaPencere : Window
         }
         else if (kod == "license-login-replaced") Flash("Hesabınızla başka bir cihazda oturum açıldı.");
         else if (!string.IsNullOrWhiteSpace(metin)) Flash(metin);
-        await Task.CompletedTask;
     }
 
     // ---------------- Üyelik ----------------
@@ -536,6 +518,8 @@ public partial class AnaPencere : Window
         m.DeviceListReceived += l => Dispatcher.UIThread.Post(() =>
         {
             if (!ReferenceEquals(m, _motor)) return;
+            _kendiCevrimici = l.Any(d => d.Online && AyniCihazKimligi(d.DeviceId, App.Ayar.DeviceId));
+            KimligiYenile();
             _cevrimici.Clear();
             foreach (var d in l.Where(d => d.Online)) _cevrimici[Rakam(d.DeviceId)] = d;
             AgaciKur();
@@ -543,6 +527,11 @@ public partial class AnaPencere : Window
         m.PresenceChanged += p => Dispatcher.UIThread.Post(() =>
         {
             if (!ReferenceEquals(m, _motor)) return;
+            if (AyniCihazKimligi(p.DeviceId, App.Ayar.DeviceId))
+            {
+                _kendiCevrimici = p.Online;
+                KimligiYenile();
+            }
             var id = Rakam(p.DeviceId);
             if (!p.Online) _cevrimici.Remove(id);
             else
@@ -557,9 +546,12 @@ public partial class AnaPencere : Window
         // Waited for: the session's first peer frames (screen info, the one full frame) come right
         // after on this receive loop, and the remote window must hold the session before then.
         m.ConnectResult += r => Dispatcher.UIThread.Invoke(() => BaglanmaSonucu(m, r));
+        m.ServerError += (kod, metin) => Dispatcher.UIThread.Post(() => SunucuHatasi(kod, metin));
         m.Disconnected += _ => Dispatcher.UIThread.Post(() =>
         {
             if (!ReferenceEquals(m, _motor)) return;
+            _kendiCevrimici = false;
+            KimligiYenile();
             _cevrimici.Clear();
             _bekleyen = null;
             AgaciKur();
