@@ -584,7 +584,6 @@ public partial class AnaPencere : Window
         bool uye = !string.IsNullOrEmpty(_token);
         bool Cevrimici(string id, bool sunucu = false) => sunucu || _cevrimici.ContainsKey(Rakam(id));
         bool Srp(string id) => _cevrimici.TryGetValue(Rakam(id), out var d) && d.SupportsSrp;
-        string Limit(string id) => HizSiniriKalan(id) is > 0 and var sn ? "⏳ Çok fazla deneme · " + DakikaSaniye(sn) + " sonra yeniden deneyin" : "";
         static IEnumerable<CihazSatir> Sirala(IEnumerable<CihazSatir> l) =>
             l.OrderByDescending(c => c.Online).ThenBy(c => c.Ad, StringComparer.CurrentCultureIgnoreCase);
 
@@ -594,19 +593,19 @@ public partial class AnaPencere : Window
         {
             var benim = _cihazlarim.Where(d => !AyniCihazKimligi(d.DeviceId, App.Ayar.DeviceId)).ToList();
             satirlar.AddRange(Sirala(benim.Select(d => new CihazSatir(d.DeviceId,
-                string.IsNullOrWhiteSpace(d.Ad) ? d.DeviceId : d.Ad, CihazlarimGrubu, Cevrimici(d.DeviceId, d.Online), Srp(d.DeviceId), Limit(d.DeviceId)))));
+                string.IsNullOrWhiteSpace(d.Ad) ? d.DeviceId : d.Ad, CihazlarimGrubu, Cevrimici(d.DeviceId, d.Online), Srp(d.DeviceId), HizSiniriMetni(d.DeviceId)))));
             kayitli.UnionWith(benim.Select(d => Rakam(d.DeviceId)));
             foreach (var g in _gruplar.Groups)
             {
                 satirlar.AddRange(Sirala(g.Items.Select(i => new CihazSatir(i.DeviceId,
-                    string.IsNullOrWhiteSpace(i.Label) ? i.DeviceId : i.Label, g.Name ?? "", Cevrimici(i.DeviceId), Srp(i.DeviceId), Limit(i.DeviceId)))));
+                    string.IsNullOrWhiteSpace(i.Label) ? i.DeviceId : i.Label, g.Name ?? "", Cevrimici(i.DeviceId), Srp(i.DeviceId), HizSiniriMetni(i.DeviceId)))));
                 kayitli.UnionWith(g.Items.Select(i => Rakam(i.DeviceId)));
             }
         }
         var sonlar = (App.Ayar.RecentDeviceIds ?? new())
             .Where(id => !kayitli.Contains(Rakam(id)) && !AyniCihazKimligi(id, App.Ayar.DeviceId))
             .Select(id => new CihazSatir(id, App.Ayar.GecmisEtiketGetir(id) ?? GrupRakam(id), "Son Bağlantı",
-                Cevrimici(id), Srp(id), Limit(id), isUnsavedRecent: true, canAddToGroup: true));
+                Cevrimici(id), Srp(id), HizSiniriMetni(id), isUnsavedRecent: true, canAddToGroup: true));
         satirlar.AddRange(Sirala(sonlar));
 
         var ara = (txtAra.Text ?? "").Trim();
@@ -785,13 +784,17 @@ public partial class AnaPencere : Window
 
     private static string DakikaSaniye(int sn) => $"{sn / 60}:{sn % 60:00}";
 
+    /// <summary>Satırın hız sınırı notu; sınır yoksa boş.</summary>
+    private string HizSiniriMetni(string id) =>
+        HizSiniriKalan(id) is > 0 and var sn ? "⏳ Çok fazla deneme · " + DakikaSaniye(sn) + " sonra yeniden deneyin" : "";
+
     /// <summary>Her saniye: satırlardaki ve durum satırındaki geri sayım; süresi bitenler silinir.</summary>
     private void HizSiniriniGoster(string? id = null)
     {
         foreach (var k in _hizSiniri.Where(kv => kv.Value <= Environment.TickCount64).Select(kv => kv.Key).ToList())
             _hizSiniri.Remove(k);
         foreach (var satir in lstCihaz.Items.OfType<CihazSatir>())
-            satir.RateLimitText = HizSiniriKalan(satir.DeviceId) is > 0 and var sn ? "⏳ Çok fazla deneme · " + DakikaSaniye(sn) + " sonra yeniden deneyin" : "";
+            satir.RateLimitText = HizSiniriMetni(satir.DeviceId);
         var goster = id ?? (_hizSiniri.ContainsKey(Rakam(txtKimlik.Text)) ? Rakam(txtKimlik.Text) : _hizSiniri.Keys.FirstOrDefault());
         if (goster != null && HizSiniriKalan(goster) is > 0 and var kalan)
         {
