@@ -525,8 +525,6 @@ public partial class UzakPencere : Window
         s.Rw = info.Width;
         s.Rh = info.Height;
         s.Monitorler = info.Monitors;
-        s.KarakterGirisi = info.KarakterGirisi;
-        s.UzakPlatform = info.Platform;
         BitmapHazirla(s, s.Rw, s.Rh);
         if (_ekranGeldi.Add(sid))
         {
@@ -602,7 +600,6 @@ public partial class UzakPencere : Window
     {
         if (s.YenidenBaglaniyor) return;
         s.YenidenBaglaniyor = true;
-        s.YenidenBaglanmaSonTick = Environment.TickCount64;
         _sidler.TryRemove(s.Sid, out _);
         _motor.SetVideoSink(s.Sid, null);
         if (s == _aktif) AraclariEsitle();
@@ -642,7 +639,6 @@ public partial class UzakPencere : Window
 
     private void SekmeEkle(OturumSekme s)
     {
-        s.SahipPencere = this;
         _sekmeler.Add(s);
         if (!s.YenidenBaglaniyor)
         {
@@ -688,7 +684,6 @@ public partial class UzakPencere : Window
             Yut(() => m.CloseSessionAsync(sid));
         }
         if (s.Kart != null) _seritPanel.Children.Remove(s.Kart);
-        s.SahipPencere = null;
         if (s == _aktif)
         {
             _aktif = null;
