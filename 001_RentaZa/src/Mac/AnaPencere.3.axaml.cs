@@ -490,7 +490,7 @@ public partial class AnaPencere : Window
     private readonly DispatcherTimer _kalpAtisi = new() { Interval = TimeSpan.FromSeconds(60) };
     private DateTime _sonAtis;
 
-    private static string Rakam(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
+    internal static string Rakam(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
 
     private void BaglantiDugmeleriniBagla()
     {

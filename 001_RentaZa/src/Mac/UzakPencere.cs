@@ -406,8 +406,7 @@ public partial class UzakPencere : Window
         foreach (var p in Pencereler.ToList()) p.Close();
     }
 
-    private static bool AyniCihaz(string? a, string? b) =>
-        new string((a ?? "").Where(char.IsDigit).ToArray()) == new string((b ?? "").Where(char.IsDigit).ToArray());
+    private static bool AyniCihaz(string? a, string? b) => AnaPencere.Rakam(a) == AnaPencere.Rakam(b);
 
     // ---------------- Motor olayları ----------------
 
