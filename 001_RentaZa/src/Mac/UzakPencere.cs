@@ -447,9 +447,10 @@ public partial class UzakPencere : Window
         Interlocked.Add(ref s.ToplamAlinanBayt, jpeg.Length);
         using var codec = SKCodec.Create(new SKMemoryStream(jpeg));
         if (codec == null) return;
-        using var bmp = new SKBitmap(new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
-        if (codec.GetPixels(bmp.Info, bmp.GetPixels()) is not (SKCodecResult.Success or SKCodecResult.IncompleteInput)) return;
-        s.BekleyenKarolar.Enqueue((x, y, bmp.Width, bmp.Height, bmp.Bytes, bmp.RowBytes));
+        // Decoded straight into the tile's own array (no SKBitmap and no copy of its pixels).
+        var bilgi = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+        if (codec.GetPixels(bilgi, out byte[] rgb) is not (SKCodecResult.Success or SKCodecResult.IncompleteInput)) return;
+        s.BekleyenKarolar.Enqueue((x, y, bilgi.Width, bilgi.Height, rgb, bilgi.RowBytes));
         if (Interlocked.Exchange(ref s.KaroCizimPlanlandi, 1) == 0) Dispatcher.UIThread.Post(() => KarolariCiz(s));
     }
 
