@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -6,8 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using OtpNet;
 using RentaZa.Client;
-using RentaZa.Core.Protocol;
-using RentaZa.Core.Wire;
 using Xunit;
 using static RentaZa.Tests.Ortak.TestOrtami;
 
@@ -17,15 +14,6 @@ namespace RentaZa.Linux.Tests;
 public class LinuxUygulamaTests
 {
     const string Sifre = "gizli-123";
-    /// <summary>The windows open now, in the order they opened.</summary>
-    static readonly List<Window> Acik = [];
-
-    static LinuxUygulamaTests()
-    {
-        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => Acik.Add((Window)s!));
-        Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => Acik.Remove((Window)s!));
-    }
-
     [AvaloniaFact]
     public void Start_shows_version_and_this_devices_id()
     {
@@ -178,21 +166,6 @@ public class LinuxUygulamaTests
         if (dogrula) Assert.True(Calistir(() => App.Uye.VerifyEmailAsync(r.Token!, TestAppBuilder.Depo.Uyeler[email].DogrulamaKodu!)).ok);
         return r.Token!;
     }
-
-    /// <summary>Turns two-factor on as the Panel does (setup, then confirm with a current code); gives the secret.</summary>
-    static string IkiAdimAc(string token) => Calistir(async () =>
-    {
-        using var http = DnsCozucu.UretHttpClient(TimeSpan.FromSeconds(20));
-        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
-        var kurulum = await (await http.PostAsync("https://server.example/api/2fa/setup", null)).Content.ReadFromJsonAsync<TwoFactorSetupResponse>();
-        var kod = new Totp(Base32Encoding.ToBytes(kurulum!.Secret)).ComputeTotp();
-        var onay = await (await http.PostAsJsonAsync("https://server.example/api/2fa/confirm", new TwoFactorConfirmRequest { Code = kod })).Content.ReadFromJsonAsync<TwoFactorConfirmResponse>();
-        Assert.True(onay!.Ok, onay.Error);
-        return kurulum.Secret;
-    });
-
-    /// <summary>Off the UI thread, so the client's awaits do not wait for the dispatcher this test holds.</summary>
-    static T Calistir<T>(Func<Task<T>> is_) => Task.Run(is_).GetAwaiter().GetResult();
 
     static AnaPencere AnaPencereyiBekle()
     {

@@ -21,15 +21,6 @@ static class Arac
     public const string Sifre = "gizli-123";
     /// <summary>The run's folder that TestAppBuilder gave the app (the stand-in's certificate is there).</summary>
     static readonly string Kok = Environment.GetEnvironmentVariable("RENTAZA_CONFIG_DIR")!;
-    /// <summary>The windows open now, in the order they opened.</summary>
-    public static readonly List<Window> Acik = [];
-
-    static Arac()
-    {
-        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => Acik.Add((Window)s!));
-        Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => Acik.Remove((Window)s!));
-    }
-
     /// <summary>
     /// Starts the app as Program does on Linux, with a fresh settings folder: App loads the
     /// settings again. Disposing closes the windows, dialogs first, before the test ends: xunit
@@ -70,11 +61,6 @@ static class Arac
         if (kaydet) App.Ayar.UyeYaz(email, "Ayşe Yılmaz", r.Token!);
         return r.Token!;
     }
-
-
-    /// <summary>Off the UI thread, so the client's awaits do not wait for the dispatcher this test holds.</summary>
-    public static T Calistir<T>(Func<Task<T>> is_) => Task.Run(is_).GetAwaiter().GetResult();
-    public static void Calistir(Func<Task> is_) => Task.Run(is_).GetAwaiter().GetResult();
 
 
     public static T Bekle<T>(TaskCompletionSource<T> tcs)

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
@@ -215,16 +214,4 @@ public class MacUygulamaTests
         Bekle(() => Alt<TextBlock>(t).Any(b => b.Text == "Hâlâ donuyor."));
         Assert.Equal("Hâlâ donuyor.", TestAppBuilder.Depo.Talepler.Single(x => x.Kod == kod).Mesajlar.Last().Metin);
     }
-
-    /// <summary>Turns two-factor on as the Panel does (setup, then confirm with a current code); gives the secret.</summary>
-    static string IkiAdimAc(string token) => Calistir(async () =>
-    {
-        using var http = RentaZa.Core.Wire.DnsCozucu.UretHttpClient(TimeSpan.FromSeconds(20));
-        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
-        var kurulum = await (await http.PostAsync("https://server.example/api/2fa/setup", null)).Content.ReadFromJsonAsync<RentaZa.Core.Protocol.TwoFactorSetupResponse>();
-        var kod = new Totp(Base32Encoding.ToBytes(kurulum!.Secret)).ComputeTotp();
-        var onay = await (await http.PostAsJsonAsync("https://server.example/api/2fa/confirm", new RentaZa.Core.Protocol.TwoFactorConfirmRequest { Code = kod })).Content.ReadFromJsonAsync<RentaZa.Core.Protocol.TwoFactorConfirmResponse>();
-        Assert.True(onay!.Ok, onay.Error);
-        return kurulum.Secret;
-    });
 }
