@@ -728,10 +728,14 @@ public partial class UzakPencere : Window
         try
         {
             Title = "RentaZa — " + s.Ad;
-            _cmbMonitor.Items.Clear();
-            foreach (var m in s.Monitorler)
-                _cmbMonitor.Items.Add((string.IsNullOrEmpty(m.Name) ? "Ekran " + (m.Index + 1) : m.Name) + " (" + m.Width + "×" + m.Height + ")");
-            if (s.Monitorler.Count > 1) _cmbMonitor.Items.Add("Tüm ekranlar");
+            var ekranlar = s.Monitorler.Select(m => (string.IsNullOrEmpty(m.Name) ? "Ekran " + (m.Index + 1) : m.Name) + " (" + m.Width + "×" + m.Height + ")").ToList();
+            if (s.Monitorler.Count > 1) ekranlar.Add("Tüm ekranlar");
+            // Aynı listeyi yeniden doldurmak açık duran açılır listeyi kapatır; yalnızca değişince doldur.
+            if (!_cmbMonitor.Items.Cast<object?>().SequenceEqual(ekranlar))
+            {
+                _cmbMonitor.Items.Clear();
+                foreach (var e in ekranlar) _cmbMonitor.Items.Add(e);
+            }
             _cmbMonitor.SelectedIndex = s.AktifMonitor == TumEkranlar ? _cmbMonitor.ItemCount - 1 : Math.Min(s.AktifMonitor, _cmbMonitor.ItemCount - 1);
             _cmbKalite.SelectedIndex = s.KaliteSeviyesi;
             _tglKarart.IsChecked = s.Karart;
