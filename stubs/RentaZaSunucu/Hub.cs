@@ -30,6 +30,9 @@ public sealed class Hub
         public readonly Guid Id = id;
         public readonly Uc Konsol = konsol, Ajan = ajan;
         public int Durum;
+
+        /// <summary>The other end of the session from <paramref name="uc"/>; null when uc is neither end.</summary>
+        public Uc? Karsi(Uc uc) => ReferenceEquals(uc, Konsol) ? Ajan : ReferenceEquals(uc, Ajan) ? Konsol : null;
     }
 
     readonly ConcurrentDictionary<(string DeviceId, ClientRole Role), Uc> _uclar = new();
@@ -86,8 +89,7 @@ public sealed class Hub
     async Task EsAktarAsync(Uc gonderen, RentaZaFrame cerceve)
     {
         if (!_oturumlar.TryGetValue(cerceve.SessionId, out var o) || o.Durum != 1) return;
-        var hedef = ReferenceEquals(gonderen, o.Konsol) ? o.Ajan : ReferenceEquals(gonderen, o.Ajan) ? o.Konsol : null;
-        if (hedef != null) await GonderAsync(hedef, c => c.SendPeerRawAsync(o.Id, cerceve.Payload.ToArray()));
+        if (o.Karsi(gonderen) is { } hedef) await GonderAsync(hedef, c => c.SendPeerRawAsync(o.Id, cerceve.Payload.ToArray()));
     }
 
     async Task KontrolAsync(Uc uc, ReadOnlyMemory<byte> yuk)
@@ -160,8 +162,8 @@ public sealed class Hub
             case ControlType.SessionClosed:
             {
                 var m = Codec.DecodeControl<SessionClosedMessage>(yuk);
-                if (Bul(m.SessionId) is not { } o || !(ReferenceEquals(o.Konsol, uc) || ReferenceEquals(o.Ajan, uc))) break;
-                await KapatAsync(o, ReferenceEquals(o.Konsol, uc) ? o.Ajan : o.Konsol, m.Reason);
+                if (Bul(m.SessionId) is not { } o || o.Karsi(uc) is not { } kalan) break;
+                await KapatAsync(o, kalan, m.Reason);
                 break;
             }
             // Ping, HatDurum and anything unknown need no answer.
@@ -206,8 +208,8 @@ public sealed class Hub
     {
         var anahtar = (uc.Hello.DeviceId, uc.Hello.Role);
         bool kayittan = _uclar.TryRemove(KeyValuePair.Create(anahtar, uc));
-        foreach (var o in _oturumlar.Values.Where(o => ReferenceEquals(o.Konsol, uc) || ReferenceEquals(o.Ajan, uc)).ToList())
-            await KapatAsync(o, ReferenceEquals(o.Konsol, uc) ? o.Ajan : o.Konsol, uc.Ajan ? "offline" : "peer-disconnected");
+        foreach (var o in _oturumlar.Values.ToList())
+            if (o.Karsi(uc) is { } kalan) await KapatAsync(o, kalan, uc.Ajan ? "offline" : "peer-disconnected");
         if (kayittan && uc.Ajan) await DurumYayAsync(uc.Hello.DeviceId, false);
     }
 
