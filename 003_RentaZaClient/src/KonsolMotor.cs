@@ -113,6 +113,10 @@ public sealed class KonsolMotor : IAsyncDisposable
     public Task RequestDeviceListAsync(string? query = null)
         => _conn!.SendControlAsync(ControlType.DeviceListRequest, new DeviceListRequest { Query = query }, default);
 
+    /// <summary>Boşluklar ve büyük/küçük harf gözetilmeden aynı cihaz kimliği mi.</summary>
+    private static bool AyniCihaz(string? a, string? b)
+        => string.Equals(NormCihazId(a), NormCihazId(b), StringComparison.OrdinalIgnoreCase);
+
     private static string NormCihazId(string? s) => string.IsNullOrWhiteSpace(s) ? "" : s.Replace(" ", "").Trim();
 
     /// <summary>
@@ -129,8 +133,7 @@ public sealed class KonsolMotor : IAsyncDisposable
         if (_inflightConnectDevice is not null && simdi - _inflightConnectTick < pencere)
         {
             if (isReconnect) return Task.CompletedTask;
-            if (!_inflightYenidenBaglanma
-                && string.Equals(NormCihazId(_inflightConnectDevice), NormCihazId(deviceId), StringComparison.OrdinalIgnoreCase))
+            if (!_inflightYenidenBaglanma && AyniCihaz(_inflightConnectDevice, deviceId))
             {
                 int kalan = (int)Math.Ceiling((pencere - (simdi - _inflightConnectTick)) / 1000.0);
                 throw new InvalidOperationException($"Bu cihaz için yanıt bekleyen bir bağlantı isteği var; {kalan} sn sonra yeniden deneyin.");
@@ -290,8 +293,7 @@ public sealed class KonsolMotor : IAsyncDisposable
             {
                 var p = Codec.DecodeControl<DevicePresenceMessage>(frame.Payload);
                 // Bekleyen isteğin cihazı için gelen durum bildirimi mükerrer korumasını kaldırır.
-                if (_inflightConnectDevice is not null
-                    && string.Equals(NormCihazId(_inflightConnectDevice), NormCihazId(p.DeviceId), StringComparison.OrdinalIgnoreCase))
+                if (_inflightConnectDevice is not null && AyniCihaz(_inflightConnectDevice, p.DeviceId))
                     _inflightConnectDevice = null;
                 PresenceChanged?.Invoke(p);
                 break;
