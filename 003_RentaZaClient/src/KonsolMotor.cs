@@ -17,6 +17,10 @@ public sealed class KonsolMotor : IAsyncDisposable
     /// <summary>Hub adresi. RENTAZA_SUNUCU ayarı adları bu makineye yönlendirir.</summary>
     public const string VarsayilanSunucu = "wss://hub.example/ws";
 
+    /// <summary>Hello ve ScreenInfo'da bildirilen platform adı: "mac", "windows" ya da "linux".</summary>
+    internal static string PlatformAdi =>
+        OperatingSystem.IsMacOS() ? "mac" : OperatingSystem.IsWindows() ? "windows" : "linux";
+
     /// <summary>
     /// Platformun H.264 çözücü fabrikası (genişlik, yükseklik). Null ya da null dönen fabrika
     /// oturumu JPEG karolarda bırakır.
@@ -89,7 +93,7 @@ public sealed class KonsolMotor : IAsyncDisposable
             DisplayName = displayName,
             DeviceId = myDeviceId,
             OsVersion = Environment.OSVersion.VersionString,
-            Platform = OperatingSystem.IsMacOS() ? "mac" : OperatingSystem.IsWindows() ? "windows" : "linux",
+            Platform = PlatformAdi,
             AppVersion = "1.19.86",
             MemberToken = memberToken,
             LicenseDeviceId = licenseDeviceId,

@@ -229,7 +229,7 @@ public sealed class MacOturum : IAsyncDisposable
                         Height = v.H,
                         Monitors = _masaustu.Monitors.ToList(),
                         Codec = _h264 ? "h264" : "jpeg",
-                        Platform = Platform()
+                        Platform = KonsolMotor.PlatformAdi
                     })).ConfigureAwait(false);
                 }
                 bool gonderildi = false;
@@ -252,9 +252,6 @@ public sealed class MacOturum : IAsyncDisposable
         }
         catch { }
     }
-
-    private static string Platform() =>
-        OperatingSystem.IsMacOS() ? "mac" : OperatingSystem.IsWindows() ? "windows" : "linux";
 
     /// <summary>İç yükü şifreler; doğrudan hat varsa oradan, yoksa ya da düşerse hub'dan gönderir.</summary>
     private async Task GonderAsync(byte[] ic)
