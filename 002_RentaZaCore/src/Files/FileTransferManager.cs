@@ -88,7 +88,7 @@ public sealed class FileTransferManager
             try { a.Akis.Write(data.Span); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Bitir(transferId, a, false, ex.Message);
+                Bitir(transferId, a, ex.Message);
                 return;
             }
             a.Alinan += data.Length;
@@ -152,16 +152,16 @@ public sealed class FileTransferManager
         if (!Guid.TryParse(transferId, out var id)) return;
         lock (_aktarimlar)
         {
-            if (_aktarimlar.TryGetValue(id, out var a)) Bitir(id, a, false, hata);
+            if (_aktarimlar.TryGetValue(id, out var a)) Bitir(id, a, hata);
         }
     }
 
-    /// <summary>Kilit içinde çağrılır: aktarımı kaldırır, yarım dosyayı siler, Completed verir.</summary>
-    private void Bitir(Guid id, Aktarim a, bool ok, string? hata)
+    /// <summary>Kilit içinde çağrılır: aktarımı kaldırır, yarım dosyayı siler, başarısız Completed verir.</summary>
+    private void Bitir(Guid id, Aktarim a, string hata)
     {
         _aktarimlar.Remove(id);
         try { a.Akis.Dispose(); File.Delete(a.Parca); } catch { }
-        Completed?.Invoke(id, a.Hedef, ok, hata);
+        Completed?.Invoke(id, a.Hedef, false, hata);
     }
 
     private void Onayla(Guid id, long ofset)
