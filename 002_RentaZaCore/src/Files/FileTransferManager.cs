@@ -67,8 +67,7 @@ public sealed class FileTransferManager
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = m.TransferId, Error = ex.Message });
-                    Completed?.Invoke(id, hedef, false, ex.Message);
+                    Basarisiz(id, m.TransferId, hedef, ex.Message);
                     return;
                 }
                 ofset = 0;
@@ -120,8 +119,7 @@ public sealed class FileTransferManager
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = m.TransferId, Error = ex.Message });
-                Completed?.Invoke(id, a.Hedef, false, ex.Message);
+                Basarisiz(id, m.TransferId, a.Hedef, ex.Message);
                 return;
             }
             Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = m.TransferId, Ok = true });
@@ -162,6 +160,13 @@ public sealed class FileTransferManager
         _aktarimlar.Remove(id);
         try { a.Akis.Dispose(); File.Delete(a.Parca); } catch { }
         Completed?.Invoke(id, a.Hedef, false, hata);
+    }
+
+    /// <summary>Hatayı gönderene FileResult ile bildirir ve başarısız Completed verir.</summary>
+    private void Basarisiz(Guid id, string transferId, string hedef, string hata)
+    {
+        Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = transferId, Error = hata });
+        Completed?.Invoke(id, hedef, false, hata);
     }
 
     private void Onayla(Guid id, long ofset)
