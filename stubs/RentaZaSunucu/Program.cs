@@ -1,4 +1,4 @@
-// Stand-in for the real RentaZa servers (membership, billing, licence, support and updates), for
+// Stand-in for the real RentaZa servers (membership, billing, licence, support, updates and hub), for
 // runs and tests on this machine only: in memory, HTTPS on 127.0.0.1 with a self-signed *.example
 // certificate. Start: --port 8443 --cert /tmp/rentaza-stub.pem [--updates DIR]
 using RentaZaSunucu;
