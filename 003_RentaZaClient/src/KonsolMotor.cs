@@ -306,6 +306,8 @@ public sealed class KonsolMotor : IAsyncDisposable
             {
                 var r = Codec.DecodeControl<ConnectResultMessage>(frame.Payload);
                 _inflightConnectDevice = null;
+                var srp = _pendingSrp;
+                _pendingSrp = null;
                 _pendingConnectTargets.TryDequeue(out var gonderilenCihaz);
                 var hedef = string.IsNullOrEmpty(r.TargetDeviceId) ? (gonderilenCihaz ?? _lastConnectDeviceId) : r.TargetDeviceId;
                 if (string.IsNullOrEmpty(r.TargetDeviceId) && !string.IsNullOrEmpty(hedef))
@@ -313,16 +315,13 @@ public sealed class KonsolMotor : IAsyncDisposable
                 if (r.Ok && Guid.TryParse(r.SessionId, out var sid))
                 {
                     // M2 tutmazsa oturum başlamaz; sonuç "srp-m2-mismatch" ile başarısız bildirilir.
-                    if (_pendingSrp is not null && !string.IsNullOrEmpty(r.SrpM2) && !VerifySrpM2(r.SrpM2))
+                    if (srp is not null && !string.IsNullOrEmpty(r.SrpM2) && !VerifySrpM2(srp, r.SrpM2))
                     {
-                        _pendingSrp = null;
                         ConnectResult?.Invoke(r with { Ok = false, Reason = "srp-m2-mismatch" });
                         break;
                     }
-                    _pendingSrp = null;
                     BeginSecureSession(sid, hedef);
                 }
-                else _pendingSrp = null;
                 ConnectResult?.Invoke(r);
                 break;
             }
@@ -393,10 +392,8 @@ public sealed class KonsolMotor : IAsyncDisposable
     }
 
     /// <summary>M2 herhangi bir yuvanın adayıyla tutarsa true; geçersiz base64 false verir.</summary>
-    private bool VerifySrpM2(string m2B64)
+    private static bool VerifySrpM2(PendingConsoleSrp bekleyen, string m2B64)
     {
-        var bekleyen = _pendingSrp;
-        if (bekleyen is null) return false;
         byte[] m2;
         try { m2 = SrpParams.FromBase64ToBytes(m2B64); } catch { return false; }
         foreach (var c in bekleyen.Candidates)
