@@ -64,7 +64,7 @@ public static class Codec
         var inner = EncodePeer(type, message);
         var z = ClipboardSync.Deflate(inner);
         if (z.Length + 1 >= inner.Length) return inner;
-        return WithType(PeerType.CompressedEager, z);
+        return WithTag((byte)PeerType.CompressedEager, z);
     }
 
     public static T DecodePeer<T>(ReadOnlyMemory<byte> payload)
@@ -79,7 +79,7 @@ public static class Codec
     /// <summary>Tür baytından sonraki gövde (AudioFrame, MicFrame).</summary>
     public static ReadOnlyMemory<byte> PeerBody(ReadOnlyMemory<byte> payload) => payload[1..];
 
-    public static byte[] EncodeMic(byte[] pcm) => WithType(PeerType.MicFrame, pcm);
+    public static byte[] EncodeMic(byte[] pcm) => WithTag((byte)PeerType.MicFrame, pcm);
 
     // Frame: [1] i32 x, [5] i32 y, [9] i32 w, [13] i32 h, [17..] JPEG
     public static byte[] EncodeFrame(int x, int y, int w, int h, ReadOnlySpan<byte> jpeg)
@@ -157,19 +157,13 @@ public static class Codec
             BinaryPrimitives.ReadInt64LittleEndian(s[21..]), payload[29..]);
     }
 
-    private static byte[] Tagged<T>(byte tag, T message)
-    {
-        var json = JsonSerializer.SerializeToUtf8Bytes(message, Json);
-        var b = new byte[1 + json.Length];
-        b[0] = tag;
-        json.CopyTo(b, 1);
-        return b;
-    }
+    private static byte[] Tagged<T>(byte tag, T message) => WithTag(tag, JsonSerializer.SerializeToUtf8Bytes(message, Json));
 
-    private static byte[] WithType(PeerType type, ReadOnlySpan<byte> body)
+    /// <summary>[u8 tür] + gövde.</summary>
+    private static byte[] WithTag(byte tag, ReadOnlySpan<byte> body)
     {
         var b = new byte[1 + body.Length];
-        b[0] = (byte)type;
+        b[0] = tag;
         body.CopyTo(b.AsSpan(1));
         return b;
     }
