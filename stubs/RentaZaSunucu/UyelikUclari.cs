@@ -173,7 +173,7 @@ public static class UyelikUclari
             if (id.Length == 0) return Hata("invalid", "Cihaz kimliği gerekli.");
             if (d.Cihazlar.TryGetValue(id, out var k) && k.Sahip != u.Email) return Hata("taken", "Bu cihaz başka bir hesaba bağlı.");
             if (!PaketEtkin(u)) return Hata("no_package", "Cihaz eklemek için etkin bir paket gerekli.");
-            if (k is null && u.Koltuk is int n && d.Cihazlar.Values.Count(x => x.Sahip == u.Email) >= n)
+            if (k is null && u.Koltuk is int n && KullanilanKoltuk(d, u) >= n)
                 return Hata("seat_limit", "Paketinizin cihaz sınırına ulaşıldı.");
             d.Cihazlar[id] = new CihazKaydi { DeviceId = id, Sahip = u.Email, Ad = (r.Ad ?? "").Trim() };
             return Results.Json(new { ok = true });
@@ -202,7 +202,7 @@ public static class UyelikUclari
                 seats = etkin ? u.Koltuk : null,
                 period = etkin ? "monthly" : null,
                 expiresUtc = etkin ? u.PaketBitis : null,
-                usedSeats = d.Cihazlar.Values.Count(x => x.Sahip == u.Email),
+                usedSeats = KullanilanKoltuk(d, u),
             });
         }));
     }
@@ -245,6 +245,9 @@ public static class UyelikUclari
         => new Totp(Base32Encoding.ToBytes(sir)).VerifyTotp((kod ?? "").Trim(), out _, new VerificationWindow(1, 1));
 
     static bool PaketEtkin(Uye u) => u.Paket && u.PaketBitis > DateTime.UtcNow;
+
+    /// <summary>Devices claimed by the account (each takes a seat).</summary>
+    static int KullanilanKoltuk(Depo d, Uye u) => d.Cihazlar.Values.Count(x => x.Sahip == u.Email);
 
     static string Rakamlar(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
 }
