@@ -17,6 +17,10 @@ public sealed class KonsolMotor : IAsyncDisposable
     /// <summary>Hub adresi. RENTAZA_SUNUCU ayarı adları bu makineye yönlendirir.</summary>
     public const string VarsayilanSunucu = "wss://hub.example/ws";
 
+    /// <summary>Hello ve ScreenInfo'da bildirilen platform adı: "mac", "windows" ya da "linux".</summary>
+    internal static string PlatformAdi =>
+        OperatingSystem.IsMacOS() ? "mac" : OperatingSystem.IsWindows() ? "windows" : "linux";
+
     /// <summary>
     /// Platformun H.264 çözücü fabrikası (genişlik, yükseklik). Null ya da null dönen fabrika
     /// oturumu JPEG karolarda bırakır.
@@ -33,8 +37,6 @@ public sealed class KonsolMotor : IAsyncDisposable
     public event Action<Guid, ScreenInfoMessage>? ScreenInfoReceived;
     /// <summary>JPEG karosu: oturum, X, Y, genişlik, yükseklik, JPEG baytları.</summary>
     public event Action<Guid, int, int, int, int, byte[]>? FrameReceived;
-    /// <summary>Oturum, imleç türü, içerik kaydırır mı.</summary>
-    public event Action<Guid, int, bool>? CursorShapeReceived;
     public event Action<Guid, bool, string?>? PrivacyResultReceived;
     /// <summary>Oturum, bildirim türü, açık mı, metin.</summary>
     public event Action<Guid, string, bool, string?>? NoticeReceived;
@@ -89,7 +91,7 @@ public sealed class KonsolMotor : IAsyncDisposable
             DisplayName = displayName,
             DeviceId = myDeviceId,
             OsVersion = Environment.OSVersion.VersionString,
-            Platform = OperatingSystem.IsMacOS() ? "mac" : OperatingSystem.IsWindows() ? "windows" : "linux",
+            Platform = PlatformAdi,
             AppVersion = "1.19.86",
             MemberToken = memberToken,
             LicenseDeviceId = licenseDeviceId,
@@ -113,6 +115,10 @@ public sealed class KonsolMotor : IAsyncDisposable
     public Task RequestDeviceListAsync(string? query = null)
         => _conn!.SendControlAsync(ControlType.DeviceListRequest, new DeviceListRequest { Query = query }, default);
 
+    /// <summary>Boşluklar ve büyük/küçük harf gözetilmeden aynı cihaz kimliği mi.</summary>
+    private static bool AyniCihaz(string? a, string? b)
+        => string.Equals(NormCihazId(a), NormCihazId(b), StringComparison.OrdinalIgnoreCase);
+
     private static string NormCihazId(string? s) => string.IsNullOrWhiteSpace(s) ? "" : s.Replace(" ", "").Trim();
 
     /// <summary>
@@ -129,8 +135,7 @@ public sealed class KonsolMotor : IAsyncDisposable
         if (_inflightConnectDevice is not null && simdi - _inflightConnectTick < pencere)
         {
             if (isReconnect) return Task.CompletedTask;
-            if (!_inflightYenidenBaglanma
-                && string.Equals(NormCihazId(_inflightConnectDevice), NormCihazId(deviceId), StringComparison.OrdinalIgnoreCase))
+            if (!_inflightYenidenBaglanma && AyniCihaz(_inflightConnectDevice, deviceId))
             {
                 int kalan = (int)Math.Ceiling((pencere - (simdi - _inflightConnectTick)) / 1000.0);
                 throw new InvalidOperationException($"Bu cihaz için yanıt bekleyen bir bağlantı isteği var; {kalan} sn sonra yeniden deneyin.");
@@ -208,9 +213,6 @@ public sealed class KonsolMotor : IAsyncDisposable
 
     public Task SendFreezeInput(Guid sid, bool on)
         => SendSecure(sid, Codec.EncodePeer(PeerType.FreezeInput, new FreezeInputMessage { On = on }));
-
-    public Task SendTargetSize(Guid sid, int maxDim)
-        => SendSecure(sid, Codec.EncodePeer(PeerType.SetTargetSize, new SetTargetSizeMessage { MaxDim = maxDim }));
 
     public Task SendChat(Guid sid, string from, string text)
         => SendSecure(sid, Codec.EncodePeer(PeerType.Chat, new ChatMessage { From = from, Text = text }));
@@ -290,8 +292,7 @@ public sealed class KonsolMotor : IAsyncDisposable
             {
                 var p = Codec.DecodeControl<DevicePresenceMessage>(frame.Payload);
                 // Bekleyen isteğin cihazı için gelen durum bildirimi mükerrer korumasını kaldırır.
-                if (_inflightConnectDevice is not null
-                    && string.Equals(NormCihazId(_inflightConnectDevice), NormCihazId(p.DeviceId), StringComparison.OrdinalIgnoreCase))
+                if (_inflightConnectDevice is not null && AyniCihaz(_inflightConnectDevice, p.DeviceId))
                     _inflightConnectDevice = null;
                 PresenceChanged?.Invoke(p);
                 break;
@@ -305,6 +306,8 @@ public sealed class KonsolMotor : IAsyncDisposable
             {
                 var r = Codec.DecodeControl<ConnectResultMessage>(frame.Payload);
                 _inflightConnectDevice = null;
+                var srp = _pendingSrp;
+                _pendingSrp = null;
                 _pendingConnectTargets.TryDequeue(out var gonderilenCihaz);
                 var hedef = string.IsNullOrEmpty(r.TargetDeviceId) ? (gonderilenCihaz ?? _lastConnectDeviceId) : r.TargetDeviceId;
                 if (string.IsNullOrEmpty(r.TargetDeviceId) && !string.IsNullOrEmpty(hedef))
@@ -312,16 +315,13 @@ public sealed class KonsolMotor : IAsyncDisposable
                 if (r.Ok && Guid.TryParse(r.SessionId, out var sid))
                 {
                     // M2 tutmazsa oturum başlamaz; sonuç "srp-m2-mismatch" ile başarısız bildirilir.
-                    if (_pendingSrp is not null && !string.IsNullOrEmpty(r.SrpM2) && !VerifySrpM2(r.SrpM2))
+                    if (srp is not null && !string.IsNullOrEmpty(r.SrpM2) && !VerifySrpM2(srp, r.SrpM2))
                     {
-                        _pendingSrp = null;
                         ConnectResult?.Invoke(r with { Ok = false, Reason = "srp-m2-mismatch" });
                         break;
                     }
-                    _pendingSrp = null;
                     BeginSecureSession(sid, hedef);
                 }
-                else _pendingSrp = null;
                 ConnectResult?.Invoke(r);
                 break;
             }
@@ -392,10 +392,8 @@ public sealed class KonsolMotor : IAsyncDisposable
     }
 
     /// <summary>M2 herhangi bir yuvanın adayıyla tutarsa true; geçersiz base64 false verir.</summary>
-    private bool VerifySrpM2(string m2B64)
+    private static bool VerifySrpM2(PendingConsoleSrp bekleyen, string m2B64)
     {
-        var bekleyen = _pendingSrp;
-        if (bekleyen is null) return false;
         byte[] m2;
         try { m2 = SrpParams.FromBase64ToBytes(m2B64); } catch { return false; }
         foreach (var c in bekleyen.Candidates)
@@ -427,12 +425,6 @@ public sealed class KonsolMotor : IAsyncDisposable
             case PeerType.VideoFrame:
                 DecodeVideo(sid, payload);
                 break;
-            case PeerType.CursorShape:
-            {
-                var cm = Codec.DecodePeer<CursorShapeMessage>(payload);
-                CursorShapeReceived?.Invoke(sid, cm.Cursor, cm.IcerikKaydirir);
-                break;
-            }
             case PeerType.PrivacyScreenResult:
             {
                 var pr = Codec.DecodePeer<PrivacyResultMessage>(payload);

@@ -67,8 +67,7 @@ public sealed class FileTransferManager
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = m.TransferId, Error = ex.Message });
-                    Completed?.Invoke(id, hedef, false, ex.Message);
+                    Basarisiz(id, m.TransferId, hedef, ex.Message);
                     return;
                 }
                 ofset = 0;
@@ -88,7 +87,7 @@ public sealed class FileTransferManager
             try { a.Akis.Write(data.Span); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Bitir(transferId, a, false, ex.Message);
+                Bitir(transferId, a, ex.Message);
                 return;
             }
             a.Alinan += data.Length;
@@ -120,8 +119,7 @@ public sealed class FileTransferManager
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = m.TransferId, Error = ex.Message });
-                Completed?.Invoke(id, a.Hedef, false, ex.Message);
+                Basarisiz(id, m.TransferId, a.Hedef, ex.Message);
                 return;
             }
             Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = m.TransferId, Ok = true });
@@ -152,16 +150,23 @@ public sealed class FileTransferManager
         if (!Guid.TryParse(transferId, out var id)) return;
         lock (_aktarimlar)
         {
-            if (_aktarimlar.TryGetValue(id, out var a)) Bitir(id, a, false, hata);
+            if (_aktarimlar.TryGetValue(id, out var a)) Bitir(id, a, hata);
         }
     }
 
-    /// <summary>Kilit içinde çağrılır: aktarımı kaldırır, yarım dosyayı siler, Completed verir.</summary>
-    private void Bitir(Guid id, Aktarim a, bool ok, string? hata)
+    /// <summary>Kilit içinde çağrılır: aktarımı kaldırır, yarım dosyayı siler, başarısız Completed verir.</summary>
+    private void Bitir(Guid id, Aktarim a, string hata)
     {
         _aktarimlar.Remove(id);
         try { a.Akis.Dispose(); File.Delete(a.Parca); } catch { }
-        Completed?.Invoke(id, a.Hedef, ok, hata);
+        Completed?.Invoke(id, a.Hedef, false, hata);
+    }
+
+    /// <summary>Hatayı gönderene FileResult ile bildirir ve başarısız Completed verir.</summary>
+    private void Basarisiz(Guid id, string transferId, string hedef, string hata)
+    {
+        Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = transferId, Error = hata });
+        Completed?.Invoke(id, hedef, false, hata);
     }
 
     private void Onayla(Guid id, long ofset)
