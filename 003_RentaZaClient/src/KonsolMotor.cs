@@ -37,6 +37,8 @@ public sealed class KonsolMotor : IAsyncDisposable
     public event Action<Guid, ScreenInfoMessage>? ScreenInfoReceived;
     /// <summary>JPEG karosu: oturum, X, Y, genişlik, yükseklik, JPEG baytları.</summary>
     public event Action<Guid, int, int, int, int, byte[]>? FrameReceived;
+    /// <summary>Oturum, imleç türü, içerik kaydırır mı.</summary>
+    public event Action<Guid, int, bool>? CursorShapeReceived;
     public event Action<Guid, bool, string?>? PrivacyResultReceived;
     /// <summary>Oturum, bildirim türü, açık mı, metin.</summary>
     public event Action<Guid, string, bool, string?>? NoticeReceived;
@@ -213,6 +215,9 @@ public sealed class KonsolMotor : IAsyncDisposable
 
     public Task SendFreezeInput(Guid sid, bool on)
         => SendSecure(sid, Codec.EncodePeer(PeerType.FreezeInput, new FreezeInputMessage { On = on }));
+
+    public Task SendTargetSize(Guid sid, int maxDim)
+        => SendSecure(sid, Codec.EncodePeer(PeerType.SetTargetSize, new SetTargetSizeMessage { MaxDim = maxDim }));
 
     public Task SendChat(Guid sid, string from, string text)
         => SendSecure(sid, Codec.EncodePeer(PeerType.Chat, new ChatMessage { From = from, Text = text }));
@@ -425,6 +430,12 @@ public sealed class KonsolMotor : IAsyncDisposable
             case PeerType.VideoFrame:
                 DecodeVideo(sid, payload);
                 break;
+            case PeerType.CursorShape:
+            {
+                var cm = Codec.DecodePeer<CursorShapeMessage>(payload);
+                CursorShapeReceived?.Invoke(sid, cm.Cursor, cm.IcerikKaydirir);
+                break;
+            }
             case PeerType.PrivacyScreenResult:
             {
                 var pr = Codec.DecodePeer<PrivacyResultMessage>(payload);
