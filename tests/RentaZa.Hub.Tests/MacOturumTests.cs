@@ -56,6 +56,8 @@ public class MacOturumTests : IDisposable
         var hub = new RentaZaConnection(await SoketKurucu.BaglanAsync(KonsolMotor.VarsayilanSunucu, false));
         await hub.SendControlAsync(ControlType.Hello, new HelloMessage { Role = ClientRole.Agent, DeviceId = _ayar.DeviceId, DisplayName = "Mac", SupportsSrp = true });
         await hub.SendControlAsync(ControlType.DeviceListRequest, new DeviceListRequest());
+        // The hub answers the list after it has registered the Hello; a connect before that is "offline".
+        var kayitli = new TaskCompletionSource();
         _ = Task.Run(async () =>
         {
             while (await hub.ReceiveFrameAsync(default) is { } f)
@@ -67,6 +69,9 @@ public class MacOturumTests : IDisposable
                 }
                 switch (Codec.PeekControlType(f.Payload))
                 {
+                    case ControlType.DeviceList:
+                        kayitli.TrySetResult();
+                        break;
                     case ControlType.IncomingConnect:
                         var g = Codec.DecodeControl<IncomingConnectMessage>(f.Payload);
                         var o = new MacOturum(g, _ayar, hub, _masaustu, "Mac");
@@ -83,6 +88,7 @@ public class MacOturumTests : IDisposable
                 }
             }
         });
+        await kayitli.Task.WaitAsync(TimeSpan.FromSeconds(10));
         return hub;
     }
 

@@ -143,15 +143,23 @@ public class BaglanmaTests
         {
             var hub = new RentaZaConnection(await SoketKurucu.BaglanAsync(KonsolMotor.VarsayilanSunucu, false));
             await hub.SendControlAsync(ControlType.Hello, new HelloMessage { Role = ClientRole.Agent, DeviceId = Ayar.DeviceId, DisplayName = "Ev", SupportsSrp = true });
+            // The hub answers the list after it has registered the Hello, so the host is online from here on.
+            await hub.SendControlAsync(ControlType.DeviceListRequest, new DeviceListRequest());
+            var kayitli = new TaskCompletionSource();
             _ = Task.Run(async () =>
             {
                 try
                 {
                     while (await hub.ReceiveFrameAsync(default) is { } f)
-                        if (f.Channel != Channel.Peer && Codec.PeekControlType(f.Payload) == ControlType.IncomingConnect) Istendi.TrySetResult(true);
+                        if (f.Channel != Channel.Peer && Codec.PeekControlType(f.Payload) is var t)
+                        {
+                            if (t == ControlType.DeviceList) kayitli.TrySetResult();
+                            if (t == ControlType.IncomingConnect) Istendi.TrySetResult(true);
+                        }
                 }
                 catch { }
             });
+            await kayitli.Task.WaitAsync(TimeSpan.FromSeconds(10));
             return hub;
         }
 
