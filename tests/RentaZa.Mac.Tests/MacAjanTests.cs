@@ -24,7 +24,7 @@ public class MacAjanTests
         public readonly TaskCompletionSource<(int X, int Y, int W)> Kare = new();
         public readonly TaskCompletionSource<string> Sohbet = new();
         public readonly TaskCompletionSource<string> Kapandi = new();
-        public readonly TaskCompletionSource<IReadOnlyList<DeviceInfo>> Liste = new();
+        private volatile IReadOnlyList<DeviceInfo>? _liste;
 
         public Konsol()
         {
@@ -33,7 +33,7 @@ public class MacAjanTests
             Motor.FrameReceived += (_, x, y, w, _, _) => Kare.TrySetResult((x, y, w));
             Motor.ChatReceived += (_, _, metin) => Sohbet.TrySetResult(metin);
             Motor.SessionClosed += (sid, _) => Kapandi.TrySetResult(sid);
-            Motor.DeviceListReceived += l => Liste.TrySetResult(l);
+            Motor.DeviceListReceived += l => _liste = l;
             Calistir(() => Motor.ConnectAsync(KonsolMotor.VarsayilanSunucu, "Konsol", DeviceSecurity.GenerateDeviceId()));
         }
 
@@ -42,6 +42,14 @@ public class MacAjanTests
             Calistir(() => Motor.ConnectToDeviceAsync(id, sifre, manuallyEntered: elle, targetSupportsSrp: elle));
             return Bekle(Sonuc);
         }
+
+        /// <summary>Until the hub lists the agent online: a connect before its Hello is registered is "offline".</summary>
+        public void AjaniBekle(string id) => Bekle(() =>
+        {
+            if (_liste?.Any(d => d.DeviceId == id && d.Online) == true) return true;
+            Calistir(() => Motor.RequestDeviceListAsync());
+            return false;
+        });
 
         public ValueTask DisposeAsync() => Motor.DisposeAsync();
     }
@@ -91,8 +99,7 @@ public class MacAjanTests
         Bekle(() => ajan.Cevrimici);
 
         await using var k = new Konsol();
-        Calistir(() => k.Motor.RequestDeviceListAsync());
-        Assert.Contains(Bekle(k.Liste), d => d.DeviceId == ayar.DeviceId && d.Online);
+        k.AjaniBekle(ayar.DeviceId);
         var sonuc = k.Baglan(ayar.DeviceId, "sabit-parola", elle: true);
         Assert.True(sonuc.Ok, sonuc.Reason);
         Assert.False(string.IsNullOrEmpty(sonuc.SrpM2));
@@ -111,6 +118,7 @@ public class MacAjanTests
         ajan.Baslat();
         Bekle(() => ajan.Cevrimici);
         await using var k = new Konsol();
+        k.AjaniBekle(App.Ayar.DeviceId);
         var sonuc = k.Baglan(App.Ayar.DeviceId, "000000", srp);
         Assert.False(sonuc.Ok);
         Assert.Equal("wrong-password", sonuc.Reason);
