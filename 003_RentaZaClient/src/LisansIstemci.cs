@@ -17,27 +17,16 @@ public sealed class LisansIstemci
     public string? UyeToken { get; set; }
 
     /// <summary>Sunucuya erişilemezse deneme sürümü etkin sayılır (Panel'deki gibi).</summary>
-    public Task<LicenseStatusResponse> StatusAsync(string deviceId)
-        => SorAsync(new HttpRequestMessage(HttpMethod.Get, Base + "/license/status?device=" + Uri.EscapeDataString(deviceId)));
-
-    /// <summary>Giden oturumlar açıkken geçen saniyeler bildirilir; yanıt güncel durumdur (Panel'deki gibi).</summary>
-    public Task<LicenseStatusResponse> HeartbeatAsync(string deviceId, int saniye)
-        => SorAsync(new HttpRequestMessage(HttpMethod.Post, Base + "/license/heartbeat")
-            { Content = JsonContent.Create(new LicenseHeartbeatRequest { DeviceId = deviceId, Saniye = saniye }) });
-
-    /// <summary>İsteği üye jetonuyla gönderir; yanıt okunamazsa ya da sunucuya erişilemezse Offline döner.</summary>
-    private async Task<LicenseStatusResponse> SorAsync(HttpRequestMessage m)
+    public async Task<LicenseStatusResponse> StatusAsync(string deviceId)
     {
-        using (m)
+        try
         {
-            try
-            {
-                if (!string.IsNullOrEmpty(UyeToken)) m.Headers.Authorization = new("Bearer", UyeToken);
-                var r = await Http.SendAsync(m);
-                return await r.Content.ReadFromJsonAsync<LicenseStatusResponse>() ?? Offline();
-            }
-            catch { return Offline(); }
+            using var m = new HttpRequestMessage(HttpMethod.Get, Base + "/license/status?device=" + Uri.EscapeDataString(deviceId));
+            if (!string.IsNullOrEmpty(UyeToken)) m.Headers.Authorization = new("Bearer", UyeToken);
+            var r = await Http.SendAsync(m);
+            return await r.Content.ReadFromJsonAsync<LicenseStatusResponse>() ?? Offline();
         }
+        catch { return Offline(); }
     }
 
     private static LicenseStatusResponse Offline() => new() { Ok = true, Tur = "DENEME", Aktif = true, KalanSaniye = -1, Mesaj = null };

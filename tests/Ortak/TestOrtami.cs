@@ -28,6 +28,9 @@ public static class TestOrtami
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => Acik.Remove((Window)s!));
     }
 
+    /// <summary>The folder the stand-in serves at https://updates.example/Indir/RentaZa/.</summary>
+    public static string Guncellemeler { get; private set; } = "";
+
     /// <summary>
     /// Starts the stand-in and points the app at it before the app (and so any HttpClient) exists;
     /// the app's own start then loads its settings from the run's folder, not from ~/.rentaza.
@@ -37,7 +40,9 @@ public static class TestOrtami
         var pem = Path.Combine(Directory.CreateTempSubdirectory("rentaza-" + ad + "-test-").FullName, "stub.pem");
         // Before the stand-in starts: Kestrel's TLS setup already loads the trust store.
         Ortam("SSL_CERT_FILE", pem);
-        var sunucu = Sunucu.Olustur(0, pem, null);
+        // Update files a test puts under Guncellemeler are served at /Indir/RentaZa/.
+        Guncellemeler = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(pem)!, "guncelleme")).FullName;
+        var sunucu = Sunucu.Olustur(0, pem, Guncellemeler);
         sunucu.StartAsync().GetAwaiter().GetResult();
         Ortam("RENTAZA_SUNUCU", "127.0.0.1:" + new Uri(sunucu.Urls.First()).Port);
         Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.GetDirectoryName(pem));

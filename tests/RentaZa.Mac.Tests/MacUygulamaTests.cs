@@ -1,3 +1,6 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
@@ -179,12 +182,43 @@ public class MacUygulamaTests
     {
         using var _ = Baslat();
         App.Ayar.GecmisEkle("111222333");
-        var a = AyarlariAc(AnaAc());
+        var ana = AnaAc();
+        var liste = ana.FindControl<ListBox>("lstCihaz")!;
+        Bekle(() => liste.ItemCount == 1);
+        var a = AyarlariAc(ana);
         Tikla(Dugme(a, "🖥  Servis & Gözetimsiz"));
         Assert.True(MetinVar(a, "macOS dışında desteklenmiyor."));
         Tikla(Dugme(a, "Son Bağlanılan Kimlik Geçmişini Temizle"));
         Assert.Empty(YerelAyar.Yukle().RecentDeviceIds);
         Assert.True(MetinVar(a, "Kayıtlı geçmiş bağlantı kimliği bulunmuyor."));
+        // The main window's list drops the cleared rows once the settings close.
+        a.Close();
+        Bekle(() => liste.ItemCount == 0);
+    }
+
+    /// <summary>
+    /// A newer Mac package is served: ↻ Güncelle downloads and stages it, and off a .app bundle
+    /// the window says why it could not be applied and stays open.
+    /// </summary>
+    [AvaloniaFact]
+    public void Guncelleme_uygulanamazsa_nedeni_gosterilir_ve_pencere_acik_kalir()
+    {
+        using var _ = Baslat();
+        var klasor = Directory.CreateDirectory(Path.Combine(Guncellemeler, "mac")).FullName;
+        var zip = Path.Combine(klasor, "RentaZa-Mac.zip");
+        File.Delete(zip);
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (var w = new StreamWriter(z.CreateEntry("RentaZa.app/Contents/MacOS/RentaZa").Open()))
+                w.Write("#!/bin/sh");
+        var paket = new { url = "https://updates.example/Indir/RentaZa/mac/RentaZa-Mac.zip", sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip))) };
+        File.WriteAllText(Path.Combine(klasor, "manifest.json"), JsonSerializer.Serialize(new { version = "9.0.0", arm64 = paket, x64 = paket }));
+
+        var ana = AnaAc();
+        var dugme = ana.FindControl<Button>("btnGuncelle")!;
+        Bekle(() => dugme.IsVisible);
+        Tikla(dugme);
+        Bekle(() => Metin(ana, "lblDurum") == "Güncelleme uygulanamadı: Kurulu .app bulunamadı.");
+        Assert.True(ana.IsVisible && dugme.IsEnabled);
     }
 
     [AvaloniaFact]

@@ -305,6 +305,7 @@ public partial class AnaPencere : Window
         {
             KimligiYenile();
             chkSekme.IsChecked = App.Ayar.MergeConnectionsInTabs;
+            AgaciKur();
         }
         if (p.DestekIstendi) await DestekAcAsync();
     }
@@ -357,9 +358,14 @@ public partial class AnaPencere : Window
         if (_guncelleme is not { } m) return;
         btnGuncelle.IsEnabled = false;
         Flash("Güncelleme indiriliyor…");
-        if (await MacGuncelleme.IndirHazirlaAsync(m) && MacGuncelleme.UygulamayiBaslat(m))
-            Environment.Exit(0);
-        Flash("Güncelleme uygulanamadı.");
+        try
+        {
+            if (await MacGuncelleme.IndirHazirlaAsync(m) && MacGuncelleme.UygulamayiBaslat(m))
+                Environment.Exit(0);
+            Flash("Güncelleme uygulanamadı.");
+        }
+        // Off a .app bundle (as off macOS) UygulamayiBaslat throws; the window stays.
+        catch (Exception ex) { Flash("Güncelleme uygulanamadı: " + ex.Message); }
         btnGuncelle.IsEnabled = true;
     }
 
@@ -464,7 +470,6 @@ public partial class AnaPencere : Window
         _zamanlayici.Stop();
         _hizSayaci.Stop();
         UzakPencere.HepsiniKapat();
-        UzakPencere.HepsiKapandi -= GidenlerKapandi;
         MacGuncelleme.Durum -= OnGuncelleDurum;
         _ajan?.Dispose();
         _masaustu?.Dispose();
@@ -486,9 +491,6 @@ public partial class AnaPencere : Window
     private readonly Dictionary<string, long> _hizSiniri = new();
     private readonly DispatcherTimer _hizSayaci = new() { Interval = TimeSpan.FromSeconds(1) };
     private BekleyenBaglanti? _bekleyen;
-    /// <summary>Giden oturumlar açıkken 60 sn'de bir lisans kalp atışı (Panel'deki gibi).</summary>
-    private readonly DispatcherTimer _kalpAtisi = new() { Interval = TimeSpan.FromSeconds(60) };
-    private DateTime _sonAtis;
 
     internal static string Rakam(string? s) => new((s ?? "").Where(char.IsDigit).ToArray());
 
@@ -508,8 +510,6 @@ public partial class AnaPencere : Window
             if ((e.Source as Control)?.DataContext is CihazSatir satir) await SatirdanBaglanAsync(satir);
         };
         _hizSayaci.Tick += (_, _) => HizSiniriniGoster();
-        _kalpAtisi.Tick += async (_, _) => await KalpAtisiAsync();
-        UzakPencere.HepsiKapandi += GidenlerKapandi;
     }
 
     /// <summary>SunucuyaBaglanAsync her yeni motor için çağırır; eski motorun geç olayları yok sayılır.</summary>
@@ -684,12 +684,6 @@ public partial class AnaPencere : Window
         var b = new BekleyenBaglanti(id, ad, sifre, elle, elle && srp);
         _bekleyen = b;
         Flash(EtiketBul(id, ad) + " · bağlanıyor…");
-        // Licence pre-check: with no right left the refusal shows and no connect is sent.
-        if (!await LisansUygunMuAsync() || _bekleyen != b)
-        {
-            if (_bekleyen == b) _bekleyen = null;
-            return;
-        }
         try { await m.ConnectToDeviceAsync(id, sifre, elle, srp, false); }
         catch (Exception ex)
         {
@@ -727,11 +721,6 @@ public partial class AnaPencere : Window
             if (!string.IsNullOrEmpty(_token)) _ = App.Uye.SaveConnPasswordAsync(_token, b.Id, b.Sifre);
             if (b.Elle) txtSifre.Text = "";
             UzakPencere.OturumAc(m, sid, b.Id, b.Sifre, ad, b.Srp, BaglantiGorunenAdi());
-            if (!_kalpAtisi.IsEnabled)
-            {
-                _sonAtis = DateTime.UtcNow;
-                _kalpAtisi.Start();
-            }
             AgaciKur();
             Flash(ad + " · bağlandı.");
             return;
@@ -812,7 +801,13 @@ public partial class AnaPencere : Window
     {
         if (string.IsNullOrEmpty(_token))
         {
-            LisansGoster(await App.Lisans.StatusAsync(App.Ayar.DeviceId));
+            var l = await App.Lisans.StatusAsync(App.Ayar.DeviceId);
+            if (!string.IsNullOrEmpty(_token)) return;
+            lblLisans.Text = l.Tur == "LISANSLI"
+                ? "✅ Lisanslı" + (l.BitisUtc is { } b ? " · " + b.ToLocalTime().ToString("dd.MM.yyyy") + " tarihine kadar" : "")
+                : l.KalanSaniye < 0 ? "🎫 Deneme sürümü"
+                : l.Aktif ? "🎫 Deneme · " + l.KalanSaniye / 60 + " dk kaldı"
+                : "⛔ " + (string.IsNullOrWhiteSpace(l.Mesaj) ? "Deneme süresi doldu." : l.Mesaj);
             return;
         }
         var p = await App.Uye.GetPackageStatusAsync(_token);
@@ -820,50 +815,5 @@ public partial class AnaPencere : Window
         lblLisans.Text = p is { Active: true }
             ? "✅ Paket etkin · " + p.UsedSeats + "/" + (p.Seats ?? 0) + " cihaz" + (p.ExpiresUtc is { } e ? " · " + e.ToLocalTime().ToString("dd.MM.yyyy") + " tarihine kadar" : "")
             : "⛔ Etkin paket yok · Paket satın alın";
-    }
-
-    /// <summary>Lisans durumu etikete yazılır; üyede etiket paket durumunu gösterir.</summary>
-    private void LisansGoster(LicenseStatusResponse l)
-    {
-        if (!string.IsNullOrEmpty(_token)) return;
-        lblLisans.Text = l.Tur == "LISANSLI"
-            ? "✅ Lisanslı" + (l.BitisUtc is { } b ? " · " + b.ToLocalTime().ToString("dd.MM.yyyy") + " tarihine kadar" : "")
-            : l.KalanSaniye < 0 ? "🎫 Deneme sürümü"
-            : l.Aktif ? "🎫 Deneme · " + l.KalanSaniye / 60 + " dk kaldı"
-            : "⛔ " + LisansRetMetni(l);
-    }
-
-    private static string LisansRetMetni(LicenseStatusResponse l) =>
-        string.IsNullOrWhiteSpace(l.Mesaj) ? "Deneme süresi doldu." : l.Mesaj;
-
-    /// <summary>Bağlanmadan önce taze lisans durumu; hak yoksa ret gösterilir ve false döner.</summary>
-    private async Task<bool> LisansUygunMuAsync()
-    {
-        var l = await App.Lisans.StatusAsync(App.Ayar.DeviceId);
-        LisansGoster(l);
-        if (!l.Aktif) Flash("⛔ Bağlanılamadı · " + LisansRetMetni(l));
-        return l.Aktif;
-    }
-
-    /// <summary>Son giden oturum kapandı: kalp atışı durur, son dilim bildirilir.</summary>
-    private void GidenlerKapandi()
-    {
-        if (!_kalpAtisi.IsEnabled) return;
-        _kalpAtisi.Stop();
-        _ = KalpAtisiAsync();
-    }
-
-    /// <summary>Son atıştan beri geçen süre bildirilir; hak bittiyse giden oturumların hepsi kapatılır.</summary>
-    private async Task KalpAtisiAsync()
-    {
-        var simdi = DateTime.UtcNow;
-        int sn = (int)Math.Round((simdi - _sonAtis).TotalSeconds);
-        _sonAtis = simdi;
-        var l = await App.Lisans.HeartbeatAsync(App.Ayar.DeviceId, Math.Max(0, sn));
-        LisansGoster(l);
-        if (l.Aktif) return;
-        _kalpAtisi.Stop();
-        UzakPencere.HepsiniKapat();
-        Flash("⛔ Oturumlar kapatıldı · " + LisansRetMetni(l));
     }
 }

@@ -135,8 +135,6 @@ public partial class UzakPencere : Window
 
     /// <summary>Açık uzak pencereler; sekme birleştirme ve yeniden bağlanma bunlar üzerinden yürür.</summary>
     private static readonly List<UzakPencere> Pencereler = new();
-    /// <summary>Son uzak pencere kapandı, giden oturum kalmadı (AnaPencere'nin lisans kalp atışı durur).</summary>
-    public static event Action? HepsiKapandi;
 
     private KonsolMotor _motor;
     private readonly string _benimAdim;
@@ -285,7 +283,6 @@ public partial class UzakPencere : Window
             _saniye.Stop();
             Pencereler.Remove(this);
             MotordanAyril();
-            if (Pencereler.Count == 0) HepsiKapandi?.Invoke();
         };
 
         Pencereler.Add(this);
@@ -606,20 +603,13 @@ public partial class UzakPencere : Window
         KartiYenile(s);
     }
 
-    /// <summary>
-    /// Sunucuya bağlıysa aynı şifreyle yeniden bağlanma isteği gönderir (SRP'yi hedef destekliyorsa).
-    /// Yeniden bağlanma da giden bir oturum açar: AnaPencere'deki gibi önce lisans durumu Aktif olmalı.
-    /// </summary>
+    /// <summary>Sunucuya bağlıysa aynı şifreyle yeniden bağlanma isteği gönderir (SRP'yi hedef destekliyorsa).</summary>
     private void YenidenDene(OturumSekme s)
     {
         if (!s.YenidenBaglaniyor || !_motor.IsConnected || string.IsNullOrEmpty(s.DeviceId)) return;
         s.SonOtoBaglanmaDenemeTick = Environment.TickCount64;
         var m = _motor;
-        Yut(async () =>
-        {
-            if ((await App.Lisans.StatusAsync(App.Ayar.DeviceId)).Aktif)
-                await m.ConnectToDeviceAsync(s.DeviceId!, s.SonSifre, s.SrpDestekli, s.SrpDestekli, isReconnect: true);
-        });
+        Yut(() => m.ConnectToDeviceAsync(s.DeviceId!, s.SonSifre, s.SrpDestekli, s.SrpDestekli, isReconnect: true));
     }
 
     private void Rebind(OturumSekme s, Guid sid)
