@@ -358,14 +358,15 @@ public partial class AnaPencere : Window
         if (_guncelleme is not { } m) return;
         btnGuncelle.IsEnabled = false;
         Flash("Güncelleme indiriliyor…");
+        // The outcome goes through the queue of MacGuncelleme's progress texts, so it shows after them.
         try
         {
             if (await MacGuncelleme.IndirHazirlaAsync(m) && MacGuncelleme.UygulamayiBaslat(m))
                 Environment.Exit(0);
-            Flash("Güncelleme uygulanamadı.");
+            OnGuncelleDurum("Güncelleme uygulanamadı.");
         }
         // Off a .app bundle (as off macOS) UygulamayiBaslat throws; the window stays.
-        catch (Exception ex) { Flash("Güncelleme uygulanamadı: " + ex.Message); }
+        catch (Exception ex) { OnGuncelleDurum("Güncelleme uygulanamadı: " + ex.Message); }
         btnGuncelle.IsEnabled = true;
     }
 
