@@ -273,11 +273,15 @@ public sealed class MacOturum : IAsyncDisposable
         await _hub.SendPeerRawAsync(Id, dis, _cts.Token).ConfigureAwait(false);
     }
 
-    public Task SohbetGonderAsync(string metin)
-    {
-        if (!_crypto.Ready || Volatile.Read(ref _kapandi) != 0) return Task.CompletedTask;
-        return GonderAsync(Codec.EncodePeer(PeerType.Chat, new ChatMessage { From = _ad, Text = metin }));
-    }
+    public Task SohbetGonderAsync(string metin) =>
+        HazirsaGonderAsync(Codec.EncodePeer(PeerType.Chat, new ChatMessage { From = _ad, Text = metin }));
+
+    /// <summary>Konsola bir oturum bildirimi (tür ve metin) gönderir.</summary>
+    public Task BildirimGonderAsync(string tur, string metin) =>
+        HazirsaGonderAsync(Codec.EncodePeer(PeerType.SessionNotice, new NoticeMessage { Kind = tur, Text = metin }));
+
+    private Task HazirsaGonderAsync(byte[] ic) =>
+        !_crypto.Ready || Volatile.Read(ref _kapandi) != 0 ? Task.CompletedTask : GonderAsync(ic);
 
     /// <summary>
     /// MacLanDinleyici'den gelen doğrudan hat. Anahtar hazır değilse ya da oturum bittiyse

@@ -23,7 +23,8 @@ public sealed partial class HubSunucusu : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var pem = Path.Combine(Path.GetTempPath(), "rentaza-hub-tests.pem");
+        // A folder of its own: the Agent tests host this too, maybe at the same time.
+        var pem = Path.Combine(Directory.CreateTempSubdirectory("rentaza-hub-").FullName, "stub.pem");
         setenv("SSL_CERT_FILE", pem, 1);
         _app = Sunucu.Olustur(0, pem, null);
         await _app.StartAsync();

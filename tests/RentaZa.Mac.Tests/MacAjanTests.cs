@@ -24,6 +24,7 @@ public class MacAjanTests
         public readonly TaskCompletionSource<(int X, int Y, int W)> Kare = new();
         public readonly TaskCompletionSource<string> Sohbet = new();
         public readonly TaskCompletionSource<string> Kapandi = new();
+        public readonly TaskCompletionSource<(string, string?)> Bildirim = new();
         private volatile IReadOnlyList<DeviceInfo>? _liste;
 
         public Konsol()
@@ -33,6 +34,7 @@ public class MacAjanTests
             Motor.FrameReceived += (_, x, y, w, _, _) => Kare.TrySetResult((x, y, w));
             Motor.ChatReceived += (_, _, metin) => Sohbet.TrySetResult(metin);
             Motor.SessionClosed += (sid, _) => Kapandi.TrySetResult(sid);
+            Motor.NoticeReceived += (_, tur, _, metin) => Bildirim.TrySetResult((tur, metin));
             Motor.DeviceListReceived += l => _liste = l;
             Calistir(() => Motor.ConnectAsync(KonsolMotor.VarsayilanSunucu, "Konsol", DeviceSecurity.GenerateDeviceId()));
         }
@@ -85,16 +87,17 @@ public class MacAjanTests
 
     /// <summary>
     /// The --agent mode: the agent without a window shows in the hub's device list and takes the
-    /// fixed password through SRP.
+    /// fixed password through SRP; a notice it broadcasts reaches the console (as the Panel's
+    /// before a service install).
     /// </summary>
     [AvaloniaFact]
-    public async Task Ajan_cihaz_listesinde_gorunur_ve_sabit_sifreyi_SRP_ile_kabul_eder()
+    public async Task Ajan_cihaz_listesinde_gorunur_sabit_sifreyi_SRP_ile_kabul_eder_ve_bildirim_yayar()
     {
         using var _ = Baslat();
         var ayar = YerelAyar.Yukle();
         ayar.SabitSifreAyarla("sabit-parola");
         using var masaustu = new MacMasaustu(null);
-        using var ajan = new MacAjan(ayar, masaustu);
+        using var ajan = new MacAjan(ayar, masaustu.OturumAc, "1.19.86");
         ajan.Baslat();
         Bekle(() => ajan.Cevrimici);
 
@@ -105,6 +108,9 @@ public class MacAjanTests
         Assert.False(string.IsNullOrEmpty(sonuc.SrpM2));
         // Frames decrypt only when both ends derived the key from the same password.
         Assert.Equal((0, 0, 128), Bekle(k.Kare));
+
+        Calistir(() => ajan.BildirTumOturumlaraAsync("elevation", "Hizmet kuruluyor"));
+        Assert.Equal(("elevation", "Hizmet kuruluyor"), Bekle(k.Bildirim));
     }
 
     [AvaloniaTheory]
@@ -114,7 +120,7 @@ public class MacAjanTests
     {
         using var _ = Baslat();
         using var masaustu = new MacMasaustu(null);
-        using var ajan = new MacAjan(App.Ayar, masaustu);
+        using var ajan = new MacAjan(App.Ayar, masaustu.OturumAc, "1.19.86");
         ajan.Baslat();
         Bekle(() => ajan.Cevrimici);
         await using var k = new Konsol();

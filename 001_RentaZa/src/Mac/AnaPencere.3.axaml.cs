@@ -117,9 +117,17 @@ public partial class AnaPencere : Window
         _servisCalisiyor = ArkaPlanServis.DurumSorgula().calisiyor;
         if (_servisCalisiyor || _ajan != null) return;
         _masaustu ??= new MacMasaustu(new GelenOturumKapsulu(() => _ = _ajan?.TumOturumlariKapatAsync()));
-        _ajan = new MacAjan(App.Ayar, _masaustu);
-        _ajan.DurumDegisti += () => Dispatcher.UIThread.Post(KimligiYenile);
-        _ajan.Baslat();
+        var ajan = _ajan = new MacAjan(App.Ayar, _masaustu.OturumAc, "1.19.86");
+        ajan.DurumDegisti += _ => Dispatcher.UIThread.Post(KimligiYenile);
+        var kapsul = _masaustu.Kapsul!;
+        kapsul.GondericiBagla(metin => _ = ajan.SohbetGonderAsync(metin));
+        ajan.SohbetGeldi += (oturum, kimden, metin) => kapsul.GelenMesajGoster(kimden, metin, yanit => _ = oturum.SohbetGonderAsync(yanit));
+        ajan.GelenOturumlarDegisti += adlar =>
+        {
+            if (adlar.Count == 0) kapsul.OturumBitti();
+            else kapsul.OturumlariGuncelle(adlar);
+        };
+        ajan.Baslat();
     }
 
     private void KimligiYenile()

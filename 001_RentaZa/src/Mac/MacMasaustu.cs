@@ -7,8 +7,8 @@ namespace RentaZa.Mac;
 
 /// <summary>
 /// Bu Mac'in masaüstü: gelen her oturuma kendi yakalamasını (MacYakalama) ve girişini (MacGiris)
-/// verir. Arayüzle çalışırken gelen oturum kapsülünü de taşır (arka plan ajanında null); kapsülün
-/// sahibi artık budur.
+/// verir (MacAjan'a OturumAc olarak). Arayüzle çalışırken gelen oturum kapsülünü de taşır (arka
+/// plan ajanında null); kapsülün sahibi budur, ajanın olaylarına ana pencere bağlar.
 /// </summary>
 public sealed class MacMasaustu : IDisposable
 {

@@ -4,22 +4,23 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using RentaZa.Client;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
 
-namespace RentaZa.Mac;
+namespace RentaZa.Client;
 
 /// <summary>
-/// Bu Mac'in ajanı: hub'a ajan olarak bağlanır (SRP destekli), gelen bağlantıları MacOturum ile
-/// karşılar, LAN dinleyicisini açar ve gelen oturumları masaüstünün kapsülüne bildirir. Hub
-/// bağlantısı düşerse oturumlar biter ve 5 sn sonra yeniden bağlanılır.
+/// Bu makinenin ajanı (Mac'te ve Windows Panel'inde aynı): hub'a ajan olarak bağlanır (SRP
+/// destekli), gelen bağlantıları çağıranın masaüstü üzerinde MacOturum ile karşılar, LAN
+/// dinleyicisini açar ve gelen oturumları ve sohbeti olaylarla bildirir. Hub bağlantısı düşerse
+/// oturumlar biter ve 5 sn sonra yeniden bağlanılır.
 /// </summary>
 public sealed class MacAjan : IDisposable
 {
     private const int YenidenDenemeMs = 5000;
 
-    private readonly MacMasaustu _masaustu;
+    private readonly Func<IMasaustuOturumu> _masaustuAc;
+    private readonly string _surum;
     private readonly ConcurrentDictionary<Guid, MacOturum> _oturumlar = new();
     private readonly CancellationTokenSource _cts = new();
     private readonly string _ad = Environment.MachineName;
@@ -31,18 +32,29 @@ public sealed class MacAjan : IDisposable
     /// <summary>Hub'a bağlı mı.</summary>
     public bool Cevrimici => _cevrimici;
 
-    /// <summary>Cevrimici değişince (iş parçacığı belirsiz).</summary>
-    public event Action? DurumDegisti;
+    /// <summary>Cevrimici değişince, yeni değeriyle (iş parçacığı belirsiz).</summary>
+    public event Action<bool>? DurumDegisti;
+
+    /// <summary>Kabul edilmiş gelen oturumlar değişince, bağlananların adlarıyla; boş liste hepsi bitti demektir.</summary>
+    public event Action<IReadOnlyList<string>>? GelenOturumlarDegisti;
+
+    /// <summary>(oturum, kimden, metin): bağlanan birinden sohbet; yanıt o oturumun SohbetGonderAsync'iyle gider.</summary>
+    public event Action<MacOturum, string, string>? SohbetGeldi;
+
+    /// <summary>Sohbet penceresini açma isteği (SohbetiAc); sohbeti gösteren arayüz karşılar.</summary>
+    public event Action? SohbetAcIstendi;
 
     /// <summary>Kabul edilmiş gelen oturumların bağlanan adları.</summary>
     public IReadOnlyList<string> GelenOturumAdlari =>
         _oturumlar.Values.Where(o => o.Kabul).Select(o => o.KarsiAd).ToList();
 
-    public MacAjan(YerelAyar ayar, MacMasaustu masaustu)
+    /// <param name="masaustuAc">Gelen her oturuma kendi masaüstü örneğini verir.</param>
+    /// <param name="surum">Hello'da bildirilen uygulama sürümü.</param>
+    public MacAjan(YerelAyar ayar, Func<IMasaustuOturumu> masaustuAc, string surum)
     {
         _ayar = ayar;
-        _masaustu = masaustu;
-        _masaustu.Kapsul?.GondericiBagla(metin => _ = SohbetGonderAsync(metin));
+        _masaustuAc = masaustuAc;
+        _surum = surum;
     }
 
     public void Baslat()
@@ -66,8 +78,8 @@ public sealed class MacAjan : IDisposable
                     DisplayName = _ad,
                     DeviceId = _ayar.DeviceId,
                     OsVersion = Environment.OSVersion.VersionString,
-                    Platform = "mac",
-                    AppVersion = "1.19.86",
+                    Platform = KonsolMotor.PlatformAdi,
+                    AppVersion = _surum,
                     MemberToken = _ayar.MemberToken,
                     SupportsSrp = true
                 }, ct).ConfigureAwait(false);
@@ -101,13 +113,13 @@ public sealed class MacAjan : IDisposable
             case ControlType.IncomingConnect:
                 var gelen = Codec.DecodeControl<IncomingConnectMessage>(f.Payload);
                 if (!Guid.TryParse(gelen.SessionId, out var sid)) return;
-                // The launchd agent is another process than the window that renews the PIN or
-                // sets the fixed password, so the saved settings are read again for each connect.
+                // A background agent (launchd, the Windows service) is another process than the
+                // window that renews the PIN or sets the fixed password, so the saved settings are
+                // read again for each connect.
                 _ayar = YerelAyar.Yukle();
-                o = new MacOturum(gelen, _ayar, hub, _masaustu.OturumAc(), _ad);
+                o = new MacOturum(gelen, _ayar, hub, _masaustuAc(), _ad);
                 o.Basladi += _ => OturumlarDegisti();
-                o.SohbetGeldi += (oturum, kimden, metin) =>
-                    _masaustu.Kapsul?.GelenMesajGoster(kimden, metin, yanit => _ = oturum.SohbetGonderAsync(yanit));
+                o.SohbetGeldi += (oturum, kimden, metin) => SohbetGeldi?.Invoke(oturum, kimden, metin);
                 o.Kapandi += oturum =>
                 {
                     _oturumlar.TryRemove(oturum.Id, out _);
@@ -130,24 +142,24 @@ public sealed class MacAjan : IDisposable
         }
     }
 
-    private void OturumlarDegisti()
-    {
-        var adlar = GelenOturumAdlari;
-        if (_masaustu.Kapsul is not { } kapsul) return;
-        if (adlar.Count == 0) kapsul.OturumBitti();
-        else kapsul.OturumlariGuncelle(adlar);
-    }
+    private void OturumlarDegisti() => GelenOturumlarDegisti?.Invoke(GelenOturumAdlari);
 
     private void DurumYaz(bool cevrimici)
     {
         if (_cevrimici == cevrimici) return;
         _cevrimici = cevrimici;
-        DurumDegisti?.Invoke();
+        DurumDegisti?.Invoke(cevrimici);
     }
 
-    /// <summary>Kapsülden yazılan mesaj kabul edilmiş tüm oturumlara gider.</summary>
-    private Task SohbetGonderAsync(string metin) =>
+    /// <summary>Bu taraftan yazılan mesaj kabul edilmiş tüm oturumlara gider.</summary>
+    public Task SohbetGonderAsync(string metin) =>
         Task.WhenAll(_oturumlar.Values.Where(o => o.Kabul).Select(o => o.SohbetGonderAsync(metin)));
+
+    public void SohbetiAc() => SohbetAcIstendi?.Invoke();
+
+    /// <summary>Kabul edilmiş tüm oturumlara bir bildirim (SessionNotice) gönderir, ör. "elevation".</summary>
+    public Task BildirTumOturumlaraAsync(string tur, string metin) =>
+        Task.WhenAll(_oturumlar.Values.Where(o => o.Kabul).Select(o => o.BildirimGonderAsync(tur, metin)));
 
     /// <summary>Gelen tüm oturumları bu taraftan kapatır (kapsülün kes düğmesi).</summary>
     public Task TumOturumlariKapatAsync() =>
