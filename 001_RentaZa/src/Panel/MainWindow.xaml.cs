@@ -295,7 +295,7 @@ public partial class MainWindow : Window
     private static Brush Amber() => new SolidColorBrush(Color.FromRgb(245, 158, 11));
     private static Brush Red() => new SolidColorBrush(Color.FromRgb(239, 68, 68));
 
-    private static string BaglantiGorunenAdi()
+    internal static string BaglantiGorunenAdi()
     {
         try
         {
