@@ -397,7 +397,6 @@ public sealed class RemoteWindow : Window
         if (!IsAwaitingReconnect) return;
         _uyariTur = "reconnect";
         _uyariMetin = "Yeniden bağlanılamadı · tekrar denenecek…";
-        _uyariGizleTick = Environment.TickCount64 + YenidenDenemeMs;
         AraclariEsitle();
     }
 
