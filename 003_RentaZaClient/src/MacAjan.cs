@@ -19,7 +19,7 @@ public sealed class MacAjan : IDisposable
 {
     private const int YenidenDenemeMs = 5000;
 
-    private readonly Func<IMasaustuOturumu> _masaustuAc;
+    private readonly Func<string, IMasaustuOturumu> _masaustuAc;
     private readonly string _surum;
     private readonly ConcurrentDictionary<Guid, MacOturum> _oturumlar = new();
     private readonly CancellationTokenSource _cts = new();
@@ -48,9 +48,9 @@ public sealed class MacAjan : IDisposable
     public IReadOnlyList<string> GelenOturumAdlari =>
         _oturumlar.Values.Where(o => o.Kabul).Select(o => o.KarsiAd).ToList();
 
-    /// <param name="masaustuAc">Gelen her oturuma kendi masaüstü örneğini verir.</param>
+    /// <param name="masaustuAc">Gelen her oturuma, bağlananın adıyla, kendi masaüstü örneğini verir.</param>
     /// <param name="surum">Hello'da bildirilen uygulama sürümü.</param>
-    public MacAjan(YerelAyar ayar, Func<IMasaustuOturumu> masaustuAc, string surum)
+    public MacAjan(YerelAyar ayar, Func<string, IMasaustuOturumu> masaustuAc, string surum)
     {
         _ayar = ayar;
         _masaustuAc = masaustuAc;
@@ -117,7 +117,7 @@ public sealed class MacAjan : IDisposable
                 // window that renews the PIN or sets the fixed password, so the saved settings are
                 // read again for each connect.
                 _ayar = YerelAyar.Yukle();
-                o = new MacOturum(gelen, _ayar, hub, _masaustuAc(), _ad);
+                o = new MacOturum(gelen, _ayar, hub, _masaustuAc(gelen.FromName), _ad);
                 o.Basladi += _ => OturumlarDegisti();
                 o.SohbetGeldi += (oturum, kimden, metin) => SohbetGeldi?.Invoke(oturum, kimden, metin);
                 o.Kapandi += oturum =>

@@ -1,6 +1,8 @@
 using RentaZa.Agent;
+using RentaZa.Agent.Recording;
 using RentaZa.Client;
 using RentaZa.Core.Protocol;
+using RentaZa.Core.Recording;
 using RentaZa.Core.Security;
 using RentaZa.Hub.Tests;
 using Xunit;
@@ -8,8 +10,9 @@ using Xunit;
 namespace RentaZa.Agent.Tests;
 
 /// <summary>
-/// The Panel's settings (App.Config) in a settings folder of their own (RENTAZA_CONFIG_DIR), and
-/// the agent the Panel runs in process (MacAjan) taking the password the Panel shows.
+/// The Panel's settings (App.Config) in a settings folder of their own (RENTAZA_CONFIG_DIR), the
+/// agent the Panel runs in process (MacAjan) taking the password the Panel shows, and the session
+/// recordings kept under that folder.
 /// </summary>
 [Collection(nameof(HubSunucusu))]
 public class AgentConfigTests : IDisposable
@@ -52,7 +55,7 @@ public class AgentConfigTests : IDisposable
     public async Task Ajan_Panelin_gosterdigi_sifreleri_kabul_eder()
     {
         var cfg = AgentConfig.Load();
-        using var ajan = new MacAjan(cfg.Ayar, () => new Masaustu(), AppBuild.Version);
+        using var ajan = new MacAjan(cfg.Ayar, _ => new Masaustu(), AppBuild.Version);
         ajan.Baslat();
         cfg.SetPermanentPassword("sabit-parola");
         cfg.RegeneratePassword();
@@ -80,6 +83,50 @@ public class AgentConfigTests : IDisposable
             var r = await sonuc.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.True(r.Ok, r.Reason);
         }
+    }
+
+    /// <summary>
+    /// A recording as LocalDesktopChannel writes it (SessionRecorder), read back as the Panel's
+    /// player reads it (RecordingReader); days older than the retention are removed.
+    /// </summary>
+    [Fact]
+    public void Kayit_RecordingReader_ile_okunur_eski_gunler_silinir()
+    {
+        byte[][] birimler = [[0, 0, 0, 1, 0x67, 1, 2], [0, 0, 0, 1, 0x41, 3], [0, 0, 0, 1, 0x65, 4, 5, 6, 7], [0, 0, 0, 1, 0x41]];
+        bool[] anahtar = [true, false, true, false];
+        string yol;
+        using (var kayit = new SessionRecorder("Ofis/PC"))
+        {
+            yol = kayit.FilePath;
+            for (int i = 0; i < birimler.Length; i++)
+            {
+                if (i > 0) Thread.Sleep(30);
+                kayit.Write(birimler[i], 1920, 1080, anahtar[i]);
+            }
+        }
+        Assert.Matches(@"[/\\]\d{4}-\d\d-\d\d[/\\]\d\d-\d\d-\d\d_Ofis-PC\.mlrec$", yol);
+        Assert.StartsWith(SessionRecorder.BaseDirectory, yol);
+
+        using (var okuyucu = RecordingReader.Open(yol))
+        {
+            var dizin = okuyucu.Index;
+            Assert.Equal(anahtar, dizin.Select(e => e.IsKeyframe));
+            Assert.Equal(birimler, dizin.Select(okuyucu.ReadFrame));
+            Assert.All(dizin, e => Assert.Equal((1920, 1080), (e.Width, e.Height)));
+            Assert.All(dizin.Zip(dizin.Skip(1)), p => Assert.True(p.Second.RelativeMs >= p.First.RelativeMs + 25));
+            Assert.Equal(TimeSpan.FromMilliseconds(dizin[3].RelativeMs), okuyucu.Duration);
+            // Between the two keyframes playing starts at the first, after the second at the second.
+            Assert.Equal(0, okuyucu.FindKeyframeIndex(TimeSpan.FromMilliseconds(dizin[1].RelativeMs)));
+            Assert.Equal(2, okuyucu.FindKeyframeIndex(TimeSpan.FromMilliseconds(dizin[2].RelativeMs + 10)));
+        }
+
+        var eski = Directory.CreateDirectory(Path.Combine(SessionRecorder.BaseDirectory, "2000-01-01")).FullName;
+        File.WriteAllBytes(Path.Combine(eski, "10-00-00_Eski.mlrec"), []);
+        SessionRecorder.RemoveOld(0);
+        Assert.True(Directory.Exists(eski));
+        SessionRecorder.RemoveOld(1);
+        Assert.False(Directory.Exists(eski));
+        Assert.True(File.Exists(yol));
     }
 
     private sealed class Masaustu : IMasaustuOturumu

@@ -97,7 +97,7 @@ public class MacAjanTests
         var ayar = YerelAyar.Yukle();
         ayar.SabitSifreAyarla("sabit-parola");
         using var masaustu = new MacMasaustu(null);
-        using var ajan = new MacAjan(ayar, masaustu.OturumAc, "1.19.86");
+        using var ajan = new MacAjan(ayar, _ => masaustu.OturumAc(), "1.19.86");
         ajan.Baslat();
         Bekle(() => ajan.Cevrimici);
 
@@ -120,7 +120,7 @@ public class MacAjanTests
     {
         using var _ = Baslat();
         using var masaustu = new MacMasaustu(null);
-        using var ajan = new MacAjan(App.Ayar, masaustu.OturumAc, "1.19.86");
+        using var ajan = new MacAjan(App.Ayar, _ => masaustu.OturumAc(), "1.19.86");
         ajan.Baslat();
         Bekle(() => ajan.Cevrimici);
         await using var k = new Konsol();

@@ -117,7 +117,7 @@ public partial class AnaPencere : Window
         _servisCalisiyor = ArkaPlanServis.DurumSorgula().calisiyor;
         if (_servisCalisiyor || _ajan != null) return;
         _masaustu ??= new MacMasaustu(new GelenOturumKapsulu(() => _ = _ajan?.TumOturumlariKapatAsync()));
-        var ajan = _ajan = new MacAjan(App.Ayar, _masaustu.OturumAc, "1.19.86");
+        var ajan = _ajan = new MacAjan(App.Ayar, _ => _masaustu.OturumAc(), "1.19.86");
         ajan.DurumDegisti += _ => Dispatcher.UIThread.Post(KimligiYenile);
         var kapsul = _masaustu.Kapsul!;
         kapsul.GondericiBagla(metin => _ = ajan.SohbetGonderAsync(metin));

@@ -66,7 +66,7 @@ internal static class Program
         var ayar = YerelAyar.Yukle();
         using var desktop = new MacMasaustu(null);
         // Declared after desktop, so it is disposed first while desktop is still alive.
-        using var ajan = new MacAjan(ayar, desktop.OturumAc, "1.19.86");
+        using var ajan = new MacAjan(ayar, _ => desktop.OturumAc(), "1.19.86");
         ajan.Baslat();
         bitir.Wait();
         return 0;
