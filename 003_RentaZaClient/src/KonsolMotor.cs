@@ -17,9 +17,8 @@ public sealed class KonsolMotor : IAsyncDisposable
     /// <summary>Hub adresi. RENTAZA_SUNUCU ayarı adları bu makineye yönlendirir.</summary>
     public const string VarsayilanSunucu = "wss://hub.example/ws";
 
-    /// <summary>Hello ve ScreenInfo'da bildirilen platform adı: "mac", "windows" ya da "linux".</summary>
-    internal static string PlatformAdi =>
-        OperatingSystem.IsMacOS() ? "mac" : OperatingSystem.IsWindows() ? "windows" : "linux";
+    /// <summary>Hello ve ScreenInfo'da bildirilen platform adı (Panel'in ConsoleClient'ıyla aynı).</summary>
+    internal static string PlatformAdi => IstemciPlatform.BuMakine();
 
     /// <summary>
     /// Platformun H.264 çözücü fabrikası (genişlik, yükseklik). Null ya da null dönen fabrika

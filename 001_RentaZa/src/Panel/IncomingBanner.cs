@@ -116,7 +116,7 @@ namespace RentaZa.Panel
             btnKes.IsEnabled = false;
             try
             {
-                if (App.Agent != null) await App.Agent.CloseIncomingSessionsAsync();
+                if (App.Agent != null) await App.Agent.TumOturumlariKapatAsync();
             }
             catch { }
         }

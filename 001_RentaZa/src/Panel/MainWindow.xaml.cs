@@ -36,6 +36,8 @@ public partial class MainWindow : Window
     private DateTime _lastBeatUtc;
     private bool _licenseWallOpen;
     private DispatcherTimer? _supportBadgeTimer;
+    // Rozet btnMenu'nün şablonunda durur; şablondaki adlara alan üretilmez.
+    private Border supportBadge => (Border)btnMenu.Template.FindName("supportBadge", btnMenu);
     private bool _kapatmaOnaylandi;
     private AuthResponse? _acilisUye;
     private int _sunucuFailSayisi;
@@ -101,10 +103,10 @@ public partial class MainWindow : Window
         _servisKurulu = ServiceControl.IsInstalled();
         _servisCalisiyor = _servisKurulu && ServiceControl.IsRunning();
         _servisBeklemeBaslangicUtc = DateTime.UtcNow;
-        _inProcAgentOnline = App.Agent?.IsOnline ?? false;
+        _inProcAgentOnline = App.Agent?.Cevrimici ?? false;
         BuBilgisayarDurumunuYenile();
         if (App.Agent is not null)
-            App.Agent.ConnectionChanged += online => Dispatcher.Invoke(() => BuBilgisayarDurumu(online));
+            App.Agent.DurumDegisti += online => Dispatcher.Invoke(() => BuBilgisayarDurumu(online));
         Loc.LanguageChanged += OnLanguageChanged;
         SystemEvents.PowerModeChanged += OnGucModu;
         Closed += (_, _) =>
