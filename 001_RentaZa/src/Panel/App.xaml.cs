@@ -154,7 +154,9 @@ public partial class App : Application
     {
         var ajan = Agent = new MacAjan(Config.Ayar, viewer => new LocalDesktopChannel(Config, viewer), AppBuild.Version);
         var d = Current.Dispatcher;
-        // Olaylar arka plan iş parçacıklarında gelir.
+        // Olaylar arka plan iş parçacıklarında gelir. MainWindow ilk ajanın durumunu kendisi dinler;
+        // sonradan başlayan ajanınkini buradan alır.
+        ajan.DurumDegisti += online => d.BeginInvoke(() => _main?.BuBilgisayarDurumu(online));
         ajan.GelenOturumlarDegisti += adlar =>
         {
             GuncellemeKoordinasyon.OturumlariYaz(adlar);
@@ -231,8 +233,9 @@ public partial class App : Application
         });
         if (_main is null || _sonServisDurumu == durum) return;
         _sonServisDurumu = durum;
-        // Hizmet başka yoldan kurulduysa gelen bağlantıları o karşılar.
+        // Hizmet kurulunca gelen bağlantıları o karşılar; kaldırılınca RentaZa açıkken yine bu süreç karşılar.
         if (durum.Kurulu) StopInProcessAgent();
+        else if (Agent is null) AjaniBaslat();
         _main.ServisDurumunuBildir(durum.Kurulu, durum.Calisiyor);
         _main.KimligiYenile();
     }
