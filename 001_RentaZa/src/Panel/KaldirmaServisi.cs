@@ -106,6 +106,8 @@ public static class KaldirmaServisi
         if (ayarlariDaSil)
         {
             try { Directory.Delete(veriKlasoru, true); } catch { }
+            // Panel'in ayarları (ayar.json, agent.json, kayıtlar) kullanıcı ayar klasöründedir.
+            try { Directory.Delete(RentaZa.Agent.AgentConfig.ConfigDir, true); } catch { }
         }
         else
         {
