@@ -61,20 +61,10 @@ public class AgentConfigTests : IDisposable
         cfg.RegeneratePassword();
 
         await using var konsol = new KonsolMotor();
-        var liste = new TaskCompletionSource<IReadOnlyList<DeviceInfo>>();
         var sonuc = new TaskCompletionSource<ConnectResultMessage>();
-        konsol.DeviceListReceived += l => liste.TrySetResult(l);
         konsol.ConnectResult += r => sonuc.TrySetResult(r);
         await konsol.ConnectAsync(KonsolMotor.VarsayilanSunucu, "Konsol", DeviceSecurity.GenerateDeviceId());
-        // A connect before the hub has the agent's Hello comes back "offline".
-        for (int i = 0; ; i++)
-        {
-            await konsol.RequestDeviceListAsync();
-            if ((await liste.Task.WaitAsync(TimeSpan.FromSeconds(10))).Any(d => d.DeviceId == cfg.DeviceId && d.Online)) break;
-            Assert.True(i < 100, "Ajan hub'da görünmedi.");
-            liste = new();
-            await Task.Delay(100);
-        }
+        await HubSunucusu.CevrimiciBekleAsync(konsol, cfg.DeviceId);
 
         foreach (var sifre in new[] { cfg.GetPassword(), "sabit-parola" })
         {

@@ -1,5 +1,7 @@
 using System.Runtime.InteropServices;
 using Microsoft.AspNetCore.Builder;
+using RentaZa.Client;
+using RentaZa.Core.Protocol;
 using RentaZaSunucu;
 using Xunit;
 
@@ -29,6 +31,28 @@ public sealed partial class HubSunucusu : IAsyncLifetime
         _app = Sunucu.Olustur(0, pem, null);
         await _app.StartAsync();
         Environment.SetEnvironmentVariable("RENTAZA_SUNUCU", $"127.0.0.1:{new Uri(_app.Urls.First()).Port}");
+    }
+
+    /// <summary>
+    /// Waits until the hub lists the agent online for this console: a connect before the hub has
+    /// the agent's Hello comes back "offline".
+    /// </summary>
+    public static async Task CevrimiciBekleAsync(KonsolMotor konsol, string deviceId)
+    {
+        for (int i = 0; ; i++)
+        {
+            var liste = new TaskCompletionSource<IReadOnlyList<DeviceInfo>>();
+            void Al(IReadOnlyList<DeviceInfo> l) => liste.TrySetResult(l);
+            konsol.DeviceListReceived += Al;
+            try
+            {
+                await konsol.RequestDeviceListAsync();
+                if ((await liste.Task.WaitAsync(TimeSpan.FromSeconds(10))).Any(d => d.DeviceId == deviceId && d.Online)) return;
+            }
+            finally { konsol.DeviceListReceived -= Al; }
+            Assert.True(i < 100, "Ajan hub'da görünmedi.");
+            await Task.Delay(100);
+        }
     }
 
     public async Task DisposeAsync()

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using RentaZa.Client;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Security;
@@ -8,17 +7,15 @@ using Xunit;
 namespace RentaZa.Hub.Tests;
 
 /// <summary>
-/// Input from KonsolMotor reaching the desktop of a MacOturum through the stand-in hub. The rest
-/// of a session is tested through MacAjan itself in RentaZa.Mac.Tests; off macOS MacGiris drops
-/// input, so only a desktop that records what it is given shows it arriving. The agent's loop is
-/// the part of MacAjan that hands hub frames to sessions.
+/// Input from KonsolMotor reaching the desktop of a MacOturum through the stand-in hub, with
+/// MacAjan handing the hub frames to the session over a desktop that records what it is given
+/// (off macOS MacGiris drops input, so the Mac's own desktop would not show it).
 /// </summary>
 [Collection(nameof(HubSunucusu))]
 public class MacOturumTests : IDisposable
 {
     private readonly string _klasor = Directory.CreateTempSubdirectory("rentaza-mac-").FullName;
     private readonly YerelAyar _ayar;
-    private readonly ConcurrentDictionary<Guid, MacOturum> _oturumlar = new();
     private readonly Masaustu _masaustu = new();
 
     public MacOturumTests()
@@ -50,58 +47,18 @@ public class MacOturumTests : IDisposable
         public void Dispose() { }
     }
 
-    /// <summary>Agent side: Hello as an SRP agent, then hub frames go to MacOturum sessions.</summary>
-    private async Task<RentaZaConnection> AjanAc()
-    {
-        var hub = new RentaZaConnection(await SoketKurucu.BaglanAsync(KonsolMotor.VarsayilanSunucu, false));
-        await hub.SendControlAsync(ControlType.Hello, new HelloMessage { Role = ClientRole.Agent, DeviceId = _ayar.DeviceId, DisplayName = "Mac", SupportsSrp = true });
-        await hub.SendControlAsync(ControlType.DeviceListRequest, new DeviceListRequest());
-        // The hub answers the list after it has registered the Hello; a connect before that is "offline".
-        var kayitli = new TaskCompletionSource();
-        _ = Task.Run(async () =>
-        {
-            while (await hub.ReceiveFrameAsync(default) is { } f)
-            {
-                if (f.Channel == Channel.Peer)
-                {
-                    if (_oturumlar.TryGetValue(f.SessionId, out var p)) await p.PeerAsync(f.Payload);
-                    continue;
-                }
-                switch (Codec.PeekControlType(f.Payload))
-                {
-                    case ControlType.DeviceList:
-                        kayitli.TrySetResult();
-                        break;
-                    case ControlType.IncomingConnect:
-                        var g = Codec.DecodeControl<IncomingConnectMessage>(f.Payload);
-                        var o = new MacOturum(g, _ayar, hub, _masaustu, "Mac");
-                        _oturumlar[o.Id] = o;
-                        await o.BaslatAsync();
-                        break;
-                    case ControlType.SrpProof:
-                        var k = Codec.DecodeControl<SrpProofMessage>(f.Payload);
-                        await _oturumlar[Guid.Parse(k.SessionId)].SrpKanitAsync(k);
-                        break;
-                    case ControlType.SessionClosed:
-                        _oturumlar[Guid.Parse(Codec.DecodeControl<SessionClosedMessage>(f.Payload).SessionId)].KarsiKapatti();
-                        break;
-                }
-            }
-        });
-        await kayitli.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        return hub;
-    }
-
     [Fact]
     public async Task Fare_ve_tus_masaustune_ulasir()
     {
-        await using var ajan = await AjanAc();
+        using var ajan = new MacAjan(_ayar, _ => _masaustu, "1.19.86");
+        ajan.Baslat();
         var sonuc = new TaskCompletionSource<ConnectResultMessage>();
         var kare = new TaskCompletionSource();
         await using var konsol = new KonsolMotor();
         konsol.ConnectResult += r => sonuc.TrySetResult(r);
         konsol.FrameReceived += (_, _, _, _, _, _) => kare.TrySetResult();
         await konsol.ConnectAsync(KonsolMotor.VarsayilanSunucu, "Konsol", DeviceSecurity.GenerateDeviceId());
+        await HubSunucusu.CevrimiciBekleAsync(konsol, _ayar.DeviceId);
         await konsol.ConnectToDeviceAsync(_ayar.DeviceId, _ayar.AccessPassword);
         var r = await Bekle(sonuc);
         Assert.True(r.Ok);
