@@ -99,9 +99,12 @@ public class FileTransferTests : IDisposable
         var kaynak = Kaynak(1000);
         var hedef = Path.Combine(_dizin, "hedef.bin");
         File.WriteAllText(hedef, "eski");
-        var ex = await Assert.ThrowsAsync<IOException>(() => Yukle(Guid.NewGuid(), kaynak, hedef));
+        var tid = Guid.NewGuid();
+        var ex = await Assert.ThrowsAsync<IOException>(() => Yukle(tid, kaynak, hedef));
         Assert.Equal("__EXISTS__", ex.GetBaseException().Message);
         Assert.Equal("eski", File.ReadAllText(hedef));
+        // The receiving side ends too: a console's download waits for Completed to free its slot.
+        Assert.Equal([(tid, false, "__EXISTS__")], _bitenler);
 
         await Yukle(Guid.NewGuid(), kaynak, hedef, uzerineYaz: true);
         Assert.Equal(File.ReadAllBytes(kaynak), File.ReadAllBytes(hedef));

@@ -863,13 +863,13 @@ public sealed class ConsoleClient : IAsyncDisposable
     
     public event Action<Guid, string, bool>? FileStarted;
     
-    public Task<Guid> DownloadFileAsync(Guid sid, string remotePath, string localSavePath)
+    public Task<Guid> DownloadFileAsync(Guid sid, string remotePath, string localSavePath, bool uzerineYaz = false)
     {
         var tid = Guid.NewGuid();
         _downloadTargets[tid] = localSavePath;
         _downloadSessions[tid] = sid;
         FileStarted?.Invoke(tid, Path.GetFileName(remotePath.TrimEnd('\\', '/')), true);
-        _ = IndirmeyiSurdurAsync(sid, tid, remotePath, localSavePath);
+        _ = IndirmeyiSurdurAsync(sid, tid, remotePath, localSavePath, uzerineYaz);
         return Task.FromResult(tid);
     }
 
@@ -878,7 +878,7 @@ public sealed class ConsoleClient : IAsyncDisposable
     /// Downloads run one at a time. The slot is held until Completed or CancelTransfer sets the
     /// waiter. A cancel made before the slot is acquired is honoured here.
     /// </summary>
-    private async Task IndirmeyiSurdurAsync(Guid sid, Guid transferId, string remotePath, string localSavePath)
+    private async Task IndirmeyiSurdurAsync(Guid sid, Guid transferId, string remotePath, string localSavePath, bool uzerineYaz)
     {
         await _indirmeSirasi.WaitAsync();
         try
@@ -897,7 +897,7 @@ public sealed class ConsoleClient : IAsyncDisposable
             try
             {
                 await SendSecure(sid, Codec.EncodePeer(PeerType.FileDownloadRequest,
-                    new FileDownloadRequestMessage { TransferId = transferId.ToString(), RemotePath = remotePath }));
+                    new FileDownloadRequestMessage { TransferId = transferId.ToString(), RemotePath = remotePath, Overwrite = uzerineYaz }));
                 await tcs.Task;       
             }
             catch (Exception ex)

@@ -778,7 +778,7 @@ public partial class FileTransferWindow : Window
         foreach (var (remotePath, name) in liste)
         {
             var yerel = Path.Combine(_localPath, name);
-            var tid = await _client.DownloadFileAsync(_sessionId, remotePath, yerel);
+            var tid = await _client.DownloadFileAsync(_sessionId, remotePath, yerel, uzerineYaz: varolanlar.Contains((remotePath, name)));
             AddTransfer(tid, name, gelen: true);
         }
     }

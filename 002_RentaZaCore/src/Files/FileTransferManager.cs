@@ -53,7 +53,8 @@ public sealed class FileTransferManager
                 if (hedef is null) return;
                 if (File.Exists(hedef) && !m.Overwrite)
                 {
-                    Gonder(id, PeerType.FileResult, new FileResultMessage { TransferId = m.TransferId, Error = "__EXISTS__" });
+                    // Completed as well: the console's download waits for it to free its slot.
+                    Basarisiz(id, m.TransferId, hedef, "__EXISTS__");
                     return;
                 }
                 try

@@ -47,6 +47,8 @@ public sealed record FileDownloadRequestMessage
 {
     public string TransferId { get; init; } = "";
     public string RemotePath { get; init; } = "";
+    /// <summary>Kullanıcı yereldeki aynı adlı dosyanın üzerine yazmayı seçti; ajan bunu FileUploadStart.Overwrite'a koyar.</summary>
+    public bool Overwrite { get; init; }
 }
 
 /// <summary>
