@@ -24,6 +24,8 @@ public sealed class MacOturum : IAsyncDisposable
     private readonly string _ad;
     private readonly SessionCrypto _crypto = new();
     private readonly CancellationTokenSource _cts = new();
+    /// <summary>Dosya penceresinin istekleri: liste, klasör işlemleri, indirme ve yükleme.</summary>
+    private readonly MacDosyalar _dosyalar;
     private List<(string Slot, SrpServerHandshake Srp, string Sifre)>? _srp;
     /// <summary>Eşleşen parola; anahtar bununla türetilir. null iken oturum kabul edilmemiştir.</summary>
     private volatile string? _sifre;
@@ -53,6 +55,7 @@ public sealed class MacOturum : IAsyncDisposable
         _ad = ad;
         Id = Guid.Parse(gelen.SessionId);
         _h264 = masaustu.H264Var;
+        _dosyalar = new MacDosyalar(HazirsaGonderAsync, _cts.Token);
     }
 
     /// <summary>SRP istenmişse her yuva için soruyu gönderir; değilse parolayı denetleyip yanıtlar.</summary>
@@ -184,6 +187,9 @@ public sealed class MacOturum : IAsyncDisposable
             case PeerType.Chat:
                 var c = Codec.DecodePeer<ChatMessage>(ic);
                 SohbetGeldi?.Invoke(this, c.From, c.Text);
+                break;
+            default:
+                _dosyalar.Isle(ic);
                 break;
         }
     }

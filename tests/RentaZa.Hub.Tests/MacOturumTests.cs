@@ -12,7 +12,7 @@ namespace RentaZa.Hub.Tests;
 /// (off macOS MacGiris drops input, so the Mac's own desktop would not show it).
 /// </summary>
 [Collection(nameof(HubSunucusu))]
-public class MacOturumTests : IDisposable
+public partial class MacOturumTests : IDisposable
 {
     private readonly string _klasor = Directory.CreateTempSubdirectory("rentaza-mac-").FullName;
     private readonly YerelAyar _ayar;
