@@ -76,6 +76,20 @@ public class AgentConfigTests : IDisposable
     }
 
     /// <summary>
+    /// The licence's hardware ID the Panel sends (DonanimKimlik of App.Config's device ID) stays
+    /// when the settings are reset to a new device ID, so a reset gives no new trial.
+    /// </summary>
+    [Fact]
+    public void Lisans_kimligi_ayar_sifirlaninca_degismez()
+    {
+        var once = AgentConfig.Load();
+        File.Delete(Path.Combine(AgentConfig.ConfigDir, "ayar.json"));
+        var sonra = AgentConfig.Load();
+        Assert.NotEqual(once.DeviceId, sonra.DeviceId);
+        Assert.Equal(DonanimKimlik.Getir(once.DeviceId), DonanimKimlik.Getir(sonra.DeviceId));
+    }
+
+    /// <summary>
     /// A recording as LocalDesktopChannel writes it (SessionRecorder), read back as the Panel's
     /// player reads it (RecordingReader); days older than the retention are removed.
     /// </summary>

@@ -5,18 +5,18 @@ using Microsoft.Win32;
 namespace RentaZa.Agent;
 
 /// <summary>
-/// Lisansın cihaz kimliği: bu makinenin kimliği (Windows'ta MachineGuid, Linux'ta /etc/machine-id)
-/// ile cihaz ID'sinin SHA-256 özeti. Aynı makinede ve aynı cihaz ID'siyle hep aynıdır.
+/// Lisansın cihaz kimliği: bu makinenin kimliğinin (Windows'ta MachineGuid, Linux'ta /etc/machine-id)
+/// SHA-256 özeti. Yalnız makineye bağlıdır; makine kimliği okunamazsa yerini cihaz ID'si tutar.
 /// </summary>
 public static class DonanimKimlik
 {
     public static string Getir(string deviceId)
     {
-        var girdi = MakineKimligi() + ":" + deviceId;
+        var girdi = MakineKimligi() ?? deviceId;
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(girdi))).ToLowerInvariant();
     }
 
-    private static string MakineKimligi()
+    private static string? MakineKimligi()
     {
         try
         {
@@ -27,9 +27,9 @@ public static class DonanimKimlik
                     .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
                 if (k?.GetValue("MachineGuid") is string guid && guid.Length > 0) return guid;
             }
-            else if (File.Exists("/etc/machine-id")) return File.ReadAllText("/etc/machine-id").Trim();
+            else if (File.Exists("/etc/machine-id") && File.ReadAllText("/etc/machine-id").Trim() is { Length: > 0 } id) return id;
         }
         catch { }
-        return Environment.MachineName;
+        return null;
     }
 }
