@@ -33,6 +33,13 @@ public static class OtoriteKopru
     /// <summary>Bekleyen bağlantı isteğinin cihaz ID'si; yoksa null.</summary>
     public static string? IstekOku() => Al(Path.Combine(Klasor, "baglan.istek"));
 
+    /// <summary>Bağlantı isteğini bırakır (çalışan Panel'e devredilen "otorite:" açılışı).</summary>
+    public static void IstekYaz(string deviceId)
+    {
+        Directory.CreateDirectory(Klasor);
+        File.WriteAllText(Path.Combine(Klasor, "baglan.istek"), deviceId);
+    }
+
     /// <summary>Bu cihaz için bırakılan şifre; yoksa null.</summary>
     public static string? ElAl(string deviceId)
     {

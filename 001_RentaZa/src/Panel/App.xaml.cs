@@ -32,6 +32,9 @@ public partial class App : Application
     private static IncomingBanner? _banner;
     private static IncomingChatWindow? _sohbet;
     private static IReadOnlyList<string> _sonGelenler = Array.Empty<string>();
+    private static DispatcherTimer? _seritTazeleyici;
+    private static Mutex? _tekPanel;
+    private static EventWaitHandle? _istekSinyali;
     private static int _kurulumBozukUyarildi;
     private bool _sayacArtti;
     private (bool Kurulu, bool Calisiyor)? _sonServisDurumu;
@@ -71,6 +74,21 @@ public partial class App : Application
             return;
         }
 
+        var otorite = a.FirstOrDefault(x => x.StartsWith("otorite:", StringComparison.OrdinalIgnoreCase));
+        if (otorite is not null) AcilisOtoriteId = Uri.UnescapeDataString(otorite["otorite:".Length..]).Trim('/', ' ');
+
+        // Kullanıcı oturumunda tek Panel: ikinci açılış "otorite:" ID'sini köprü isteği olarak bırakır,
+        // çalışan Panel'i uyarır ve çıkar; çalışan isteği OtoriteBaglanIste ile alır.
+        _tekPanel = new Mutex(true, @"Local\RentaZa.Panel", out var ilkPanel);
+        _istekSinyali = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\RentaZa.Panel.Istek");
+        if (!ilkPanel)
+        {
+            if (!string.IsNullOrEmpty(AcilisOtoriteId)) try { OtoriteKopru.IstekYaz(AcilisOtoriteId); } catch { }
+            _istekSinyali.Set();
+            Shutdown();
+            return;
+        }
+
         var guncellendi = ArgSirasi(a, "--updated") is not null;
         if (guncellendi) UpdateService.CleanupAfterUpdate();
         else UpdateService.RecoverIfNeeded();
@@ -94,14 +112,16 @@ public partial class App : Application
 
         KaldirmaServisi.KaydiTazele();
 
-        var otorite = a.FirstOrDefault(x => x.StartsWith("otorite:", StringComparison.OrdinalIgnoreCase));
-        if (otorite is not null) AcilisOtoriteId = Uri.UnescapeDataString(otorite["otorite:".Length..]).Trim('/', ' ');
+        // Geçici erişim şifresi her açılışta yenilenir (Mac'teki gibi aynı ayarla); ajan yenisiyle başlar.
+        if (Config.Ayar.RenewPinOnStartup) Config.RegeneratePassword();
 
         // MainWindow ajanı kurucusunda okur, bu yüzden ajan pencereden önce başlar.
         if (!ServiceControl.IsInstalled()) AjaniBaslat();
 
         var main = _main = new MainWindow();
         MainWindow = main;
+        var d = Dispatcher;
+        ThreadPool.RegisterWaitForSingleObject(_istekSinyali, (_, _) => d.BeginInvoke(() => _main?.OtoriteBaglanIste()), null, Timeout.Infinite, false);
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         main.Loaded += async (_, _) =>
         {
@@ -199,6 +219,9 @@ public partial class App : Application
             {
                 _banner?.Close();
                 _banner = new IncomingBanner();
+                // SetNames şeridi 4 sn sonra gizler: oturum sürdükçe adlar yeniden verilir.
+                _seritTazeleyici ??= new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Normal,
+                    (_, _) => { if (_sonGelenler.Count > 0) _banner?.SetNames(_sonGelenler); }, Current.Dispatcher);
             }
             _sonGelenler = adlar;
             _banner!.SetNames(adlar);
@@ -278,6 +301,10 @@ public partial class App : Application
     {
         try
         {
+            // Yeni süreç tek Panel kilidini alabilsin.
+            _tekPanel?.ReleaseMutex();
+            _tekPanel?.Dispose();
+            _tekPanel = null;
             Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, WorkingDirectory = AppContext.BaseDirectory });
         }
         catch (Exception ex)
