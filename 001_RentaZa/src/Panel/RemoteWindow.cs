@@ -258,6 +258,9 @@ public sealed class RemoteWindow : Window
         };
 
         IstemciyeBaglan(client);
+        // Ekran bilgisi ve ilk tam kare bu pencere dinlemeye başlamadan gelmiş olabilir: ekran yeniden seçilince
+        // uzak taraf tam kareyi yeniden gönderir.
+        Gonder(c => c.SendSelectMonitor(sessionId, _aktifMonitor));
         _hat = client.OturumHatTuru(sessionId);
         _saniye.Start();
         GpuLog($"[uzak] oturum açıldı: {DeviceId} (oturum {sessionId})");
@@ -506,6 +509,7 @@ public sealed class RemoteWindow : Window
         c.RouteChanged += HatDegisti;
         c.SessionClosed += OturumKapatildi;
         c.Disconnected += SunucuKoptu;
+        c.ConnectResult += YenidenBaglanmaSonucu;
         if (!_yenidenBaglaniyor && !_bitti) VideoAliciBagla();
     }
 
@@ -521,6 +525,7 @@ public sealed class RemoteWindow : Window
         c.RouteChanged -= HatDegisti;
         c.SessionClosed -= OturumKapatildi;
         c.Disconnected -= SunucuKoptu;
+        c.ConnectResult -= YenidenBaglanmaSonucu;
         c.SetVideoSink(_sid, null);
     }
 
@@ -713,6 +718,17 @@ public sealed class RemoteWindow : Window
     });
 
     // ---------------- Yeniden bağlanma ----------------
+
+    /// <summary>
+    /// Yeniden bağlanma şifre yüzünden reddedildi (uzak şifre değişti): MainWindow bunu OnReconnectFailed'e verir,
+    /// ama eski şifreyle deneme sürmez; Mac'teki gibi OnRejected ile biter.
+    /// </summary>
+    private void YenidenBaglanmaSonucu(ConnectResultMessage r) => Posta(() =>
+    {
+        var hedef = !string.IsNullOrEmpty(r.TargetDeviceId) ? r.TargetDeviceId : _client.LastConnectDeviceId;
+        if (IsAwaitingReconnect && r.Reason is "wrong-password" or "srp-m2-mismatch" && MainWindow.AyniCihazKimligi(DeviceId, hedef))
+            OnRejected();
+    });
 
     private void YenidenBaglanmayaBasla()
     {
