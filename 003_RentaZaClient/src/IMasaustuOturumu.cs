@@ -20,4 +20,11 @@ public interface IMasaustuOturumu : IDisposable
     void FareDugme(int nx, int ny, MouseButtonKind dugme, bool basili);
     void FareTekerlek(int delta);
     void Tus(int sanalTus, bool basili);
+    /// <summary>
+    /// Yerel ekranları bilgisayarın başındakine karartır, yakalama görmeye devam eder; false geri açar.
+    /// Yapamazsa nedenini, yaptıysa null döner. Oturum kapanınca (Dispose) kendiliğinden biter.
+    /// </summary>
+    string? Karart(bool acik);
+    /// <summary>Yerel klavye ve fareyi dondurur (konsolun girişi geçer); yapamazsa nedenini döner.</summary>
+    string? GirisDondur(bool acik);
 }

@@ -174,6 +174,15 @@ public sealed class MacOturum : IAsyncDisposable
                 _h264 = Codec.DecodePeer<SelectCodecMessage>(ic).Codec == "h264" && _masaustu.H264Var;
                 TamKareIste();
                 break;
+            case PeerType.PrivacyScreen:
+                var karartmaNedeni = _masaustu.Karart(Codec.DecodePeer<PrivacyScreenMessage>(ic).On);
+                _ = HazirsaGonderAsync(Codec.EncodePeer(PeerType.PrivacyScreenResult, new PrivacyResultMessage { Ok = karartmaNedeni == null, Reason = karartmaNedeni }));
+                break;
+            case PeerType.FreezeInput:
+                // FreezeInput has no answer message: a refusal reaches the console as a notice.
+                if (_masaustu.GirisDondur(Codec.DecodePeer<FreezeInputMessage>(ic).On) is { } dondurmeNedeni)
+                    _ = BildirimGonderAsync("freeze-input", "Giriş dondurulamadı: " + dondurmeNedeni);
+                break;
             case PeerType.VideoNeedKeyFrame:
                 Volatile.Write(ref _anahtarIste, 1);
                 break;

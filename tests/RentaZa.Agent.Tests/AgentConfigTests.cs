@@ -131,6 +131,8 @@ public class AgentConfigTests : IDisposable
         public void FareDugme(int nx, int ny, MouseButtonKind dugme, bool basili) { }
         public void FareTekerlek(int delta) { }
         public void Tus(int sanalTus, bool basili) { }
+        public string? Karart(bool acik) => null;
+        public string? GirisDondur(bool acik) => null;
         public void Dispose() { }
     }
 }

@@ -17,14 +17,20 @@ public class MacOturumTests : IDisposable
     private readonly string _klasor = Directory.CreateTempSubdirectory("rentaza-mac-").FullName;
     private readonly YerelAyar _ayar;
     private readonly Masaustu _masaustu = new();
+    private readonly MacAjan _ajan;
 
     public MacOturumTests()
     {
         Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", _klasor);
         _ayar = YerelAyar.Yukle();
+        _ajan = new MacAjan(_ayar, _ => _masaustu, "1.19.86");
     }
 
-    public void Dispose() => Directory.Delete(_klasor, true);
+    public void Dispose()
+    {
+        _ajan.Dispose();
+        Directory.Delete(_klasor, true);
+    }
 
     private static Task<T> Bekle<T>(TaskCompletionSource<T> tcs) => tcs.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
@@ -44,17 +50,18 @@ public class MacOturumTests : IDisposable
         public void FareDugme(int nx, int ny, MouseButtonKind dugme, bool basili) { }
         public void FareTekerlek(int delta) { }
         public void Tus(int sanalTus, bool basili) => Tuslar.TrySetResult(sanalTus);
+        public const string KarartmaNedeni = "karartma yok";
+        public string? Karart(bool acik) => acik ? KarartmaNedeni : null;
+        public string? GirisDondur(bool acik) => null;
         public void Dispose() { }
     }
 
-    [Fact]
-    public async Task Fare_ve_tus_masaustune_ulasir()
+    /// <summary>Starts the agent and connects the console to it; returns once input can go (a frame has come).</summary>
+    private async Task<Guid> BaglanAsync(KonsolMotor konsol)
     {
-        using var ajan = new MacAjan(_ayar, _ => _masaustu, "1.19.86");
-        ajan.Baslat();
+        _ajan.Baslat();
         var sonuc = new TaskCompletionSource<ConnectResultMessage>();
         var kare = new TaskCompletionSource();
-        await using var konsol = new KonsolMotor();
         konsol.ConnectResult += r => sonuc.TrySetResult(r);
         konsol.FrameReceived += (_, _, _, _, _, _) => kare.TrySetResult();
         await konsol.ConnectAsync(KonsolMotor.VarsayilanSunucu, "Konsol", DeviceSecurity.GenerateDeviceId());
@@ -64,11 +71,29 @@ public class MacOturumTests : IDisposable
         Assert.True(r.Ok);
         // Input goes out encrypted, so only once the key exchange is done (a frame has come).
         await kare.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return Guid.Parse(r.SessionId);
+    }
 
-        var sid = Guid.Parse(r.SessionId);
+    [Fact]
+    public async Task Fare_ve_tus_masaustune_ulasir()
+    {
+        await using var konsol = new KonsolMotor();
+        var sid = await BaglanAsync(konsol);
         await konsol.SendMouseMove(sid, 100, 200);
         await konsol.SendKey(sid, 0x41, true, false);
         Assert.Equal((100, 200), await Bekle(_masaustu.Fare));
         Assert.Equal(0x41, await Bekle(_masaustu.Tuslar));
+    }
+
+    /// <summary>The viewers show a refused privacy screen with its reason instead of a silent "on".</summary>
+    [Fact]
+    public async Task Karartamayan_masaustu_karartma_istegini_nedeniyle_reddeder()
+    {
+        await using var konsol = new KonsolMotor();
+        var sid = await BaglanAsync(konsol);
+        var sonuc = new TaskCompletionSource<(bool, string?)>();
+        konsol.PrivacyResultReceived += (_, ok, neden) => sonuc.TrySetResult((ok, neden));
+        await konsol.SendPrivacyScreen(sid, true, "Konsol");
+        Assert.Equal((false, Masaustu.KarartmaNedeni), await Bekle(sonuc));
     }
 }

@@ -310,6 +310,8 @@ public class BaglanmaTests
         public void FareDugme(int nx, int ny, MouseButtonKind dugme, bool basili) => Fare.TrySetResult((nx, ny));
         public void FareTekerlek(int delta) { }
         void IMasaustuOturumu.Tus(int sanalTus, bool basili) => Tus.TrySetResult(sanalTus);
+        public string? Karart(bool acik) => null;
+        public string? GirisDondur(bool acik) => null;
         public void Dispose() { }
 
         static byte[] KirmiziJpeg()

@@ -26,6 +26,7 @@ public sealed class MacMasaustu : IDisposable
     /// <summary>Bir oturumun yakalaması; giriş, yakalanan ekranın sınırlarına göre yerleştirilir.</summary>
     private sealed class Oturum : IMasaustuOturumu
     {
+        private const string Desteklenmiyor = "bu Mac'te desteklenmiyor";
         private readonly MacYakalama _yakalama = new();
 
         public bool H264Var => _yakalama.H264Var;
@@ -39,6 +40,9 @@ public sealed class MacMasaustu : IDisposable
             MacGiris.FareDugme(_yakalama.AktifSinirlar, nx, ny, dugme, basili);
         public void FareTekerlek(int delta) => MacGiris.Tekerlek(delta);
         public void Tus(int sanalTus, bool basili) => MacGiris.Tus(sanalTus, basili);
+        // Screen blanking and input freezing are not done on the Mac (nor in the preview off macOS).
+        public string? Karart(bool acik) => acik ? Desteklenmiyor : null;
+        public string? GirisDondur(bool acik) => acik ? Desteklenmiyor : null;
         public void Dispose() => _yakalama.Dispose();
     }
 }
