@@ -13,8 +13,10 @@ namespace RentaZa.Agent.Desktop;
 /// masaüstü çoğaltmasıyla (DisableDesktopDuplication açıksa ya da kurulamazsa GDI BitBlt ile)
 /// yakalama, değişen karolar JPEG ya da konsol isterse H.264, fare ve klavye SendInput ile.
 /// Oturum kabul edilip ilk kare istenince, ayarlar öyle diyorsa duvar kağıdı gizlenir ve oturum
-/// H.264 kareleriyle kaydedilir (SessionRecorder); ikisi de kanal kapanınca biter. Windows dışında
-/// kurulur ama yakalamaz, giriş göndermez.
+/// H.264 kareleriyle kaydedilir (SessionRecorder); ikisi de kanal kapanınca biter. Konsol isterse
+/// yerel ekran karartılır ve yerel giriş dondurulur (YerelKilit), kanal kapanınca bunlar da biter.
+/// Ekran 255 "tüm ekranlar"dır: sanal masaüstünün tamamı GDI ile yakalanır. Windows dışında kurulur
+/// ama yakalamaz, giriş göndermez.
 /// </summary>
 public sealed class LocalDesktopChannel : IMasaustuOturumu
 {
@@ -22,6 +24,7 @@ public sealed class LocalDesktopChannel : IMasaustuOturumu
     public static bool DisableDesktopDuplication { get; set; }
 
     private const int Karo = 128;
+    private const int TumEkranlar = 255;
     private const int DxgiBeklemeMs = 30;
     private static readonly Lazy<bool> KodlayiciVar = new(() =>
     {
@@ -41,7 +44,7 @@ public sealed class LocalDesktopChannel : IMasaustuOturumu
     private int _w, _h;
     private byte[]? _onceki, _sonKare;
     private DxgiYakalayici? _dxgi;
-    private bool _dxgiKurulamadi, _dxgiCalisti, _basladi, _duvarGizli;
+    private bool _dxgiKurulamadi, _dxgiCalisti, _basladi, _duvarGizli, _karartti, _dondurdu;
     private H264Encoder? _enc;
     private SessionRecorder? _kayit;
 
@@ -154,7 +157,8 @@ public sealed class LocalDesktopChannel : IMasaustuOturumu
         lock (_monLock)
         {
             int bulunan = _aktif < _aygitlar.Length ? Array.IndexOf(aygitlar, _aygitlar[_aktif]) : -1;
-            int hedef = Math.Clamp(istenen >= 0 ? istenen : bulunan >= 0 ? bulunan : _aktif, 0, liste.Count - 1);
+            int hedef = istenen == TumEkranlar || istenen < 0 && _aktif == TumEkranlar ? TumEkranlar
+                : Math.Clamp(istenen >= 0 ? istenen : bulunan >= 0 ? bulunan : _aktif, 0, liste.Count - 1);
             degisti = hedef != _aktif || !aygitlar.SequenceEqual(_aygitlar) || !liste.SequenceEqual(_monitors);
             if (degisti) (_monitors, _aygitlar, _aktif) = (liste, aygitlar, hedef);
         }
@@ -170,9 +174,19 @@ public sealed class LocalDesktopChannel : IMasaustuOturumu
         return degisti;
     }
 
-    private (MonitorInfo Ekran, string Aygit) Aktif()
+    /// <summary>Yakalanan ekran; "tüm ekranlar"da hepsini içine alan dikdörtgen ve aygıt yok (çoğaltılmaz).</summary>
+    private (MonitorInfo Ekran, string? Aygit) Aktif()
     {
-        lock (_monLock) return (_monitors[_aktif], _aygitlar[_aktif]);
+        lock (_monLock)
+        {
+            if (_aktif != TumEkranlar) return (_monitors[_aktif], _aygitlar[_aktif]);
+            int x = _monitors.Min(m => m.X), y = _monitors.Min(m => m.Y);
+            return (new MonitorInfo
+            {
+                Index = TumEkranlar, X = x, Y = y, Name = "Tüm ekranlar",
+                Width = _monitors.Max(m => m.X + m.Width) - x, Height = _monitors.Max(m => m.Y + m.Height) - y
+            }, null);
+        }
     }
 
     // ---------- Yakalama ----------
@@ -185,7 +199,7 @@ public sealed class LocalDesktopChannel : IMasaustuOturumu
     {
         if (_monitors.Count == 0) return null;
         var (ekran, aygit) = Aktif();
-        if (!DisableDesktopDuplication && !_dxgiKurulamadi)
+        if (!DisableDesktopDuplication && !_dxgiKurulamadi && aygit != null)
         {
             try
             {
@@ -349,7 +363,23 @@ public sealed class LocalDesktopChannel : IMasaustuOturumu
     }
 
     private static void Gonder(Win32.INPUT girdi) =>
-        Win32.SendInput(1, [girdi], Marshal.SizeOf<Win32.INPUT>());
+        YerelKilit.Gonder(() => Win32.SendInput(1, [girdi], Marshal.SizeOf<Win32.INPUT>()));
+
+    // ---------- Karartma ve giriş dondurma ----------
+
+    public string? Karart(bool acik) => Degistir(ref _karartti, acik, YerelKilit.Karart);
+
+    public string? GirisDondur(bool acik) => Degistir(ref _dondurdu, acik, YerelKilit.Dondur);
+
+    /// <summary>Bu kanalın isteği YerelKilit'te bir kez sayılır; yapılamazsa nedeni döner.</summary>
+    private static string? Degistir(ref bool durum, bool acik, Func<bool, string?> uygula)
+    {
+        if (acik == durum) return null;
+        if (!OperatingSystem.IsWindows()) return "yalnız Windows'ta yapılabilir";
+        var neden = uygula(acik);
+        if (neden == null) durum = acik;
+        return neden;
+    }
 
     // ---------- Duvar kağıdı ----------
 
@@ -378,6 +408,8 @@ public sealed class LocalDesktopChannel : IMasaustuOturumu
 
     public void Dispose()
     {
+        Karart(false);
+        GirisDondur(false);
         if (_duvarGizli) DuvarKagidi(false);
         _kayit?.Dispose();
         _enc?.Dispose();

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace RentaZa.Agent.Interop;
 
-/// <summary>Yerel masaüstünün (LocalDesktopChannel) kullandığı user32/gdi32 çağrıları; yalnız Windows'ta çağrılır.</summary>
+/// <summary>Yerel masaüstünün (LocalDesktopChannel, YerelKilit) kullandığı user32/gdi32 çağrıları; yalnız Windows'ta çağrılır.</summary>
 internal static class Win32
 {
     [StructLayout(LayoutKind.Sequential)]
@@ -52,6 +52,14 @@ internal static class Win32
     public const uint MonitorPrimary = 1, SrcCopy = 0x00CC0020, CaptureBlt = 0x40000000;
     public const uint SpiGetDeskWallpaper = 0x73, SpiSetDeskWallpaper = 0x14, SpifSendChange = 0x2;
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MSG { public nint hwnd; public uint message; public nint wParam, lParam; public uint time; public int x, y; }
+
+    public const uint WsPopup = 0x80000000, SsBlackRect = 0x4, WsExTopmost = 0x8, WsExTransparent = 0x20,
+        WsExToolWindow = 0x80, WsExLayered = 0x80000, WsExNoActivate = 0x8000000;
+    public const uint LwaAlpha = 0x2, WdaExcludeFromCapture = 0x11, WmApp = 0x8000;
+    public const int SwShowNa = 8;
+
     public delegate bool MonitorEnumProc(nint monitor, nint hdc, ref RECT rect, nint data);
 
     [DllImport("user32.dll")]
@@ -66,6 +74,29 @@ internal static class Win32
     public static extern uint MapVirtualKey(uint code, uint mapType);
     [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "SystemParametersInfoW")]
     public static extern bool SystemParametersInfo(uint action, uint param, [In, Out] char[] value, uint winIni);
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool BlockInput(bool block);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CreateWindowExW")]
+    public static extern nint CreateWindowEx(uint exStyle, string className, string? title, uint style,
+        int x, int y, int w, int h, nint parent, nint menu, nint instance, nint param);
+    [DllImport("user32.dll")]
+    public static extern bool DestroyWindow(nint hwnd);
+    [DllImport("user32.dll")]
+    public static extern bool ShowWindow(nint hwnd, int cmd);
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
+    [DllImport("user32.dll")]
+    public static extern bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
+    [DllImport("user32.dll", EntryPoint = "GetMessageW")]
+    public static extern int GetMessage(out MSG msg, nint hwnd, uint min, uint max);
+    [DllImport("user32.dll", EntryPoint = "PeekMessageW")]
+    public static extern bool PeekMessage(out MSG msg, nint hwnd, uint min, uint max, uint remove);
+    [DllImport("user32.dll", EntryPoint = "DispatchMessageW")]
+    public static extern nint DispatchMessage(ref MSG msg);
+    [DllImport("user32.dll", EntryPoint = "PostThreadMessageW")]
+    public static extern bool PostThreadMessage(uint threadId, uint msg, nint wParam, nint lParam);
+    [DllImport("kernel32.dll")]
+    public static extern uint GetCurrentThreadId();
     [DllImport("user32.dll")]
     public static extern nint GetDC(nint hwnd);
     [DllImport("user32.dll")]
