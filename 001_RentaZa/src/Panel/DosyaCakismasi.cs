@@ -5,14 +5,16 @@ namespace RentaZa.Panel;
 
 /// <summary>
 /// Yüklemede hedefte aynı adlı dosya çıkınca verilecek karar. Toplu yüklemede kullanıcının verdiği karar
-/// (Atla / Üzerine yaz) saklanır ve sonraki "dosya var" yanıtlarına sormadan uygulanır; karar yoksa sorulur.
+/// (Atla / Üzerine yaz) o yüklemede (<see cref="Toplu"/>) saklanır ve yalnız onun sonraki "dosya var"
+/// yanıtlarına sormadan uygulanır; karar yoksa sorulur.
 /// </summary>
 public static class DosyaCakismasi
 {
-    private static Prompt.CakismaKarari? _topluKarar;
-
-    /// <summary>Yeni karar verilene dek geçerli olacak toplu kararı kaydeder.</summary>
-    public static void KararAyarla(Prompt.CakismaKarari karar) => _topluKarar = karar;
+    /// <summary>Tek bir yükleme isteğinin (seçilen ya da bırakılan öğeler) toplu kararı.</summary>
+    public sealed class Toplu
+    {
+        public Prompt.CakismaKarari? Karar { get; set; }
+    }
 
     /// <summary>
     /// Ajan hedefte dosya olduğunu bildirdi; ConsoleClient o yüklemeyi yeniden denemeden bitirdi.
@@ -20,14 +22,14 @@ public static class DosyaCakismasi
     /// Atla / İptal: yükleme bitmiş kalır, satır hatayı gösterir.
     /// Olay yükleme iş parçacığından gelir; soru arayüzde sorulurken sıradaki yüklemeler bekler.
     /// </summary>
-    public static void Sor(Window owner, Guid transferId, Guid sessionId, string localPath, string remotePath, ConsoleClient client)
+    public static void Sor(Window owner, Toplu? toplu, Guid transferId, Guid sessionId, string localPath, string remotePath, ConsoleClient client)
     {
         if (!owner.Dispatcher.CheckAccess())
         {
-            owner.Dispatcher.Invoke(() => Sor(owner, transferId, sessionId, localPath, remotePath, client));
+            owner.Dispatcher.Invoke(() => Sor(owner, toplu, transferId, sessionId, localPath, remotePath, client));
             return;
         }
-        var karar = _topluKarar;
+        var karar = toplu?.Karar;
         if (karar is null)
         {
             // Pencere kapandıysa soracak yer yok: dosya atlanır.
@@ -36,7 +38,7 @@ public static class DosyaCakismasi
             var sonuc = Prompt.CakismaSor(owner, Loc.T("FileTransfer"), Loc.T("Fo_ConflictOne", ad),
                 "•  " + ad + "\n\n" + Loc.T("Fo_ConflictAsk"), permitLater: true);
             karar = sonuc.Karar;
-            if (sonuc.Sonrakilere) _topluKarar = karar;
+            if (sonuc.Sonrakilere && toplu != null) toplu.Karar = karar;
         }
         if (karar == Prompt.CakismaKarari.UzerineYaz)
             client.UploadFile(sessionId, localPath, remotePath, uzerineYaz: true, yenidenTransferId: transferId);

@@ -824,6 +824,7 @@ public partial class FileTransferWindow : Window
             .ToList();
 
         var uzerineYaz = false;
+        var toplu = new DosyaCakismasi.Toplu();
         if (cakisanAdlar.Count > 0)
         {
             var karar = TekSeferdeCakismaSor(cakisanAdlar);
@@ -832,16 +833,16 @@ public partial class FileTransferWindow : Window
             {
                 var atlaSet = new HashSet<string>(cakisanAdlar, StringComparer.OrdinalIgnoreCase);
                 liste = liste.Where(p => !atlaSet.Contains(Path.GetFileName(p.TrimEnd('\\', '/')))).ToList();
-                // The Skip decision is recorded with DosyaCakismasi before any upload starts.
-                DosyaCakismasi.KararAyarla(Prompt.CakismaKarari.Atla);
+                // The Skip decision is recorded for this batch before any upload starts.
+                toplu.Karar = Prompt.CakismaKarari.Atla;
                 if (liste.Count == 0) return;
             }
             else if (karar == Prompt.CakismaKarari.UzerineYaz)
             {
                 uzerineYaz = true;
-                // Overwrite is both recorded and passed to every UploadFile call below, including
-                // those inside folders.
-                DosyaCakismasi.KararAyarla(Prompt.CakismaKarari.UzerineYaz);
+                // Overwrite is both recorded for this batch and passed to every UploadFile call below,
+                // including those inside folders.
+                toplu.Karar = Prompt.CakismaKarari.UzerineYaz;
             }
         }
 
@@ -855,16 +856,16 @@ public partial class FileTransferWindow : Window
                 var ad = Path.GetFileName(yerel);
                 var uzakYol = uzakUstKlasor + "\\" + ad;
                 var tid = _client.UploadFile(_sessionId, yerel, uzakYol, uzerineYaz: uzerineYaz);
-                AddTransfer(tid, ad, gelen: false);
+                AddTransfer(tid, ad, gelen: false, toplu);
             }
             else if (Directory.Exists(yerel))
-                KlasoruYukle(yerel, uzakUstKlasor, uzerineYaz);
+                KlasoruYukle(yerel, uzakUstKlasor, uzerineYaz, toplu);
         }
     }
 
     /// <summary>Klasörü uzakta oluşturur ve içindeki gizli/sistem olmayan tüm dosyaları alt klasörleriyle yükler.
     /// Tek bir dosyadaki hata diğerlerini durdurmaz.</summary>
-    private void KlasoruYukle(string yerelKlasor, string uzakUstKlasor, bool uzerineYaz)
+    private void KlasoruYukle(string yerelKlasor, string uzakUstKlasor, bool uzerineYaz, DosyaCakismasi.Toplu toplu)
     {
         try
         {
@@ -884,7 +885,7 @@ public partial class FileTransferWindow : Window
                     var uzakHedef = uzakKok + "\\" + bagil;
                     var gorunur = kok.Name + "\\" + bagil; // transfer listesinde klasör adıyla gösterilir
                     var tid = _client.UploadFile(_sessionId, dosya.FullName, uzakHedef, uzerineYaz: uzerineYaz);
-                    AddTransfer(tid, gorunur, gelen: false);
+                    AddTransfer(tid, gorunur, gelen: false, toplu);
                 }
                 catch { /* tek dosya tüm işlemi durdurmasın */ }
             }
@@ -1015,7 +1016,7 @@ public partial class FileTransferWindow : Window
         UploadLocalFiles(paths);
     }
 
-    private void AddTransfer(Guid tid, string name, bool gelen)
+    private void AddTransfer(Guid tid, string name, bool gelen, DosyaCakismasi.Toplu? toplu = null)
     {
         _temizlemeTimer?.Stop();
         // Süren aktarım kalmadıysa önceki tur listeden temizlenir.
@@ -1027,6 +1028,7 @@ public partial class FileTransferWindow : Window
             Id = tid,
             Name = name,
             Gelen = gelen,
+            Toplu = toplu,
             Status = Loc.T("Starting"),
             Percent = 0,
             Bar = BlueBar
@@ -1260,14 +1262,15 @@ public partial class FileTransferWindow : Window
     private void OnExists(Guid tid, Guid sid, string yerel, string uzak)
     {
         if (sid != _sessionId) return;
-        // Satır karar bekliyor olarak işaretlenir; soru DosyaCakismasi'na bırakılır.
-        Dispatcher.BeginInvoke(() =>
+        // Satır karar bekliyor olarak işaretlenir; soru, satırın toplu isteğiyle DosyaCakismasi'na bırakılır.
+        DosyaCakismasi.Toplu? toplu = null;
+        Dispatcher.Invoke(() =>
         {
-            // The row is flagged on the UI thread, while the question itself is passed on right
-            // away.
-            if (_transferMap.TryGetValue(tid, out var satir)) satir.CakismaBekliyor = true;
+            // The row is flagged on the UI thread, where its batch is also read; the question then
+            // waits there as well.
+            if (_transferMap.TryGetValue(tid, out var satir)) (satir.CakismaBekliyor, toplu) = (true, satir.Toplu);
         });
-        DosyaCakismasi.Sor(this, tid, sid, yerel, uzak, _client);
+        DosyaCakismasi.Sor(this, toplu, tid, sid, yerel, uzak, _client);
     }
 
     public int AktifAktarimSayisi => _tumAktarimlar.Count(r => r.Suruyor);
@@ -1439,6 +1442,8 @@ public partial class FileTransferWindow : Window
 
         public string Name { get; init; } = "";
         public bool Gelen { get; init; }
+        /// <summary>Yüklemenin ait olduğu toplu istek; çakışma kararı onunla sınırlıdır.</summary>
+        public DosyaCakismasi.Toplu? Toplu { get; init; }
 
         /// <summary>Hedefte aynı adlı dosya olduğu için kullanıcının kararı bekleniyor.</summary>
         public bool CakismaBekliyor { get; set; }
