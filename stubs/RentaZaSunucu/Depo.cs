@@ -26,6 +26,23 @@ public sealed class Uye
     /// <summary>The address book as last posted to /api/connections, replaced whole on each post.</summary>
     public ConnectionsData Baglantilar = new();
     public Dictionary<string, string> BaglantiSifreleri = [];
+    /// <summary>
+    /// Sub-users only: the owner's e-mail (null for a main account). A sub-user's Email is its user
+    /// name, which it signs in with; it signs in only while Aktif.
+    /// </summary>
+    public string? Ust;
+    public Guid Id = Guid.NewGuid();
+    public bool Aktif = true, KendiListesi;
+    /// <summary>What the owner granted this sub-user of its own tree.</summary>
+    public List<Yetki> Yetkiler = [];
+}
+
+/// <summary>One grant: Tur "GRUP" (a whole group), "CIHAZ" (one device) or "HARIC" (a device left out of a granted group).</summary>
+public sealed class Yetki
+{
+    public Guid Id = Guid.NewGuid();
+    public required string Tur;
+    public string? GrupId, CihazId;
 }
 
 public sealed class CihazKaydi
@@ -100,6 +117,27 @@ public sealed class Depo
     }
 
     public long YeniMesajId() => ++_sonMesajId;
+
+    /// <summary>Ends every session of the account. Call under the lock.</summary>
+    public void OturumlariKapat(Uye u)
+    {
+        foreach (var t in Oturumlar.Where(o => o.Value == u.Email).Select(o => o.Key).ToList()) Oturumlar.Remove(t);
+    }
+
+    public IEnumerable<Uye> AltKullanicilar(Uye u) => Uyeler.Values.Where(x => x.Ust == u.Email);
+
+    /// <summary>
+    /// Removes the account with its sessions, pending two-factor logins, claimed devices (freeing
+    /// their seats) and sub-users. Call under the lock.
+    /// </summary>
+    public void HesabiKaldir(Uye u)
+    {
+        foreach (var alt in AltKullanicilar(u).ToList()) HesabiKaldir(alt);
+        OturumlariKapat(u);
+        foreach (var m in Meydan.Where(x => x.Value.Email == u.Email).Select(x => x.Key).ToList()) Meydan.Remove(m);
+        foreach (var id in Cihazlar.Values.Where(k => k.Sahip == u.Email).Select(k => k.DeviceId).ToList()) Cihazlar.Remove(id);
+        Uyeler.Remove(u.Email);
+    }
 
     public static void SifreAyarla(Uye u, string sifre)
     {
