@@ -34,6 +34,8 @@ public sealed class MacOturum : IAsyncDisposable
     private volatile bool _h264;
     private int _tamKare = 1, _anahtarIste = 1, _bekleyenOnay, _kapandi;
     private long _sonOnayTick;
+    /// <summary>Ekran bilgisi gönderilen masaüstü nesli; -1 iken bir sonraki karede yeniden gönderilir.</summary>
+    private int _nesil = -1;
 
     public Guid Id { get; }
     /// <summary>Bağlanan konsolun görünen adı.</summary>
@@ -167,6 +169,8 @@ public sealed class MacOturum : IAsyncDisposable
                 break;
             case PeerType.SelectMonitor:
                 _masaustu.SelectMonitor(Codec.DecodePeer<SelectMonitorMessage>(ic).Index);
+                // Seçim aynı ekran olsa da ekran bilgisi yeniden gider: sonradan açılan pencere onu kaçırmış olabilir.
+                Volatile.Write(ref _nesil, -1);
                 TamKareIste();
                 break;
             case PeerType.SelectQuality:
@@ -216,7 +220,6 @@ public sealed class MacOturum : IAsyncDisposable
     private async Task KareDongusuAsync()
     {
         var ct = _cts.Token;
-        int nesil = -1;
         try
         {
             while (!ct.IsCancellationRequested)
@@ -235,9 +238,9 @@ public sealed class MacOturum : IAsyncDisposable
                 bool tam = Interlocked.Exchange(ref _tamKare, 0) == 1;
                 bool anahtar = Interlocked.Exchange(ref _anahtarIste, 0) == 1;
                 var v = _masaustu.Video(tam, _h264, anahtar);
-                if (_masaustu.Generation != nesil)
+                if (_masaustu.Generation != Volatile.Read(ref _nesil))
                 {
-                    nesil = _masaustu.Generation;
+                    Volatile.Write(ref _nesil, _masaustu.Generation);
                     await GonderAsync(Codec.EncodePeer(PeerType.ScreenInfo, new ScreenInfoMessage
                     {
                         Width = v.W,

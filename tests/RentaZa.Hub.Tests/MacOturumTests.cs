@@ -96,4 +96,16 @@ public partial class MacOturumTests : IDisposable
         await konsol.SendPrivacyScreen(sid, true, "Konsol");
         Assert.Equal((false, Masaustu.KarartmaNedeni), await Bekle(sonuc));
     }
+
+    /// <summary>A viewer window that subscribes after the first ScreenInfo asks for it again by selecting the same monitor.</summary>
+    [Fact]
+    public async Task Ayni_ekran_secilince_ekran_bilgisi_yeniden_gelir()
+    {
+        await using var konsol = new KonsolMotor();
+        var sid = await BaglanAsync(konsol);
+        var bilgi = new TaskCompletionSource<ScreenInfoMessage>();
+        konsol.ScreenInfoReceived += (_, m) => bilgi.TrySetResult(m);
+        await konsol.SendSelectMonitor(sid, 0);
+        Assert.Equal("Ekran 1", Assert.Single((await Bekle(bilgi)).Monitors).Name);
+    }
 }

@@ -259,7 +259,7 @@ public sealed class RemoteWindow : Window
 
         IstemciyeBaglan(client);
         // Ekran bilgisi ve ilk tam kare bu pencere dinlemeye başlamadan gelmiş olabilir: ekran yeniden seçilince
-        // uzak taraf tam kareyi yeniden gönderir.
+        // uzak taraf ekran bilgisini ve tam kareyi yeniden gönderir.
         Gonder(c => c.SendSelectMonitor(sessionId, _aktifMonitor));
         _hat = client.OturumHatTuru(sessionId);
         _saniye.Start();
