@@ -110,6 +110,17 @@ public class FileTransferTests : IDisposable
         Assert.Equal(File.ReadAllBytes(kaynak), File.ReadAllBytes(hedef));
     }
 
+    /// <summary>Gönderen dosyayı açamazsa FileUploadStart gelmez; konsolun indirmesi yine de başarısız biter.</summary>
+    [Fact]
+    public async Task Acilamayan_dosya_alan_tarafta_da_basarisiz_biter()
+    {
+        var tid = Guid.NewGuid();
+        await Assert.ThrowsAnyAsync<IOException>(() => Yukle(tid, Path.Combine(_dizin, "yok.bin"), Path.Combine(_dizin, "hedef.bin")));
+        var biten = Assert.Single(_bitenler);
+        Assert.Equal(tid, biten.Id);
+        Assert.False(biten.Ok);
+    }
+
     [Fact]
     public async Task Iptal_edilen_aktarim_durur_ve_yarim_dosya_silinir()
     {

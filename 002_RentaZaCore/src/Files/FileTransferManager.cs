@@ -53,7 +53,7 @@ public sealed class FileTransferManager
                 if (hedef is null) return;
                 if (File.Exists(hedef) && !m.Overwrite)
                 {
-                    // Completed as well: the console's download waits for it to free its slot.
+                    // Completed da verilir: konsolun indirmesi sırasını bırakmak için bunu bekler.
                     Basarisiz(id, m.TransferId, hedef, "__EXISTS__");
                     return;
                 }
@@ -129,7 +129,12 @@ public sealed class FileTransferManager
     }
 
     /// <summary>Gönderen vazgeçti (dosya okunamadı): yarım dosya silinir.</summary>
-    public void OnError(FileErrorMessage m) => Sonlandir(m.TransferId, m.Error ?? "hata");
+    public void OnError(FileErrorMessage m)
+    {
+        // Gönderen FileUploadStart'tan önce düşebilir (açamadığı dosya): o aktarım da başarısız biter.
+        if (!Sonlandir(m.TransferId, m.Error ?? "hata") && Guid.TryParse(m.TransferId, out var id))
+            Completed?.Invoke(id, "", false, m.Error ?? "hata");
+    }
 
     public void OnCancel(FileCancelMessage m) => Sonlandir(m.TransferId, "iptal");
 
@@ -146,12 +151,14 @@ public sealed class FileTransferManager
         if (!beklet) Onayla(transferId, alinan);
     }
 
-    private void Sonlandir(string transferId, string hata)
+    private bool Sonlandir(string transferId, string hata)
     {
-        if (!Guid.TryParse(transferId, out var id)) return;
+        if (!Guid.TryParse(transferId, out var id)) return false;
         lock (_aktarimlar)
         {
-            if (_aktarimlar.TryGetValue(id, out var a)) Bitir(id, a, hata);
+            if (!_aktarimlar.TryGetValue(id, out var a)) return false;
+            Bitir(id, a, hata);
+            return true;
         }
     }
 
