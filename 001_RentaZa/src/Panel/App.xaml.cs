@@ -221,7 +221,8 @@ public partial class App : Application
                 _banner = new IncomingBanner();
                 // SetNames şeridi 4 sn sonra gizler: oturum sürdükçe adlar yeniden verilir.
                 _seritTazeleyici ??= new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Normal,
-                    (_, _) => { if (_sonGelenler.Count > 0) _banner?.SetNames(_sonGelenler); }, Current.Dispatcher);
+                    (_, _) => _banner?.SetNames(_sonGelenler), Current.Dispatcher);
+                _seritTazeleyici.Start();
             }
             _sonGelenler = adlar;
             _banner!.SetNames(adlar);
@@ -229,6 +230,7 @@ public partial class App : Application
         }
         else if (_sonGelenler.Count > 0)
         {
+            _seritTazeleyici?.Stop();
             _banner?.ShowEnded(_sonGelenler);
             _sonGelenler = Array.Empty<string>();
             _sohbet?.Close();
