@@ -318,8 +318,8 @@ public sealed class KonsolMotor : IAsyncDisposable
                     r = r with { TargetDeviceId = hedef };
                 if (r.Ok && Guid.TryParse(r.SessionId, out var sid))
                 {
-                    // M2 tutmazsa oturum başlamaz; sonuç "srp-m2-mismatch" ile başarısız bildirilir.
-                    if (srp is not null && !string.IsNullOrEmpty(r.SrpM2) && !VerifySrpM2(srp, r.SrpM2))
+                    // M2 yoksa ya da tutmazsa oturum başlamaz; sonuç "srp-m2-mismatch" ile başarısız bildirilir.
+                    if (srp is not null && !VerifySrpM2(srp, r.SrpM2 ?? ""))
                     {
                         ConnectResult?.Invoke(r with { Ok = false, Reason = "srp-m2-mismatch" });
                         break;

@@ -140,7 +140,8 @@ internal sealed class MacDosyalar
                 case "rename":
                     if (!AdGecerli(m.NewName)) return Sonuc("badname");
                     var yeni = Path.Combine(Path.GetDirectoryName(yol) ?? "", m.NewName);
-                    if (Path.Exists(yeni)) return Sonuc("exists");
+                    // Yalnız harf büyüklüğü değişiyorsa büyük/küçük harf duyarsız diskte bulunan öğenin kendisidir.
+                    if (Path.Exists(yeni) && !string.Equals(yol, yeni, StringComparison.OrdinalIgnoreCase)) return Sonuc("exists");
                     if (Directory.Exists(yol)) Directory.Move(yol, yeni);
                     else File.Move(yol, yeni);
                     return Sonuc(null);

@@ -67,7 +67,9 @@ public sealed class UyeIstemci
             var res = await Http.SendAsync(msg);
             // The body is parsed as an AuthResponse even on non-success status codes. The returned
             // true only means a parsable reply arrived; the session's real validity is in the
-            // AuthResponse's own fields.
+            // AuthResponse's own fields. A server error (5xx) is no verdict on the session, so it
+            // counts as unreachable whatever its body says.
+            if ((int)res.StatusCode >= 500) return (Fail("Sunucuya ulaşılamadı: " + (int)res.StatusCode), false);
             var payload = await res.Content.ReadFromJsonAsync<AuthResponse>();
             if (payload is null) return (Fail("Boş yanıt."), false);
             return (payload, true);

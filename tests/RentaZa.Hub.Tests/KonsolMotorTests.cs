@@ -206,9 +206,10 @@ public class KonsolMotorTests
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task Srp_ile_baglanma_M2_tutarsa_kabul_tutmazsa_srp_m2_mismatch(bool dogruM2)
+    [InlineData("dogru")]
+    [InlineData("bozuk")]
+    [InlineData("yok")]
+    public async Task Srp_ile_baglanma_M2_tutarsa_kabul_tutmazsa_ya_da_yoksa_srp_m2_mismatch(string m2Durumu)
     {
         const string sifre = "482913";
         var ajanId = DeviceSecurity.GenerateDeviceId();
@@ -230,10 +231,10 @@ public class KonsolMotorTests
         var kanit = Codec.DecodeControl<SrpProofMessage>((await Al(ajan, f => Kontrol(f, ControlType.SrpProof))).Payload);
         var m2 = sunucu.VerifyClient(SrpParams.FromBase64ToBigInteger(gelen.SrpA!), SrpParams.FromBase64ToBytes(Assert.Single(kanit.Proofs).ClientM1));
         Assert.NotNull(m2);
-        if (!dogruM2) m2[0] ^= 1;
-        await ajan.SendControlAsync(ControlType.ConnectAccept, new ConnectAcceptMessage { SessionId = gelen.SessionId, Accepted = true, SrpM2 = SrpParams.ToBase64(m2) });
+        if (m2Durumu == "bozuk") m2[0] ^= 1;
+        await ajan.SendControlAsync(ControlType.ConnectAccept, new ConnectAcceptMessage { SessionId = gelen.SessionId, Accepted = true, SrpM2 = m2Durumu == "yok" ? null : SrpParams.ToBase64(m2) });
 
         var r = await Bekle(sonuc);
-        Assert.Equal(dogruM2 ? (true, null) : (false, "srp-m2-mismatch"), (r.Ok, r.Reason));
+        Assert.Equal(m2Durumu == "dogru" ? (true, null) : (false, "srp-m2-mismatch"), (r.Ok, r.Reason));
     }
 }

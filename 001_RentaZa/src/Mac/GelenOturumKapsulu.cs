@@ -806,7 +806,8 @@ namespace RentaZa.Mac
                 return;
             }
 
-            if (_txtGiris != null)
+            // Only the typed text that was sent is cleared; a quick reply leaves the draft.
+            if (_txtGiris != null && ham == _txtGiris.Text)
             {
                 _txtGiris.Text = "";
             }

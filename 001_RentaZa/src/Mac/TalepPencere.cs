@@ -351,6 +351,8 @@ public sealed class TalepPencere : Window
         // The rows are cleared before the fetch, so the panel is empty while the call is pending.
         _spSatirlar.Children.Clear();
         var liste = await _api.ListeleAsync(_ayar.DeviceId, _token);
+        // Cleared again once the answer is here, so a fetch that overlapped another adds no rows twice.
+        _spSatirlar.Children.Clear();
         // An empty result shows a placeholder line instead of an empty list.
         if (liste.Count == 0)
         {
@@ -391,8 +393,9 @@ public sealed class TalepPencere : Window
         // The lookup passes the current email field text along with the device id and token. That
         // text may be a fallback or a user edit rather than the stored member email.
         var d = await _api.SorgulaAsync(kod, _txtEmail.Text, _ayar.DeviceId, _token);
-        // On failure nothing changes and no message is shown; the current panel stays as it is.
-        if (!d.Ok || d.Talep == null) return;
+        // On failure nothing changes and no message is shown; the current panel stays as it is. So
+        // it does when the user has left the list for the new-request tab meanwhile.
+        if (!d.Ok || d.Talep == null || !_pnlListe.IsVisible) return;
 
         // The code returned by the server becomes the active one, not the text the user typed.
         // Replies then target the canonical code.
@@ -440,6 +443,7 @@ public sealed class TalepPencere : Window
         if (string.IsNullOrEmpty(_aktifKod)) return;
         var metin = (_txtYanit.Text ?? "").Trim();
         if (metin.Length == 0) return;
+        var kod = _aktifKod;
 
         var (ok, _, msg) = await _api.YanitlaAsync(new TicketReplyRequest
         {
@@ -450,9 +454,9 @@ public sealed class TalepPencere : Window
             DeviceId = _ayar.DeviceId
         }, _token);
 
-        // Only the message echoed back by the server is appended. On failure the typed text stays
-        // in the box so it can be resent.
-        if (ok && msg != null)
+        // Only the message echoed back by the server is appended, and only to the request it was
+        // sent to. On failure the typed text stays in the box so it can be resent.
+        if (ok && msg != null && kod == _aktifKod)
         {
             _txtYanit.Text = "";
             MesajEkle(msg);

@@ -117,5 +117,7 @@ public static class Bildirim
             sahip.Closed -= kapandi;
         };
         sahip.Closed += kapandi;
+        // Once the toast has closed, the owner no longer holds it, its popup or its timer.
+        pop.Closed += (_, _) => sahip.Closed -= kapandi;
     }
 }

@@ -58,7 +58,10 @@ public sealed class ConnVM : INotifyPropertyChanged
             // Cihaz yeniden çevrimiçi olunca "çevrimdışı tıklandı" geri bildirimi temizlenir;
             // satır tekrar seçime açık hale döner.
             if (_online && _transientState == ConnLiveState.OfflineClicked)
+            {
                 _transientState = ConnLiveState.None;
+                OnChanged(nameof(TransientState)); OnChanged(nameof(ActionsVisibility));
+            }
             // The transient state is cleared before these events so that RowOpacity and the badge
             // values read the cleared state.
             OnChanged(); OnChanged(nameof(StatusText)); OnChanged(nameof(StatusBrush));

@@ -354,6 +354,21 @@ public sealed class ConsoleClient : IAsyncDisposable
     public void OturumuBirak(Guid sessionId)
     {
         if (_rs.TryRemove(sessionId, out var s)) s.Dispose();
+        IndirmeleriBitir(sessionId);
+    }
+
+    /// <summary>
+    /// A closed session ends its downloads as failed: one already receiving is cancelled in the file
+    /// manager, one still waiting for its start is released, so the download slot is freed.
+    /// </summary>
+    private void IndirmeleriBitir(Guid sessionId)
+    {
+        foreach (var kv in _downloadSessions)
+        {
+            if (kv.Value != sessionId) continue;
+            _files.OnCancel(new FileCancelMessage { TransferId = kv.Key.ToString() });
+            if (_indirmeBekleyen.TryRemove(kv.Key, out var tcs)) tcs.TrySetException(new IOException(Loc.T("Msg_TransferCancelled")));
+        }
     }
 
     public int PeerSent;
@@ -875,8 +890,8 @@ public sealed class ConsoleClient : IAsyncDisposable
 
     
     /// <summary>
-    /// Downloads run one at a time. The slot is held until Completed or CancelTransfer sets the
-    /// waiter. A cancel made before the slot is acquired is honoured here.
+    /// Downloads run one at a time. The slot is held until Completed, CancelTransfer or the
+    /// session's close sets the waiter. A cancel made before the slot is acquired is honoured here.
     /// </summary>
     private async Task IndirmeyiSurdurAsync(Guid sid, Guid transferId, string remotePath, string localSavePath, bool uzerineYaz)
     {
@@ -896,6 +911,9 @@ public sealed class ConsoleClient : IAsyncDisposable
             _indirmeBekleyen[transferId] = tcs;
             try
             {
+                // SendSecure drops a request it cannot send, so a session that is gone or has no key
+                // yet fails the download here instead of holding the slot.
+                if (!_rs.TryGetValue(sid, out var s) || !s.Crypto.Ready) throw new IOException(Loc.T("Err_SessionNotReady"));
                 await SendSecure(sid, Codec.EncodePeer(PeerType.FileDownloadRequest,
                     new FileDownloadRequestMessage { TransferId = transferId.ToString(), RemotePath = remotePath, Overwrite = uzerineYaz }));
                 await tcs.Task;       
@@ -1221,11 +1239,11 @@ public sealed class ConsoleClient : IAsyncDisposable
                     r = r with { TargetDeviceId = hedef };
                 if (r.Ok && Guid.TryParse(r.SessionId, out var sid))
                 {
-                    if (_pendingSrp is not null && !string.IsNullOrEmpty(r.SrpM2))
+                    if (_pendingSrp is not null)
                     {
-                        // On an M2 mismatch the session is not started and the result is reported
-                        // as failed with reason "srp-m2-mismatch".
-                        if (!VerifySrpM2(r.SrpM2)) { _pendingSrp = null; ConnectResult?.Invoke(r with { Ok = false, Reason = "srp-m2-mismatch" }); break; }
+                        // On a missing or mismatched M2 the session is not started and the result is
+                        // reported as failed with reason "srp-m2-mismatch".
+                        if (!VerifySrpM2(r.SrpM2 ?? "")) { _pendingSrp = null; ConnectResult?.Invoke(r with { Ok = false, Reason = "srp-m2-mismatch" }); break; }
                     }
                     _pendingSrp = null;    
                     BeginSecureSession(sid, r.DirectEndpoint, r.UdpRelayCookie, r.DirectEndpoints, hedef, r.PeerPublicIp);
@@ -1238,6 +1256,7 @@ public sealed class ConsoleClient : IAsyncDisposable
             {
                 var m = Codec.DecodeControl<SessionClosedMessage>(frame.Payload);
                 if (Guid.TryParse(m.SessionId, out var sid2) && _rs.TryRemove(sid2, out var s)) s.Dispose();
+                IndirmeleriBitir(sid2);
                 SessionClosed?.Invoke(m.SessionId, m.Reason);
                 break;
             }

@@ -569,7 +569,8 @@ public partial class FileTransferWindow : Window
             // A root has no parent folder, so renaming it does nothing.
             if (string.IsNullOrEmpty(ustDizin)) return;
             var hedefYol = Path.Combine(ustDizin, yeni);
-            if (Directory.Exists(hedefYol) || File.Exists(hedefYol))
+            // A change of letter case alone finds the item itself, which is no clash.
+            if (!yeni.Equals(row.Name, StringComparison.OrdinalIgnoreCase) && (Directory.Exists(hedefYol) || File.Exists(hedefYol)))
             {
                 Bildirim.Hata(this, Loc.T("Fo_Fail", Loc.T("Fo_E_exists")));
                 return;

@@ -129,10 +129,12 @@ public sealed class GpuScaler : IDisposable
         // 1920→960, then 960→480.
         bool once = !EskiSema && kucultme
                     && dw * 2 <= AraTavan && dh * 2 <= AraTavan;
-        // The temps must hold both half the source and twice the target. If they cannot be
-        // created, the halving path runs instead, and that path checks the temps for null.
-        if (!EnsureTemps(once ? Math.Max(_sw / 2, dw * 2) : Math.Max(1, _sw / 2),
-                         once ? Math.Max(_sh / 2, dh * 2) : Math.Max(1, _sh / 2)))
+        // The temps must hold both half the source and twice the target; on the halving path, half
+        // the source and the target, since a side that does not shrink is clamped to the target.
+        // If they cannot be created, the halving path runs instead, and that path checks the temps
+        // for null.
+        if (!EnsureTemps(once ? Math.Max(_sw / 2, dw * 2) : Math.Max(_sw / 2, dw),
+                         once ? Math.Max(_sh / 2, dh * 2) : Math.Max(_sh / 2, dh)))
             once = false;
         if (once)
         {

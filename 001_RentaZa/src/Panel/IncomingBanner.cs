@@ -47,6 +47,8 @@ namespace RentaZa.Panel
             AltMetniTazele();
             Reposition();
             _hideTimer.Stop();
+            // ShowEnded sets 5 s for the green strip; the red one hides after 4 s again.
+            _hideTimer.Interval = TimeSpan.FromSeconds(4);
             _hideTimer.Start();
 
             _sureTimer.Tick -= OnSureTick;
@@ -119,6 +121,8 @@ namespace RentaZa.Panel
                 if (App.Agent != null) await App.Agent.TumOturumlariKapatAsync();
             }
             catch { }
+            // Disabled only while the sessions close, so a later incoming session can be cut too.
+            btnKes.IsEnabled = true;
         }
     }
 }

@@ -19,7 +19,8 @@ public partial class LoginWindow : Window
 
     private void OnKeyDownSubmit(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter) OnLogin(sender, e);
+        // The button is disabled while a request runs, so Enter sends no second one meanwhile.
+        if (e.Key == System.Windows.Input.Key.Enter && btnLogin.IsEnabled) OnLogin(sender, e);
     }
 
     private async void OnLogin(object sender, RoutedEventArgs e)

@@ -1080,7 +1080,9 @@ public partial class MainWindow : Window
         }
         RefreshOnline();
         UpdateStates();
-        if (birlesti) await SaveGroupsAsync();
+        // After a refused save this load only shows the server's list; saving the merge again
+        // would be refused again and reload without end.
+        if (birlesti && !_lastGroupSaveHandledNotice) await SaveGroupsAsync();
     }
 
     private async Task<bool> SaveGroupsAsync()
@@ -1296,7 +1298,8 @@ public partial class MainWindow : Window
         _myDevices.Remove(c);
         RefreshRecentConnections();
         UpdateStates();
-        await _api.RemoveDeviceAsync(_memberToken, c.DeviceId);
+        // A removal the server refused brings the device back into the list.
+        if (!await _api.RemoveDeviceAsync(_memberToken, c.DeviceId)) await LoadMyDevicesAsync();
     }
 
     private async void OnWakeDevice(object sender, RoutedEventArgs e)

@@ -224,8 +224,11 @@ public sealed class MembershipClient
                 using var msg = new HttpRequestMessage(HttpMethod.Get, Base + "/me");
                 msg.Headers.Authorization = new("Bearer", token);
                 // A body that is not valid JSON throws here and is handled like a network failure.
-                // It is retried and never reported as a definite answer.
-                var obj = await (await Http.SendAsync(msg)).Content.ReadFromJsonAsync<AuthResponse>();
+                // It is retried and never reported as a definite answer. So is a server error
+                // (5xx), whatever its body says: it is no verdict on the session.
+                var yanit = await Http.SendAsync(msg);
+                if ((int)yanit.StatusCode >= 500) throw new HttpRequestException(((int)yanit.StatusCode).ToString());
+                var obj = await yanit.Content.ReadFromJsonAsync<AuthResponse>();
                 if (obj == null)
                 {
                     // A null body gets one retry after 500 ms. On the second attempt it returns
@@ -234,7 +237,7 @@ public sealed class MembershipClient
                     return (Fail(Loc.T("Err_EmptyResponse")), false);
                 }
                 // Any body that deserializes counts as a definite answer, even when its Ok is
-                // false. Only a null body or an exception leaves serverKnows false.
+                // false. Only a null body, a server error or an exception leaves serverKnows false.
                 return (obj, true);           // sunucu kesin cevap verdi
             }
             catch (Exception ex)
@@ -479,18 +482,19 @@ public sealed class MembershipClient
         catch { return null; }
     }
 
-    /// <summary>Hesabın sahipli cihaz listesinden bir cihazı siler.</summary>
-    public async Task RemoveDeviceAsync(string token, string deviceId)
+    /// <summary>Hesabın sahipli cihaz listesinden bir cihazı siler; silindiyse true.</summary>
+    public async Task<bool> RemoveDeviceAsync(string token, string deviceId)
     {
         try
         {
             using var msg = new HttpRequestMessage(HttpMethod.Post, Base + "/mydevices/remove");
             msg.Headers.Authorization = new("Bearer", token);
             msg.Content = JsonContent.Create(new { deviceId });
-            // The response is ignored, and a failed removal is not reported.
-            await Http.SendAsync(msg);
+            // Only an answer with "ok": true counts as removed.
+            var el = await (await Http.SendAsync(msg)).Content.ReadFromJsonAsync<JsonElement>();
+            return el.TryGetProperty("ok", out var okEl) && okEl.GetBoolean();
         }
-        catch { /* sessiz geç */ }
+        catch { return false; }
     }
 
     // --- Faz 5a: alt kullanıcı yönetimi ---

@@ -95,8 +95,8 @@ public partial class RecordingPlayerWindow : Window
                 // ms after the loop started. When behind schedule the wait is skipped and frames
                 // are shown back to back, never dropped.
                 var targetRealMs = baseRealMs + (entry.RelativeMs - baseMediaMs);
-                var waitMs = targetRealMs - Environment.TickCount64;
-                if (waitMs > 0)
+                long waitMs;
+                while ((waitMs = targetRealMs - Environment.TickCount64) > 0)
                     await Task.Delay((int)Math.Min(waitMs, 250), ct); // ≤250 ms parçalar — ct.Cancel() hızlı tepki versin.
 
                 DecodeAndRender(entry);

@@ -487,7 +487,11 @@ public partial class SubUsersWindow : Window
         }
     }
 
-    private void OnAccessClose(object sender, RoutedEventArgs e) => ErisimiKapat();
+    // A save in flight still walks the lists that closing clears, so the panel stays until it ends.
+    private void OnAccessClose(object sender, RoutedEventArgs e)
+    {
+        if (!_mesgul) ErisimiKapat();
+    }
 
     private void ErisimiKapat()
     {

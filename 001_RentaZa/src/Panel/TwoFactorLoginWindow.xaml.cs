@@ -29,7 +29,8 @@ public partial class TwoFactorLoginWindow : Window
     private void OnKeyDownSubmit(object sender, KeyEventArgs e)
     {
         // Enter is the only keyboard submit path, because the button has IsDefault set to false.
-        if (e.Key == Key.Enter) OnVerify(sender, e);
+        // It sends nothing while the button is disabled for a request in flight.
+        if (e.Key == Key.Enter && btnVerify.IsEnabled) OnVerify(sender, e);
     }
 
     private async void OnVerify(object sender, RoutedEventArgs e)

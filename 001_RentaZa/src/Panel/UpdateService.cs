@@ -36,7 +36,7 @@ public static class UpdateService
     static string InstallDir => Path.GetDirectoryName(Environment.ProcessPath)!;
     static string LogPath => Path.Combine(Root, "update.log");
     static string ErrorNotePath => Path.Combine(Root, "update-error.txt");
-    /// Bu süreçte hazırlanan paketin çözümlenmiş stage kökü (yoksa StagingDir kullanılır).
+    /// Bu süreçte hazırlanan paketin çözümlenmiş stage kökü (yoksa HazirStage en yeni hazırlığı bulur).
     static string? _resolvedStage;
 
     public static void Log(string msg)
@@ -234,7 +234,7 @@ public static class UpdateService
             ZipFile.ExtractToDirectory(zipPath, stage, overwriteFiles: true);             // dosya-başı üzerine yaz
             // ResolveStageRoot descends at most one level, and only when exactly one top folder
             // holds RentaZa.exe. The field is process-wide and set only here; in any other process
-            // it is null and StagingDir is used.
+            // it is null and HazirStage finds the newest prepared folder.
             _resolvedStage = ResolveStageRoot(stage);
             // The required files are checked in the resolved root. A missing file fails staging,
             // but the extracted folder stays.
@@ -253,6 +253,14 @@ public static class UpdateService
         File.Exists(Path.Combine(dir, "RentaZa.exe")) ? dir
         : (Directory.GetDirectories(dir).Length == 1 && File.Exists(Path.Combine(Directory.GetDirectories(dir)[0], "RentaZa.exe"))
             ? Directory.GetDirectories(dir)[0] : dir);
+
+    /// Uygulanacak stage kökü: bu süreçte hazırlanan, yoksa StagingDir altındaki en yeni s_* hazırlığı
+    /// (paket hep sürüm-ayrı alt klasöre açılır), o da yoksa StagingDir.
+    static string HazirStage() => _resolvedStage
+        ?? (Directory.Exists(StagingDir)
+            ? Directory.GetDirectories(StagingDir, "s_*").OrderBy(Directory.GetCreationTimeUtc).Select(ResolveStageRoot).LastOrDefault()
+            : null)
+        ?? StagingDir;
 
     /// Ön planda hazırlanan paketi SYSTEM servisine teslim eder; servis dosyaları yerinde değiştirir
     /// (UAC olmadan). Yalnız servis çalışıyor ve bu kurulumdan çalışıyorsa denenir; servis kısa sürede
@@ -306,8 +314,8 @@ public static class UpdateService
     /// Stage'deki yeni sürümü uygulayıcı olarak başlatır; o da kurulumu stage'den günceller.
     public static void LaunchApply(string? expectedVersion = null)
     {
-        // _resolvedStage bu süreçte boş olabilir (paketi başka süreç hazırladıysa) — o zaman StagingDir.
-        var stage = _resolvedStage ?? StagingDir;
+        // _resolvedStage bu süreçte boş olabilir (paketi başka süreç hazırladıysa) — o zaman en yeni hazırlık.
+        var stage = HazirStage();
         var apply = Path.Combine(stage, "RentaZa.exe");
         Log($"LaunchApply: {apply} → install={InstallDir} beklenen={expectedVersion}");
         Process.Start(new ProcessStartInfo
@@ -521,7 +529,7 @@ public static class UpdateService
     /// Servis uygulayıcısını (stage'deki RentaZa.exe --apply-service-update) pencere olmadan başlatır.
     static void LaunchApplyService(string installDir, string? expectedVersion, bool forceNow = false, uint reopenSessionId = 0)
     {
-        var stage = _resolvedStage ?? StagingDir;
+        var stage = HazirStage();
         var apply = Path.Combine(stage, "RentaZa.exe");
         // Session 0 and uint.MaxValue are treated as no session and produce no --reopen-session.
         var extraArgs = (forceNow ? " --force-now" : "") + (reopenSessionId > 0 && reopenSessionId != uint.MaxValue ? $" --reopen-session {reopenSessionId}" : "");
