@@ -213,6 +213,8 @@ public static class MacGuncelleme
             AcApp(kuruluApp); return;
         }
 
+        // Set just before the installed bundle is first touched; until then there is nothing to roll back.
+        bool kuruluDegisti = false;
         try
         {
             if (Directory.Exists(YedekKlasor)) Directory.Delete(YedekKlasor, recursive: true);
@@ -230,6 +232,7 @@ public static class MacGuncelleme
 
             // The old bundle is removed only after the new one is fully copied and made
             // executable, so a failure while copying leaves the installed app intact.
+            kuruluDegisti = true;
             if (Directory.Exists(kuruluApp)) Directory.Delete(kuruluApp, recursive: true);
             Directory.Move(stage, kuruluApp);
             CalistirilabilirYap(kuruluApp);
@@ -239,13 +242,13 @@ public static class MacGuncelleme
         catch (Exception ex)
         {
             Yaz("APPLY HATA: " + ex.Message);
-            // Rollback restores from the backup only if the backup exists; if the backup step
-            // itself failed, the installed bundle is left as it is and only the error file is
-            // written.
+            // Rollback restores from the backup only once the installed bundle was touched, which
+            // happens only after the backup is complete; if the backup or the staging copy failed,
+            // the installed bundle is left as it is and only the error file is written.
             try
             {
                 var yd = Path.Combine(YedekKlasor, "RentaZa.app");
-                if (Directory.Exists(yd))
+                if (kuruluDegisti && Directory.Exists(yd))
                 {
                     if (Directory.Exists(kuruluApp)) Directory.Delete(kuruluApp, recursive: true);
                     CopyDir(yd, kuruluApp);

@@ -108,10 +108,9 @@ public static class PaketDogrulama
             }
 
             // Saving exactly one record and reading back a count of 1 checks the whole write/read
-            // path; Kaydet swallows its own errors, so this count is the only signal that the
-            // write failed.
-            SablonDeposu.Kaydet(new List<SablonKaydi> { new() { Id = "t1", Baslik = "Test", Metin = "Deneme", Gizli = true, Enter = true } });
-            if (SablonDeposu.Yukle().Count != 1)
+            // path; Kaydet reports a failed write by returning false.
+            if (!SablonDeposu.Kaydet(new List<SablonKaydi> { new() { Id = "t1", Baslik = "Test", Metin = "Deneme", Gizli = true, Enter = true } })
+                || SablonDeposu.Yukle().Count != 1)
             {
                 throw new InvalidOperationException("SablonDeposu okuma/yazma başarısız.");
             }
@@ -179,7 +178,8 @@ public static class SablonDeposu
         }
     }
 
-    public static void Kaydet(List<SablonKaydi> liste)
+    /// <summary>Şablonları yazar; yazılamadıysa false.</summary>
+    public static bool Kaydet(List<SablonKaydi> liste)
     {
         try
         {
@@ -196,9 +196,11 @@ public static class SablonDeposu
                 try { File.SetUnixFileMode(yol, UnixFileMode.UserWrite | UnixFileMode.UserRead); }
                 catch { }
             }
+            return true;
         }
         catch
         {
+            return false;
         }
     }
 }

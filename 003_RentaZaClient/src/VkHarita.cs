@@ -48,7 +48,8 @@ public static class VkHarita
             "OemQuestion" or "Oem2" => 0xBF,
             "OemTilde" or "Oem3" => 0xC0,
             "Oem4" or "OemOpenBrackets" => 0xDB, // [
-            "OemPipe" or "Oem5" or "OemBackslash" or "Oem102" => 0xDC, // \\
+            "OemPipe" or "Oem5" => 0xDC, // \\
+            "OemBackslash" or "Oem102" => 0xE2, // 102. tuş (ISO klavyede sol Shift ile Z arası)
             "Oem6" or "OemCloseBrackets" => 0xDD, // ]
             "OemQuotes" or "Oem7" => 0xDE, // '
             _ => null,

@@ -66,7 +66,10 @@ public class BaglanmaTests
         Assert.InRange(nx, 32000, 33500);
         Assert.InRange(ny, 32000, 33500);
         uzak.KeyPress(Key.A, RawInputModifiers.None, PhysicalKey.A, "a");
-        Assert.Equal(0x41, Arac.Bekle(ev.Masaustu.Tus));
+        // The ISO keyboard's extra key left of Z is VK_OEM_102, not the backslash key's VK.
+        uzak.KeyPress(Key.OemBackslash, RawInputModifiers.None, PhysicalKey.IntlBackslash, "<");
+        Bekle(() => ev.Masaustu.Tuslar.Count == 2);
+        Assert.Equal([0x41, 0xE2], ev.Masaustu.Tuslar);
 
         var txt = uzak.FindControl<TextBox>("txtSohbet")!;
         txt.Text = "merhaba";
@@ -297,7 +300,8 @@ public class BaglanmaTests
     {
         static readonly byte[] Kirmizi = KirmiziJpeg();
         public readonly TaskCompletionSource<(int, int)> Fare = new();
-        public readonly TaskCompletionSource<int> Tus = new(), Ekran = new(), Kalite = new();
+        public readonly TaskCompletionSource<int> Ekran = new(), Kalite = new();
+        public readonly ConcurrentQueue<int> Tuslar = new();
         public bool H264Var => false;
         public IReadOnlyList<MonitorInfo> Monitors { get; } =
             [new MonitorInfo { Width = 256, Height = 128, Primary = true, Name = "Ekran 1" }, new MonitorInfo { Index = 1, X = 256, Width = 256, Height = 128, Name = "Ekran 2" }];
@@ -309,7 +313,7 @@ public class BaglanmaTests
         public void FareHareket(int nx, int ny) { }
         public void FareDugme(int nx, int ny, MouseButtonKind dugme, bool basili) => Fare.TrySetResult((nx, ny));
         public void FareTekerlek(int delta) { }
-        void IMasaustuOturumu.Tus(int sanalTus, bool basili) => Tus.TrySetResult(sanalTus);
+        void IMasaustuOturumu.Tus(int sanalTus, bool basili) => Tuslar.Enqueue(sanalTus);
         public string? Karart(bool acik) => null;
         public string? GirisDondur(bool acik) => null;
         public void Dispose() { }

@@ -221,6 +221,28 @@ public class MacUygulamaTests
         Assert.True(ana.IsVisible && dugme.IsEnabled);
     }
 
+    /// <summary>
+    /// The --apply-update helper cannot back up the installed bundle (a file in it cannot be
+    /// read): the installed bundle stays as it was and the reason is left for the next start.
+    /// </summary>
+    [Fact]
+    public void Guncelleme_yedegi_alinamazsa_kurulu_uygulama_oldugu_gibi_kalir()
+    {
+        var hazir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+            "Library", "Application Support", "RentaZa", "guncelleme", "hazir", "s_test", "RentaZa.app", "Contents", "MacOS");
+        Directory.CreateDirectory(hazir);
+        File.WriteAllText(Path.Combine(hazir, "RentaZa"), "yeni");
+        var kurulu = Path.Combine(Directory.CreateTempSubdirectory("rentaza-kurulu-").FullName, "RentaZa.app");
+        Directory.CreateDirectory(Path.Combine(kurulu, "Contents", "MacOS"));
+        File.WriteAllText(Path.Combine(kurulu, "Contents", "MacOS", "RentaZa"), "eski");
+        File.CreateSymbolicLink(Path.Combine(kurulu, "Contents", "Info.plist"), "/yok/Info.plist");
+
+        MacGuncelleme.Uygula(kurulu, int.MaxValue, "");
+
+        Assert.Equal("eski", File.ReadAllText(Path.Combine(kurulu, "Contents", "MacOS", "RentaZa")));
+        Assert.StartsWith("Güncelleme uygulanamadı: ", MacGuncelleme.HataAl());
+    }
+
     [AvaloniaFact]
     public void Destek_talebi_olusturulur_listelenir_kodla_acilir_ve_yanitlanir()
     {
