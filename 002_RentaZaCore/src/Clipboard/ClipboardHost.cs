@@ -1164,8 +1164,9 @@ public sealed class ClipboardHost : IDisposable
             if (h != IntPtr.Zero) ClipboardNative.GlobalFree(h);
             throw new InvalidOperationException("SetClipboardData(CF_UNICODETEXT)");
         }
-        // ANSI yedeği (CF_TEXT).
-        IntPtr a = ClipboardNative.AllocHGlobal(Encoding.Default.GetBytes(text + "\0"));
+        // ANSI yedeği (CF_TEXT): Encoding.Default .NET'te UTF-8'dir, bu yüzden kültürün ANSI kod sayfası.
+        var ansi = CodePagesEncodingProvider.Instance.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage) ?? Encoding.Default;
+        IntPtr a = ClipboardNative.AllocHGlobal(ansi.GetBytes(text + "\0"));
         if (a != IntPtr.Zero && ClipboardNative.SetClipboardData(CF_TEXT, a) == IntPtr.Zero) ClipboardNative.GlobalFree(a);
         _currentVirtual = null;
         // These fields feed echo suppression. Every write sets the field for its own kind and
