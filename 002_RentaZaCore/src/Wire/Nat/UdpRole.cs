@@ -65,7 +65,7 @@ public sealed class UdpRole : IDisposable
             try { r = await _udp.ReceiveAsync(ct).ConfigureAwait(false); }
             catch (SocketException) { continue; }
             catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException) { return; }
-            if (!r.RemoteEndPoint.Equals(role) || r.Buffer.Length < 17) continue;
+            if (!r.RemoteEndPoint.Equals(role) || r.Buffer.Length < Codec.FrameHeaderSize) continue;
             try { CerceveGeldi?.Invoke(Codec.DecodeTransportFrame(r.Buffer)); } catch { }
         }
     }
