@@ -11,7 +11,7 @@ namespace RentaZa.Core.Wire.Nat;
 /// KayipKareDustu çağrılır, hiçbir şeyi bekletmez).
 ///
 /// Datagram biçimi (little-endian). Her datagram [u8 tür][16 bayt kanal etiketi] ile başlar:
-///   1 Yokla       [i64 gönderenin TickCount64'ü][kanıt]   delme; kanıt = makeProof() çıktısı
+///   1 Yokla       [i64 gönderenin TickCount64'ü][kanıt]   delme; kanıt = kanitYap() çıktısı
 ///   2 YoklaYanit  [i64 yankılanan tick][kanıt]           yoklamaya yanıt; RTT ölçülür
 ///   3 Guvenli     [u32 sıra][u8 bayrak][parça]           bayrak bit0 = çerçevenin son parçası,
 ///                                                        bit1 = girdi şeridi (GirdiCerceveGeldi)
