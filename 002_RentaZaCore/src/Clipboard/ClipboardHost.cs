@@ -604,14 +604,14 @@ public sealed class ClipboardHost : IDisposable
         string clipId = Guid.NewGuid().ToString();
         // Text up to 512 KiB of UTF-8 travels inline in the announce. Text up to 48 MiB goes as
         // EagerData with DataSize set. Anything larger is not announced at all.
-        if (utf8.Length <= 512 * 1024)
+        if (utf8.Length <= ClipboardSync.InlineTextMax)
         {
             return new ClipboardCapture
             {
                 Announce = new ClipboardAnnounceMessage { ClipId = clipId, Kind = "text", Text = text },
             };
         }
-        if (utf8.Length > 48 * 1024 * 1024) return null;
+        if (utf8.Length > ClipboardSync.MaxEagerBytes) return null;
         return new ClipboardCapture
         {
             Announce = new ClipboardAnnounceMessage { ClipId = clipId, Kind = "text", DataSize = utf8.Length },
@@ -626,11 +626,11 @@ public sealed class ClipboardHost : IDisposable
         byte[]? raw = ClipboardNative.ReadHGlobal(h);
         // 40 bytes is the size of a BITMAPINFOHEADER, so anything shorter cannot be a DIB. The 128
         // MiB cap bounds the buffer that is compressed.
-        if (raw is null || raw.Length < 40 || raw.Length > 128 * 1024 * 1024) return null;
+        if (raw is null || raw.Length < 40 || raw.Length > ClipboardSync.MaxRawDibBytes) return null;
         byte[] deflated = ClipboardSync.Deflate(raw);
         // The 48 MiB limit applies after compression, so it matches the EagerData limit used for
         // text.
-        if (deflated.Length > 48 * 1024 * 1024) return null;
+        if (deflated.Length > ClipboardSync.MaxEagerBytes) return null;
         return new ClipboardCapture
         {
             Announce = new ClipboardAnnounceMessage
@@ -674,7 +674,7 @@ public sealed class ClipboardHost : IDisposable
     {
         // Reaching 20,000 entries returns false, which makes ExpandFiles give up on the whole
         // list. Access errors, by contrast, return true so that only that one entry is skipped.
-        if (entries.Count >= 20_000) return false;
+        if (entries.Count >= ClipboardSync.MaxFileEntries) return false;
         // An empty relative name would produce a nameless entry, so it is skipped without counting
         // as a failure.
         if (relName.Length == 0) return true;
@@ -690,7 +690,7 @@ public sealed class ClipboardHost : IDisposable
 
     private static bool AddEntry(List<ClipFileEntry> entries, List<string> paths, FileSystemInfo info, string relName)
     {
-        if (entries.Count >= 20_000) return false;
+        if (entries.Count >= ClipboardSync.MaxFileEntries) return false;
         if (relName.Length == 0) return true;
         try
         {
@@ -738,7 +738,7 @@ public sealed class ClipboardHost : IDisposable
                 foreach (var f in ann.Files) if (!f.IsDirectory) toplam += f.Size;
                 // Up to 1 GiB of file data (1,073,741,824 bytes) is downloaded as real files.
                 // Above that, the virtual data object is used instead.
-                if (toplam <= 1_073_741_824L) // 1 GB'a kadar gerçek dosya
+                if (toplam <= ClipboardSync.MaterializeCap) // 1 GB'a kadar gerçek dosya
                 {
                     StartMaterialize(ann, pull);
                     try { onApplied?.Invoke(); } catch { }
@@ -813,7 +813,7 @@ public sealed class ClipboardHost : IDisposable
                     {
                         // Inflating is capped at 128 MiB, the same limit applied when images are
                         // captured.
-                        var dib = ClipboardSync.TryInflate(eagerData, 128 * 1024 * 1024);
+                        var dib = ClipboardSync.TryInflate(eagerData, ClipboardSync.MaxRawDibBytes);
                         if (dib is not null) WriteDib(dib, hash, ApplyTamamlandi);
                         else ApplyTamamlandi();
                     }
@@ -930,7 +930,7 @@ public sealed class ClipboardHost : IDisposable
                             }
                             // Pull in chunks of at most 512 KiB. For example, a 1.2 MiB file takes
                             // three pulls: 512 KiB, 512 KiB, then the remainder.
-                            int parca = (int)Math.Min(512 * 1024L, entry.Size - ofset);
+                            int parca = (int)Math.Min(ClipboardSync.PullBlockSize, entry.Size - ofset);
                             byte[]? veri = pull(i, ofset, parca);
                             // An empty or null chunk would leave ofset unchanged and loop forever,
                             // so it is treated as failure.
