@@ -791,11 +791,11 @@ public sealed class ClipboardHost : IDisposable
                     if (!string.IsNullOrEmpty(text))
                     {
                         // Aynı metin zaten bizim yazdığımız haliyle panodaysa yeniden yazma.
-                        bool ayniZamanSur = _bekleyenYaz is null
+                        bool ayniMetinPanoda = _bekleyenYaz is null
                             && string.Equals(text, _lastWrittenText, StringComparison.Ordinal)
                             && ClipboardNative.GetClipboardSequenceNumber() == _suppressSeq
                             && ClipboardNative.IsClipboardFormatAvailable(CF_UNICODETEXT);
-                        if (ayniZamanSur) ApplyTamamlandi();
+                        if (ayniMetinPanoda) ApplyTamamlandi();
                         else WriteText(text, ApplyTamamlandi);
                     }
                     else ApplyTamamlandi();
@@ -1057,8 +1057,8 @@ public sealed class ClipboardHost : IDisposable
     {
         // A write that replaces an unfinished one still completes its callback. Otherwise a caller
         // waiting on onApplied for the replaced write would never be notified.
-        System.Action? izin = _bekleyenTamam; _bekleyenTamam = null;
-        if (izin != null) try { izin(); } catch { }
+        System.Action? onceki = _bekleyenTamam; _bekleyenTamam = null;
+        if (onceki != null) try { onceki(); } catch { }
         _bekleyenYaz = yaz; _bekleyenTamam = tamam; _bekleyenOle = ole; _yazDeneme = 0;
         DeneBekleyenYaz();
     }
@@ -1067,8 +1067,8 @@ public sealed class ClipboardHost : IDisposable
     {
         _bekleyenYaz = null;
         _yazDeneme = 0;
-        var yaraYeri = _bekleyenTamam; _bekleyenTamam = null;
-        if (yaraYeri != null) try { yaraYeri(); } catch { }
+        var tamam = _bekleyenTamam; _bekleyenTamam = null;
+        if (tamam != null) try { tamam(); } catch { }
     }
 
     private void DeneBekleyenYaz()
