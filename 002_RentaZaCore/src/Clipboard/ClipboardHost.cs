@@ -428,10 +428,9 @@ public sealed class ClipboardHost : IDisposable
                 if (kopya is { Length: > 0 } yollar && !KendiGeciciYolu(yollar))
                 {
                     // Dosya ağacı taraması STA iş parçacığının dışında yapılır.
-                    var yols = yollar;
                     _ = System.Threading.Tasks.Task.Run(() =>
                     {
-                        try { tcs.TrySetResult((sira, ExpandFiles(yols))); }
+                        try { tcs.TrySetResult((sira, ExpandFiles(yollar))); }
                         catch { tcs.TrySetResult((sira, (ClipboardCapture?)null)); }
                     });
                     return;
