@@ -290,9 +290,9 @@ public static class MacGuncelleme
         if (string.IsNullOrEmpty(surec)) return null;
         // Three levels up from .../X.app/Contents/MacOS/RentaZa gives .../X.app. If that path does
         // not end in .app, for example when run outside a bundle, the method returns null.
-        var contents = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(surec)));  // .../X.app
-        if (contents == null || !contents.EndsWith(".app", StringComparison.OrdinalIgnoreCase)) return null;
-        return contents;
+        var app = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(surec)));  // .../X.app
+        if (app == null || !app.EndsWith(".app", StringComparison.OrdinalIgnoreCase)) return null;
+        return app;
     }
 
     /// <summary>Klasörde .app arar: kök bir .app ise kendisi, yoksa RentaZa.app, yoksa alt klasörlerdeki en yeni uygun .app.</summary>
