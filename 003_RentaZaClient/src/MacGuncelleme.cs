@@ -184,7 +184,7 @@ public static class MacGuncelleme
     public static void Uygula(string kuruluApp, int eskiPid, string beklenen)
     {
         Directory.CreateDirectory(Kok);
-        Yaz($"APPLY stage-app kurulu={kuruluApp} oldPid={eskiPid} paket={"1.19.86"} beklenen={beklenen}");
+        Yaz($"APPLY stage-app kurulu={kuruluApp} oldPid={eskiPid} paket=1.19.86 beklenen={beklenen}");
 
         // The old process must be gone before its bundle is deleted. After up to 25 s of waiting,
         // the swap proceeds even if it is still running; the extra 400 ms in BekleCikis lets the
@@ -196,7 +196,7 @@ public static class MacGuncelleme
         // so the installed app is reopened untouched and the reason is left for HataAl.
         if (!string.IsNullOrWhiteSpace(beklenen) && Version.TryParse(beklenen, out var bs) && Version.TryParse("1.19.86", out var pk) && bs != pk)
         {
-            var neden = $"Paket sürümü uyuşmuyor (manifest {beklenen}, paket {"1.19.86"}).";
+            var neden = $"Paket sürümü uyuşmuyor (manifest {beklenen}, paket 1.19.86).";
             Yaz("APPLY İPTAL: " + neden);
             try { File.WriteAllText(HataYol, neden); } catch { }
             AcApp(kuruluApp); return;
