@@ -62,7 +62,7 @@ public static class VkHarita
         // Keys sent through SendInput without the extended flag can land on their numpad twins, so
         // navigation, Insert/Delete, Print Screen, Windows, Apps, numpad divide, NumLock and the
         // right Ctrl/Alt keys are listed here.
-        return vk is 0x21 or 0x22 or 0x23 or 0x24 or 0x25 or 0x26 or 0x27 or 0x28 or // okuâ€“sayfa
+        return vk is 0x21 or 0x22 or 0x23 or 0x24 or 0x25 or 0x26 or 0x27 or 0x28 or // oku–sayfa
             0x2C or 0x2D or 0x2E or // ins del
             0x5B or 0x5C or 0x5D or // win
             0x6F or 0x90 or // numdiv numlock

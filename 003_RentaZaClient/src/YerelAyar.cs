@@ -10,18 +10,18 @@ using RentaZa.Core.Security;
 namespace RentaZa.Client;
 
 /// <summary>
-/// Bu makinenin bulutta gÃ¶rÃ¼nen kimliÄŸi. Sabit cihaz ID + ÅŸifreler.
-/// Sunucuya ham ÅŸifre gitmez â€” sadece SRP salt + verifier.
+/// Bu makinenin bulutta görünen kimliği. Sabit cihaz ID + şifreler.
+/// Sunucuya ham şifre gitmez — sadece SRP salt + verifier.
 /// </summary>
 public sealed class YerelAyar
 {
-    /// <summary>Sabit sayÄ±sal cihaz ID. Ä°lk aÃ§Ä±lÄ±ÅŸta Ã¼retilir.</summary>
+    /// <summary>Sabit sayısal cihaz ID. İlk açılışta üretilir.</summary>
     public string DeviceId { get; set; } = "";
 
-    /// <summary>BaÄŸlantÄ± anahtarÄ±. Cihaz baÅŸÄ±na bir kez Ã¼retilir.</summary>
+    /// <summary>Bağlantı anahtarı. Cihaz başına bir kez üretilir.</summary>
     public string AuthKey { get; set; } = "";
 
-    /// <summary>6-haneli DÃ–NEMLÄ° ÅŸifre (PIN).</summary>
+    /// <summary>6-haneli DÖNEMLİ şifre (PIN).</summary>
     public string AccessPassword { get; set; } = "";
 
     /// <summary>
@@ -46,16 +46,16 @@ public sealed class YerelAyar
     [System.Text.Json.Serialization.JsonIgnore]
     public bool SabitSifreVar => !string.IsNullOrEmpty(PermPassword) && PermPassword!.Length >= 6;
 
-    /// <summary>Ãœyelik bilgisi (e-posta, ad, token).</summary>
+    /// <summary>Üyelik bilgisi (e-posta, ad, token).</summary>
     public string? MemberEmail { get; set; }
 
     public string? MemberName { get; set; }
     public string? MemberToken { get; set; }
 
-    /// <summary>AÃ§Ä±lÄ±ÅŸta otomatik baÅŸlat.</summary>
+    /// <summary>Açılışta otomatik başlat.</summary>
     public bool AutoStart { get; set; }
 
-    /// <summary>Kodlayan uÃ§taki H.264 varsayÄ±lan kalite seviyesi.</summary>
+    /// <summary>Kodlayan uçtaki H.264 varsayılan kalite seviyesi.</summary>
     public int DefaultQualityLevel { get; set; }
 
     /// <summary>Donanım H.264 kodlamayı kapat.</summary>
@@ -171,7 +171,7 @@ public sealed class YerelAyar
         PermVerifierB64 = SrpParams.ToBase64(verifier);
     }
 
-    /// <summary>Girilen ÅŸifre, dÃ¶nemli veya sabit parolaya eÅŸleÅŸiyor mu.</summary>
+    /// <summary>Girilen şifre, dönemli veya sabit parolaya eşleşiyor mu.</summary>
     public bool SifreDogru(string? girilen)
     {
         // The lengths are checked first because FixedTimeEquals returns false on a length
@@ -192,13 +192,13 @@ public sealed class YerelAyar
     }
 
     /// <summary>
-    /// Son baÄŸlanÄ±lan cihaz listesi (yerel).
-    /// En gÃ¼ncel ilk; yinelenenleri baÅŸa taÅŸÄ±r; sabit Ã¼st sÄ±nÄ±r (12).
+    /// Son bağlanılan cihaz listesi (yerel).
+    /// En güncel ilk; yinelenenleri başa taşır; sabit üst sınır (12).
     /// </summary>
     public List<string> RecentDeviceIds { get; set; } = new();
 
     /// <summary>
-    /// Cihaz ID â†’ kalÄ±cÄ± takma ad.
+    /// Cihaz ID → kalıcı takma ad.
     /// </summary>
     public Dictionary<string, string> RecentDeviceLabels { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
@@ -208,7 +208,7 @@ public sealed class YerelAyar
     /// <summary>Açılışta dönemli PIN'i yenile.</summary>
     public bool RenewPinOnStartup { get; set; } = true;
 
-    /// <param name="label">Uzak bilgisayarÄ±n adÄ± (isteÄŸe baÄŸlÄ±).</param>
+    /// <param name="label">Uzak bilgisayarın adı (isteğe bağlı).</param>
     public void GecmisEkle(string deviceId, string? label = null)
     {
         // IDs are stored as digits only, so "123 456 789" and "123-456-789" become the same entry.
@@ -235,7 +235,7 @@ public sealed class YerelAyar
         Kaydet();
     }
 
-    /// <summary>Tek kayÄ±t sil (liste + takma ad).</summary>
+    /// <summary>Tek kayıt sil (liste + takma ad).</summary>
     public void GecmisCikar(string deviceId)
     {
         var temiz = new string((deviceId ?? "").Where(char.IsDigit).ToArray());
@@ -253,7 +253,7 @@ public sealed class YerelAyar
         Kaydet();
     }
 
-    /// <summary>Takma ad (yerel) â€” listede gÃ¶sterim iÃ§in; yoksa <c>null</c>.</summary>
+    /// <summary>Takma ad (yerel) — listede gösterim için; yoksa <c>null</c>.</summary>
     public string? GecmisEtiketGetir(string? deviceId)
     {
         var temiz = new string((deviceId ?? "").Where(char.IsDigit).ToArray());
@@ -281,12 +281,12 @@ public sealed class YerelAyar
         File.WriteAllText(Yol, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    /// <summary>GiriÅŸten gelen e-posta, ad ve token'Ä± kalÄ±cÄ±laÅŸtÄ±r.</summary>
+    /// <summary>Girişten gelen e-posta, ad ve token'ı kalıcılaştır.</summary>
     public void UyeYaz(string email, string ad, string token)
     {
         MemberEmail = email; MemberName = ad; MemberToken = token; Kaydet();
     }
-    /// <summary>Ã‡Ä±kÄ±ÅŸta Ã¼yelik bilgisi sil.</summary>
+    /// <summary>Çıkışta üyelik bilgisi sil.</summary>
     public void UyeSil()
     {
         MemberEmail = MemberName = MemberToken = null; Kaydet();
