@@ -407,7 +407,7 @@ public sealed class MembershipClient
     /// <summary>Başka bir hesabın paylaştığı grup ve içindeki cihazlar.</summary>
     public sealed record SharedGroupInfo(string Id, string Name, List<SharedDeviceInfo> Items);
 
-    /// <summary>Oturum açan hesaba doğrudan paylaşılmış gruplar + tekil cihazlar (Faz 6) — bkz. <see cref="GetMyGrantsAsync"/>.</summary>
+    /// <summary>Oturum açan hesaba doğrudan paylaşılmış gruplar + tekil cihazlar — bkz. <see cref="GetMyGrantsAsync"/>.</summary>
     public sealed record MyGrantsResult(List<SharedGroupInfo> Groups, List<SharedDeviceInfo> Devices);
 
     /// <summary>Hesabın paket durumunu üyelik sunucusundan sorgular.</summary>
@@ -439,7 +439,7 @@ public sealed class MembershipClient
         catch { return null; }   // ağ/geçici hata → null
     }
 
-    /// <summary>Oturum açan hesaba doğrudan paylaşılmış grupları + tekil cihazları sunucudan çeker (Faz 6).</summary>
+    /// <summary>Oturum açan hesaba doğrudan paylaşılmış grupları + tekil cihazları sunucudan çeker.</summary>
     public async Task<MyGrantsResult?> GetMyGrantsAsync(string token)
     {
         try
@@ -497,7 +497,7 @@ public sealed class MembershipClient
         catch { return false; }
     }
 
-    // --- Faz 5a: alt kullanıcı yönetimi ---
+    // --- Alt kullanıcı yönetimi ---
     // Yazma uçları "{ ok, error? }" (+ oluşturulan şifre) döner — ortak yardımcıyla işlenir.
 
     /// <summary>Alt kullanıcı bilgisi (`GET /api/subusers` listesi; şifre/hash dönmez).</summary>
