@@ -2067,8 +2067,8 @@ public partial class MainWindow : Window
             var resultDeviceId = !string.IsNullOrEmpty(r.TargetDeviceId) ? r.TargetDeviceId : _client?.LastConnectDeviceId;
             var otoWin = _remotes.FirstOrDefault(w => w.IsAwaitingReconnect && AyniCihazKimligi(w.DeviceId, resultDeviceId));
             // Sonuç kullanıcının bekleyen isteğine aitse bekleyen pencere onu almaz.
-            bool kullaniciStratejisinde = _userConnectPending && (string.IsNullOrEmpty(resultDeviceId) || AyniCihazKimligi(_pendingDeviceId, resultDeviceId));
-            if (otoWin is not null && !kullaniciStratejisinde)
+            bool kullaniciIstegineAit = _userConnectPending && (string.IsNullOrEmpty(resultDeviceId) || AyniCihazKimligi(_pendingDeviceId, resultDeviceId));
+            if (otoWin is not null && !kullaniciIstegineAit)
             {
                 if (r.Ok && Guid.TryParse(r.SessionId, out var yeniOto)) otoWin.Rebind(yeniOto);
                 // 429 rate-limit otomatik geri bağlanmaya da uygulanır
@@ -2083,7 +2083,7 @@ public partial class MainWindow : Window
                 else otoWin.OnReconnectFailed();
                 return;
             }
-            if (!kullaniciStratejisinde)
+            if (!kullaniciIstegineAit)
             {
                 // Kullanıcı isteği olmayan başarılı sonuç: pencere açılmaz, oturum kapatılır.
                 if (r.Ok && Guid.TryParse(r.SessionId, out var sapmaBaglantiId))
