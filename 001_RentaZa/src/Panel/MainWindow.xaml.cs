@@ -1987,10 +1987,10 @@ public partial class MainWindow : Window
             await SaveGroupsAsync();
 
             var pw = cred.NewPassword ?? App.Config.GetSavedConnPassword(yeniId) ?? "";
-            var yeniPencere = _remotes.FirstOrDefault(w => string.Equals(w.DeviceId, eskiId, StringComparison.OrdinalIgnoreCase) || string.Equals(w.DeviceId, yeniId, StringComparison.OrdinalIgnoreCase));
-            if (yeniPencere is not null)
+            var acikPencere = _remotes.FirstOrDefault(w => string.Equals(w.DeviceId, eskiId, StringComparison.OrdinalIgnoreCase) || string.Equals(w.DeviceId, yeniId, StringComparison.OrdinalIgnoreCase));
+            if (acikPencere is not null)
             {
-                yeniPencere.YenidenHedefle(yeniId, pw, c.Label);
+                acikPencere.YenidenHedefle(yeniId, pw, c.Label);
             }
             else
             {
