@@ -485,7 +485,7 @@ public partial class AnaPencere : Window
         if (_motor != null) _ = _motor.DisposeAsync().AsTask();
     }
 
-    // ================ İkinci kısım: bağlanma, cihaz ağacı, lisans ================
+    // ================ Bağlanma, cihaz ağacı, lisans ================
 
     /// <summary>Bağlanma isteği: sonucu gelene kadar tutulur (elle = kimlik kutusundan).</summary>
     private sealed record BekleyenBaglanti(string Id, string Ad, string Sifre, bool Elle, bool Srp);

@@ -5,11 +5,11 @@ using Avalonia.Media;
 
 namespace RentaZa.Mac;
 
-// [v8.2.1 PAKET 3C] Gruba Ekle sonucu: hem grup adı hem de SERBEST ETİKET alınır.
+// Gruba Ekle sonucu: hem grup adı hem de SERBEST ETİKET alınır.
 public sealed record GrubaEkleSonuc(string GrupAdi, string Etiket);
 
 /// <summary>
-/// [v8.2.1 PAKET 3C] "Bilgisayarı Gruba Ekle" penceresi — monospace kimlik,
+/// "Bilgisayarı Gruba Ekle" penceresi — monospace kimlik,
 /// grup arama+seçme ve serbest etiket; ikisi ayrı döner.
 /// </summary>
 public sealed class GrubaEklePencere : Window

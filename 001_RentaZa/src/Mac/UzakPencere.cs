@@ -45,9 +45,9 @@ public partial class UzakPencere : Window
         public required Guid Sid; public required string Ad;
         // Bağlanılan cihazın (DeviceId) kendi kalıcı kimliği.
         public string? DeviceId;
-        public string SonSifre = ""; // v32.0: oturum kaydı için
-        public bool SrpDestekli; // v32.0: bu sekme SRP parola verebilir mi
-        public bool DusukCozunurlukKurtarildi; // v32.1: otomatik 2560x1440 -> 1920x1080 denemesi yapıldı mı
+        public string SonSifre = ""; // oturum kaydı için
+        public bool SrpDestekli; // bu sekme SRP parola verebilir mi
+        public bool DusukCozunurlukKurtarildi; // otomatik 2560x1440 -> 1920x1080 denemesi yapıldı mı
         public bool YenidenBaglaniyor; // UI çakışma koruması
         public long YenidenBaglanmaSonTick; // UI çakışma debounce
         public long SonOtoBaglanmaDenemeTick;
@@ -56,10 +56,10 @@ public partial class UzakPencere : Window
         /// Wb stays null until an image arrives, and the size defaults to 1920x1080.
         /// </summary>
         public WriteableBitmap? Wb; public int Rw = 1920, Rh = 1080;
-        public int AktifMonitor; // v32.1: 255 = tüm ekranlar
+        public int AktifMonitor; // 255 = tüm ekranlar
         public List<MonitorInfo> Monitorler = new();
         public bool Karart; // ekran karartma (privacy screen)
-        public bool GirisDondur; // v15.0: ajan klavye/fareyi bloklar
+        public bool GirisDondur; // ajan klavye/fareyi bloklar
         public bool YalnizIzle; // yalnız izleme
         public int KaliteSeviyesi;
         public double Zoom = 1.0; public double PanX, PanY;
@@ -67,16 +67,16 @@ public partial class UzakPencere : Window
         public string? DenemeMetin;
 
         public long SonNefesTick; public long SonDeneTick;
-        // v28.5: hat akış ölçüsü (saniyelik delta).
+        // Hat akış ölçüsü (saniyelik delta).
         public long SonOlcumTick;
         public long SonOlcumBayt;
         public int SonOlcumKare;
         public double AnlikBaytSn;
         public int AnlikFps;
-        public long ToplamAlinanBayt; // v28.6: oturum boyu toplam alınan bayt
-        public int AnlikRttMs = -1;   // v32.0: hub gidiş-dönüş RTT (-1 = ölçülmedi)
+        public long ToplamAlinanBayt; // oturum boyu toplam alınan bayt
+        public int AnlikRttMs = -1;   // hub gidiş-dönüş RTT (-1 = ölçülmedi)
         public bool KarakterGirisi;
-        public bool CozunurlukDegistirme;               // v32.0: çözünürlük değiştirme (CAP_RES_CHANGE) — varsayılan yok
+        public bool CozunurlukDegistirme;               // çözünürlük değiştirme (CAP_RES_CHANGE) — varsayılan yok
         public string VarsayilanKullanici = "";
         public string GirilenKullanici = "";
         public string? UzakPlatform;
