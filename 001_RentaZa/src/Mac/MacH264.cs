@@ -213,7 +213,7 @@ public static unsafe class MacH264
         /// Bir kareyi kodlar ve çıktıyı eşzamanlı alır (VTCompressionSessionCompleteFrames).
         /// Kodlayıcı kareyi düşürdüyse null: çağıran bu kareyi JPEG gönderir.
         /// </summary>
-        public (byte[]? y264, bool key)? Encode(byte[] bgra, int stride, bool keyIste)
+        public (byte[]? h264, bool key)? Encode(byte[] bgra, int stride, bool keyIste)
         {
             nint piksel = 0, ozellik = 0;
             _cikti = null;

@@ -131,11 +131,11 @@ public sealed class MacYakalama : IDisposable
                 _enc = new MacH264.Kodlayici(_w, _h);
             }
 
-            (byte[]? y264, bool key)? r = _enc.Encode(bgra, stride, tamKare || keyIste);
+            (byte[]? h264, bool key)? r = _enc.Encode(bgra, stride, tamKare || keyIste);
             // A null or empty encoder output falls through to JPEG tiles for this frame and keeps
             // the encoder.
-            if (r != null && r.Value.y264 != null && r.Value.y264.Length > 0)
-                return new RentaZa.Client.MacVideo(true, r.Value.key, _enc.W, _enc.H, r.Value.y264, null);
+            if (r != null && r.Value.h264 != null && r.Value.h264.Length > 0)
+                return new RentaZa.Client.MacVideo(true, r.Value.key, _enc.W, _enc.H, r.Value.h264, null);
         } catch {
             // An encoder exception discards the encoder so the next H.264 frame builds a new one.
             // This frame is still sent as JPEG.
