@@ -29,13 +29,13 @@ internal static class Program
             // Expected form: --apply-update <path> <pid> [--expect <code>]. Scanning stops before
             // the last argument, so a trailing --expect with no value is ignored, and the last
             // complete --expect wins.
-            string? ExpectedCode = null;
+            string? expectedCode = null;
             for (int i = 3; i < args.Length - 1; i++)
                 if (string.Equals(args[i], "--expect", StringComparison.OrdinalIgnoreCase))
-                    ExpectedCode = args[i + 1];
+                    expectedCode = args[i + 1];
             // A pid that cannot be parsed is passed as 0.
             _ = int.TryParse(args[2], out int pid);
-            MacGuncelleme.Uygula(args[1], pid, ExpectedCode);
+            MacGuncelleme.Uygula(args[1], pid, expectedCode);
             return 0;
         }
 
