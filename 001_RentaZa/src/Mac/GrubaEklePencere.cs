@@ -87,7 +87,7 @@ public sealed class GrubaEklePencere : Window
         grupPanel.Children.Add(new TextBlock { Text = gruplar.Count > 0 ? "Grup Seçin veya Yeni Grup Adı Yazın" : "Grup Adı", Foreground = FircaSoluk, FontSize = 12, FontWeight = Avalonia.Media.FontWeight.SemiBold });
         if (gruplar.Count > 0)
         {
-            var etiketPanel = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+            var cipPanel = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
             // Only the first ten groups become chips. Any other group has to be typed by hand.
             foreach (var grupAd in gruplar.Take(10))
             {
@@ -100,18 +100,18 @@ public sealed class GrubaEklePencere : Window
                 // Each chip captures its own grupAd, since a foreach variable is fresh on every
                 // pass. A click replaces whatever is typed in the group box.
                 chip.Click += (_, _) => _txtGrup.Text = grupAd;
-                etiketPanel.Children.Add(chip);
+                cipPanel.Children.Add(chip);
             }
-            grupPanel.Children.Add(etiketPanel);
+            grupPanel.Children.Add(cipPanel);
         }
         grupPanel.Children.Add(_txtGrup);
         kok.Children.Add(grupPanel);
 
         // Serbest etiket.
-        var etiketPanel2 = new StackPanel { Spacing = 6 };
-        etiketPanel2.Children.Add(new TextBlock { Text = "Görünen Ad (Etiket)", Foreground = FircaSoluk, FontSize = 12, FontWeight = Avalonia.Media.FontWeight.SemiBold });
-        etiketPanel2.Children.Add(_txtEtiket);
-        kok.Children.Add(etiketPanel2);
+        var etiketPanel = new StackPanel { Spacing = 6 };
+        etiketPanel.Children.Add(new TextBlock { Text = "Görünen Ad (Etiket)", Foreground = FircaSoluk, FontSize = 12, FontWeight = Avalonia.Media.FontWeight.SemiBold });
+        etiketPanel.Children.Add(_txtEtiket);
+        kok.Children.Add(etiketPanel);
 
         kok.Children.Add(_lblUyari);
 
