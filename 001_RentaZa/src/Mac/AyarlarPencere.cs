@@ -255,8 +255,8 @@ public sealed class AyarlarPencere : Window
         servisDurumRow.Children.Add(_dotServis);
         servisDurumRow.Children.Add(_lblServisDurum);
 
-        var lblSifreGit = IkincilDugme("🔑 Sabit Şifre Belirle →");
-        lblSifreGit.Click += (_, _) => SekmeSec(1);
+        var sifreGitBtn = IkincilDugme("🔑 Sabit Şifre Belirle →");
+        sifreGitBtn.Click += (_, _) => SekmeSec(1);
 
         var servisButonlar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
         _btnServisKur = MaviDugme("⚙ Servis Olarak Kur ve Başlat");
@@ -279,7 +279,7 @@ public sealed class AyarlarPencere : Window
         };
         servisButonlar.Children.Add(_btnServisKur);
         servisButonlar.Children.Add(_btnServisKaldir);
-        servisButonlar.Children.Add(lblSifreGit);
+        servisButonlar.Children.Add(sifreGitBtn);
         sayfaServis.Children.Add(KartOlustur(BolumBaslik("Arka Plan Servis Durumu (launchd)"), servisDurumRow, _lblServisSabitIpucu, servisButonlar, _lblServisSonuc));
 
         // Permission status is read only on macOS. On other systems the label shows an explanatory
