@@ -494,10 +494,9 @@ namespace RentaZa.Mac
             foreach (var metin in new[] { "Tamam", "Bir dakika", "Kontrol edin", "Teşekkürler" })
             {
                 // Each button keeps its own text for its click handler.
-                string metinKopya = metin;
                 var dugme = new Button
                 {
-                    Content = metinKopya,
+                    Content = metin,
                     Background = CipZeminFirca,
                     Foreground = SolukFirca,
                     BorderBrush = KenarFirca,
@@ -508,7 +507,7 @@ namespace RentaZa.Mac
                     FontSize = 11,
                     Cursor = new Cursor(StandardCursorType.Hand),
                 };
-                dugme.Click += (_, _) => MesajGonder(metinKopya);
+                dugme.Click += (_, _) => MesajGonder(metin);
                 hizliYanit.Children.Add(dugme);
             }
 
@@ -713,7 +712,6 @@ namespace RentaZa.Mac
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
             ToolTip.SetTip(kopyala, "Mesajı Kopyala");
-            string kopyaMetin = metin;
             kopyala.Click += async (_, _) =>
             {
                 try
@@ -722,7 +720,7 @@ namespace RentaZa.Mac
                     // is null and nothing is copied.
                     if (_sohbetPencere?.Clipboard != null)
                     {
-                        await _sohbetPencere.Clipboard.SetTextAsync(kopyaMetin);
+                        await _sohbetPencere.Clipboard.SetTextAsync(metin);
                     }
                 }
                 catch
@@ -960,12 +958,12 @@ namespace RentaZa.Mac
             {
                 // A count of 0 or 1 shows "Uzaktan Bağlı". With 3 sessions and names "A, B" the
                 // label reads "3 Uzak Bağlantı · A, B".
-                string baskaKullanici = _oturumSayisi <= 1
+                string baglantiMetni = _oturumSayisi <= 1
                     ? "Uzaktan Bağlı"
                     : $"{_oturumSayisi} Uzak Bağlantı";
                 _lblDurum.Text = string.IsNullOrWhiteSpace(_isimler)
-                    ? baskaKullanici
-                    : baskaKullanici + " · " + _isimler;
+                    ? baglantiMetni
+                    : baglantiMetni + " · " + _isimler;
             }
 
             if (_lblDarSayi != null)
