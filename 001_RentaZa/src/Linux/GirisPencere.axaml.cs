@@ -53,30 +53,30 @@ public partial class GirisPencere : Window
             }
             if (txtKod.IsVisible && !string.IsNullOrEmpty(_bekleyenToken))
             {
-                var (ok3, err3) = await App.Uye.VerifyEmailAsync(_bekleyenToken!, txtKod.Text?.Trim() ?? "");
-                if (!ok3) { lblHata.Text = err3 ?? "Kod hatalı."; return; }
+                var (ok, hata) = await App.Uye.VerifyEmailAsync(_bekleyenToken!, txtKod.Text?.Trim() ?? "");
+                if (!ok) { lblHata.Text = hata ?? "Kod hatalı."; return; }
                 // If the profile fetch fails, the main window still opens with the typed e-mail
                 // and the token, but nothing is stored.
-                var (me, ok4) = await App.Uye.MeAsync(_bekleyenToken!);
-                if (ok4 && me.Ok) KaydetAc(me);
+                var (me, meOk) = await App.Uye.MeAsync(_bekleyenToken!);
+                if (meOk && me.Ok) KaydetAc(me);
                 else AcAna(txtEmail.Text, null, _bekleyenToken);
                 return;
             }
 
-            AuthResponse r2 = _kayit
+            AuthResponse yanit = _kayit
                 ? await App.Uye.RegisterAsync(new() { Email = txtEmail.Text?.Trim() ?? "", Ad = txtAd.Text?.Trim() ?? "", Soyad = txtSoyad.Text?.Trim() ?? "", Password = txtSifre.Text ?? "" })
                 : await App.Uye.LoginAsync(new() { Email = txtEmail.Text?.Trim() ?? "", Password = txtSifre.Text ?? "" });
 
             // Checked before Ok, so a two-factor challenge shows the code box whether or not the
             // response reports success.
-            if (r2.RequiresTwoFactor && !string.IsNullOrEmpty(r2.Challenge))
-            { _challenge = r2.Challenge; txtKod.IsVisible = true; lblHata.Text = "İki adımlı doğrulama kodunu girin."; return; }
-            if (!r2.Ok) { lblHata.Text = r2.Error ?? "Giriş başarısız."; return; }
+            if (yanit.RequiresTwoFactor && !string.IsNullOrEmpty(yanit.Challenge))
+            { _challenge = yanit.Challenge; txtKod.IsVisible = true; lblHata.Text = "İki adımlı doğrulama kodunu girin."; return; }
+            if (!yanit.Ok) { lblHata.Text = yanit.Error ?? "Giriş başarısız."; return; }
             // An unverified account's token is held in memory only, not saved, until the e-mail
             // code is confirmed.
-            if (!r2.EmailVerified && !string.IsNullOrEmpty(r2.Token))
-            { _bekleyenToken = r2.Token; txtKod.IsVisible = true; lblHata.Text = "E-postadaki 6 haneli kodu girin."; return; }
-            KaydetAc(r2);
+            if (!yanit.EmailVerified && !string.IsNullOrEmpty(yanit.Token))
+            { _bekleyenToken = yanit.Token; txtKod.IsVisible = true; lblHata.Text = "E-postadaki 6 haneli kodu girin."; return; }
+            KaydetAc(yanit);
         }
         catch (Exception ex) { lblHata.Text = ex.Message; }
         finally { btnGiris.IsEnabled = true; }
