@@ -277,14 +277,13 @@ public sealed class LinuxYakalama : IDisposable
             int sy = Math.Clamp(m.Y, 0, Math.Max(0, rootH - 1));
             int sw = Math.Clamp(m.Width, 1, Math.Max(1, rootW - sx));
             int sh = Math.Clamp(m.Height, 1, Math.Max(1, rootH - sy));
-            int ox = sx, oy = sy, ow = sw, oh = sh;
-            var one = _aktifSinirlar;
-            if (ox != one.X || oy != one.Y || ow != one.W || oh != one.H) degisti = true;
+            var eskiSinirlar = _aktifSinirlar;
+            if (sx != eskiSinirlar.X || sy != eskiSinirlar.Y || sw != eskiSinirlar.W || sh != eskiSinirlar.H) degisti = true;
             // Tek anlık görüntüde eski geometri ve yeni boyut karışmasın:
             // XGetImage daima (_aktifSinirlar) aralığını okur; _width/_height güvenli anlık kopya.
-            _aktifSinirlar = (ox, oy, ow, oh);
-            Volatile.Write(ref _width, ow);
-            Volatile.Write(ref _height, oh);
+            _aktifSinirlar = (sx, sy, sw, sh);
+            Volatile.Write(ref _width, sw);
+            Volatile.Write(ref _height, sh);
             // Bounds and size are always written. The list and index change only when something
             // differs.
             if (degisti) { _monitors = yeni; Volatile.Write(ref _aktifIndex, hedef); }
@@ -318,10 +317,10 @@ public sealed class LinuxYakalama : IDisposable
                 // A layout change forces a full frame, because old tiles no longer match.
                 if (MonitorDuzeniniDenetle(zorla, _rootW, _rootH)) tamKare = true;
                 var sinir = AktifSinirlar;
-                int ox = sinir.X, oy = sinir.Y, gw2 = sinir.W, gh2 = sinir.H;
-                w = gw2;
-                h = gh2;
-                nint img = XGetImage(_display, _root, ox, oy, (uint)gw2, (uint)gh2, AllPlanes, ZPixmap);
+                int ox = sinir.X, oy = sinir.Y;
+                w = sinir.W;
+                h = sinir.H;
+                nint img = XGetImage(_display, _root, ox, oy, (uint)w, (uint)h, AllPlanes, ZPixmap);
                 if (img != nint.Zero)
                 {
                     var xi = Marshal.PtrToStructure<XImage>(img);
