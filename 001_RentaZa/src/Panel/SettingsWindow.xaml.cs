@@ -174,14 +174,14 @@ public partial class SettingsWindow : Window
         var token = App.MemberToken;
         if (string.IsNullOrEmpty(token)) return;
 
-        var (onizOk, ad, lopAdet, ustAdet, _, altUye) = await _membershipApi.HesapSilmeOnizlemeAsync(token);
+        var (onizOk, eposta, altKullaniciAdet, cihazAdet, _, ikiAdimli) = await _membershipApi.HesapSilmeOnizlemeAsync(token);
         if (!onizOk)
         {
             Bildirim.Hata(this, Loc.T("Err_ServerUnreachable"), 5200);
             return;
         }
 
-        var sonuc = Prompt.AskDeleteAccount(this, ad, lopAdet, ustAdet, altUye);
+        var sonuc = Prompt.AskDeleteAccount(this, eposta, altKullaniciAdet, cihazAdet, ikiAdimli);
         if (sonuc is null) return;
 
         // Disabled while the request is pending to prevent a second delete from a double click.
