@@ -32,7 +32,7 @@ public static class KaldirmaServisi
             using var k = Registry.CurrentUser.CreateSubKey(KayitYolu);
             if (k == null) return;
             k.SetValue("DisplayName", "RentaZa");
-            k.SetValue("DisplayVersion", "1.19.89");
+            k.SetValue("DisplayVersion", RentaZa.Agent.AppBuild.Version);
             k.SetValue("Publisher", "TaldaVo Bilişim");
             k.SetValue("DisplayIcon", AnaExe + ",0");
             k.SetValue("InstallLocation", KurulumKlasoru);

@@ -44,7 +44,7 @@ public partial class SettingsWindow : Window
         };
         RefreshPermanentPwUi();
         RefreshUnattendedStatus();
-        lblAboutVersion.Text = "RentaZa 1.19.89";
+        lblAboutVersion.Text = "RentaZa " + AppBuild.Version;
 
         foreach (var name in Loc.Names)
             cmbLang.Items.Add(name);
