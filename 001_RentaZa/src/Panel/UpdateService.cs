@@ -791,8 +791,8 @@ public static class UpdateService
     {
         try
         {
-            var localRoot = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            var dir = Path.Combine(Path.Combine(localRoot, "OTORITE"), "exec");
+            var commonRoot = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            var dir = Path.Combine(Path.Combine(commonRoot, "OTORITE"), "exec");
             var alive = Path.Combine(dir, "agent.alive");
             if (!File.Exists(alive)) return false;                       // kapı yok → yok say
             // The gate counts as active only if agent.alive was written within the last 30 s.
