@@ -1062,12 +1062,12 @@ public partial class FileTransferWindow : Window
             pnlTransferBar.Visibility = Visibility.Collapsed;
             return;
         }
-        var position = _tumAktarimlar.Count;
+        var total = _tumAktarimlar.Count;
         var done = _tumAktarimlar.Count(r => !r.Suruyor);
         // A running row shows its position as finished + 1, capped at the batch size. A finished
         // row shows the batch size. With 5 rows and 2 done, a running row shows "3 / 5".
-        var sira = secili.Suruyor ? Math.Min(position, done + 1) : position;
-        secili.SiraMetni = position > 1 ? $"{sira} / {position}" : "";
+        var sira = secili.Suruyor ? Math.Min(total, done + 1) : total;
+        secili.SiraMetni = total > 1 ? $"{sira} / {total}" : "";
 
         pnlTransferBar.Visibility = Visibility.Visible;
         // Satır değişmediyse koleksiyona dokunulmaz.
