@@ -87,7 +87,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         FlowDirection = Loc.Flow;
-        lblVersion.Text = "RentaZa v1.19.89";
+        lblVersion.Text = "RentaZa v" + AppBuild.Version;
         lstGroups.ItemsSource = _groups;
         lstMyDevices.ItemsSource = _myDevices;
         lstRecentConnections.ItemsSource = _recentConnections;
