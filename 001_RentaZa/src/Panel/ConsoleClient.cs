@@ -299,7 +299,7 @@ public sealed class ConsoleClient : IAsyncDisposable
             if (!_inflightYenidenBaglanma
                 && string.Equals(NormCihazId(_inflightConnectDevice), NormCihazId(deviceId), StringComparison.OrdinalIgnoreCase))
             {
-                int kalan = (int)Math.Ceiling((LanTcpGeriCekilmeTabanMs - (simdi - _inflightConnectTick)) / 1000.0);
+                int kalan = (int)Math.Ceiling((ConnectInflightMs - (simdi - _inflightConnectTick)) / 1000.0);
                 RemoteWindow.GpuLog($"[connect] {deviceId} için cevap bekleyen istek var ({(simdi - _inflightConnectTick) / 1000} sn) — mükerrer istek atlandı");
                 throw new InvalidOperationException(Loc.T("Msg_ConnectPending", kalan));
             }
