@@ -804,7 +804,7 @@ public sealed class ConsoleClient : IAsyncDisposable
 
     private long _kolcTick;
     private int _kolcSayi;
-    private double _kolcCozMs, _kolcCizMs, _kolcOnayMs, _kolcEnBuyukToplam;
+    private double _kolcOnayMs, _kolcCozMs, _kolcCizMs, _kolcEnBuyukToplam;
     /// <summary>
     /// Accumulates per-frame timings and logs averages once per window of at least 1 s, then
     /// resets. The first call only starts the window. Example: 30 frames totalling 90 ms average
@@ -814,20 +814,20 @@ public sealed class ConsoleClient : IAsyncDisposable
     {
         double Ms(long a, long b) => (b - a) * 1000.0 / Stopwatch.Frequency;
         _kolcSayi++;
-        _kolcCozMs += Ms(t0, t1);
-        _kolcCizMs += Ms(t1, t2);
-        _kolcOnayMs += Ms(t2, t3);
+        _kolcOnayMs += Ms(t0, t1);
+        _kolcCozMs += Ms(t1, t2);
+        _kolcCizMs += Ms(t2, t3);
         var toplam = Ms(t0, t3);
         if (toplam > _kolcEnBuyukToplam) _kolcEnBuyukToplam = toplam;
         var simdi = Environment.TickCount64;
         if (_kolcTick == 0) { _kolcTick = simdi; return; }
         if (simdi - _kolcTick < 1000) return;
-        RemoteWindow.GpuLog($"[kare] {_kolcSayi}/sn  onay={_kolcCozMs / _kolcSayi:0.0}ms  çöz={_kolcCizMs / _kolcSayi:0.0}ms  " +
-            $"çiz={_kolcOnayMs / _kolcSayi:0.0}ms  toplam={(_kolcCozMs + _kolcCizMs + _kolcOnayMs) / _kolcSayi:0.0}ms  " +
+        RemoteWindow.GpuLog($"[kare] {_kolcSayi}/sn  onay={_kolcOnayMs / _kolcSayi:0.0}ms  çöz={_kolcCozMs / _kolcSayi:0.0}ms  " +
+            $"çiz={_kolcCizMs / _kolcSayi:0.0}ms  toplam={(_kolcOnayMs + _kolcCozMs + _kolcCizMs) / _kolcSayi:0.0}ms  " +
             $"enBüyük={_kolcEnBuyukToplam:0}ms");
         _kolcTick = simdi;
         _kolcSayi = 0;
-        _kolcCozMs = _kolcCizMs = _kolcOnayMs = 0;
+        _kolcOnayMs = _kolcCozMs = _kolcCizMs = 0;
         _kolcEnBuyukToplam = 0;
     }
 
