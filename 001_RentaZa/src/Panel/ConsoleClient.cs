@@ -1922,13 +1922,13 @@ public sealed class ConsoleClient : IAsyncDisposable
     public void VideoAkisiniUyandir(Guid sid)
     {
         if (!_rs.TryGetValue(sid, out var s) || !s.Crypto.Ready) return;
-        var fareDt = Codec.EncodePeer(PeerType.FrameAck, new EmptyMessage());
+        var ackDt = Codec.EncodePeer(PeerType.FrameAck, new EmptyMessage());
         var keyDt = Codec.EncodePeer(PeerType.VideoNeedKeyFrame, new EmptyMessage());
-        SendSecureInput(sid, fareDt);
+        SendSecureInput(sid, ackDt);
         SendSecureInput(sid, keyDt);
         if (SunucuAcik && s.Direct is UdpKanal)
         {
-            _ = SendSecureRelay(sid, fareDt);
+            _ = SendSecureRelay(sid, ackDt);
             _ = SendSecureRelay(sid, keyDt);
             return;
         }
