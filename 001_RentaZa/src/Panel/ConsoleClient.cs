@@ -2480,7 +2480,7 @@ public sealed class ConsoleClient : IAsyncDisposable
             KayipVideoBagla(sid, s, kanal);             
             if (s.Crypto.Ready) await kanal.SendGirdiPeerAsync(sid, s.Crypto.WrapPeer(
                 Codec.EncodePeer(PeerType.FrameAck, new EmptyMessage())));
-            RemoteWindow.GpuLog($"[girdi-udp] LAN {host}:{47991}");
+            RemoteWindow.GpuLog($"[girdi-udp] LAN {host}:47991");
         }
         catch (Exception ex) { RemoteWindow.GpuLog("[girdi-udp] açılamadı: " + ex.Message.Split('\n')[0]); }
     }
