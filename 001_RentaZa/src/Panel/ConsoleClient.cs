@@ -245,7 +245,7 @@ public sealed class ConsoleClient : IAsyncDisposable
         ct.Register(() => { try { t.Dispose(); } catch { } });
     }
 
-    [Obsolete("Geri alÄ±ndÄ±: siyah ekran gerilemesi. Kullanmadan Ã¶nce gerÃ§ek testle doÄŸrula.")]
+    [Obsolete("Geri alındı: siyah ekran gerilemesi. Kullanmadan önce gerçek testle doğrula.")]
     public async Task ReconnectAsync(string serverUrl, string displayName,
         bool allowInsecureTls = false, string myDeviceId = "", string? memberToken = null,
         string? licenseDeviceId = null, CancellationToken ct = default)
@@ -1132,7 +1132,7 @@ public sealed class ConsoleClient : IAsyncDisposable
                 catch (Exception exIc)
                 {
                     if (SurumUyusmazligiMi(exIc)) { BozukKurulumBirKezBildir(exIc); continue; }
-                    Panel.RemoteWindow.GpuLog("[konsol] Sunucu mesajÄ± iÅŸlenemedi (atlandÄ±): " + exIc.GetType().Name + ": " + exIc.Message);
+                    Panel.RemoteWindow.GpuLog("[konsol] Sunucu mesajı işlenemedi (atlandı): " + exIc.GetType().Name + ": " + exIc.Message);
                 }
             }
         }
@@ -1160,7 +1160,7 @@ public sealed class ConsoleClient : IAsyncDisposable
             if (!_rs.TryGetValue(frame.SessionId, out var s))
             {
                 UyariKisitli(ref _sonBilinmeyenOturumTick,
-                    $"[peer] bilinmeyen oturum {frame.SessionId} â†’ Ã§erÃ§eve atÄ±ldÄ± (tip={peerType})");
+                    $"[peer] bilinmeyen oturum {frame.SessionId} → çerçeve atıldı (tip={peerType})");
                 return;
             }
             if (peerType == PeerType.KeyExchange)
@@ -1181,7 +1181,7 @@ public sealed class ConsoleClient : IAsyncDisposable
             else if (peerType == PeerType.EncryptedPeer)
             {
                 var inner = s.Crypto.UnwrapPeer(frame.Payload);
-                if (inner is null) { UyariKisitli(ref _sonCozulemediTick, $"[peer] Ã§erÃ§eve Ã‡Ã–ZÃœLEMEDÄ° (anahtar hazÄ±r={s.Crypto.Ready}) oturum={frame.SessionId}"); return; }
+                if (inner is null) { UyariKisitli(ref _sonCozulemediTick, $"[peer] çerçeve ÇÖZÜLEMEDİ (anahtar hazır={s.Crypto.Ready}) oturum={frame.SessionId}"); return; }
                 HandleInnerPeer(frame.SessionId, inner);
             }
             return;
