@@ -277,7 +277,7 @@ public sealed class UdpKanal : IRentaZaTransport
     private void OnayIsle(ReadOnlySpan<byte> govde)
     {
         uint kumulatif = BinaryPrimitives.ReadUInt32LittleEndian(govde);
-        int n = Math.Min((int)govde[4], (govde.Length - 5) / 8);
+        int n = Math.Min(govde[4], (govde.Length - 5) / 8);
         var araliklar = new (uint Bas, uint Son)[n];
         for (int i = 0; i < n; i++)
             araliklar[i] = (BinaryPrimitives.ReadUInt32LittleEndian(govde[(5 + i * 8)..]),
