@@ -402,7 +402,7 @@ public sealed class MacYakalama : IDisposable
                 {
                     int rowBytes = Math.Min((int)provBpr, stride);
                     for (int y = 0; y < h; y++)
-                        Buffer.MemoryCopy(src + (nint)y * (nint)provBpr, dst + (long)y * stride, rowBytes, rowBytes);
+                        Buffer.MemoryCopy(src + y * (nint)provBpr, dst + (long)y * stride, rowBytes, rowBytes);
                 }
             }
             // Size fields change only after a full successful copy.
