@@ -346,7 +346,7 @@ public static class UpdateService
         if (!SurumUyusuyor(expectedVersion, out var sAciklama))
         {
             Log("APPLY İPTAL: " + sAciklama);
-            try { File.WriteAllText(ErrorNotePath, sAciklama + "\r\nAyrıntı: " + Path.Combine(Root, "update.log")); } catch { }
+            try { File.WriteAllText(ErrorNotePath, sAciklama + "\r\nAyrıntı: " + LogPath); } catch { }
             EskiKurulumuBaslat(installDir, false);                                  // mevcut sürüm geri açılır
             return;
         }
@@ -448,7 +448,7 @@ public static class UpdateService
                     ? "Bu bilgisayarda standart kullanıcı kısıtlaması açık olduğu için manuel kurulum yönetici iznine takıldı.\r\n" +
                       "Arka planda çalışan RentaZa servisi güncellemeyi şifre gerekmeden otomatik olarak tamamlayacaktır."
                     : $"Güncelleme uygulanamadı: {hata?.Message ?? "bilinmeyen hata"}\r\n" +
-                      $"Kurulum klasörü: {installDir}\r\nAyrıntı: {Path.Combine(Root, "update.log")}";
+                      $"Kurulum klasörü: {installDir}\r\nAyrıntı: {LogPath}";
                 File.WriteAllText(ErrorNotePath, neden);
             }
             catch { }
@@ -472,7 +472,7 @@ public static class UpdateService
                     if (svcVar) StopAgentService(installDir);
                     CopyDir(BackupDir, installDir);
                     if (svcVar) StartAgentService();
-                    try { File.WriteAllText(ErrorNotePath, $"Yeni sürüm ({RentaZa.Agent.AppBuild.Version}) açılışta hata verdi (çıkış kodu 0x{agent.ExitCode:X8}); önceki sürüme geri dönüldü.\r\nAyrıntı: {Path.Combine(Root, "update.log")}"); } catch { }
+                    try { File.WriteAllText(ErrorNotePath, $"Yeni sürüm ({RentaZa.Agent.AppBuild.Version}) açılışta hata verdi (çıkış kodu 0x{agent.ExitCode:X8}); önceki sürüme geri dönüldü.\r\nAyrıntı: {LogPath}"); } catch { }
                     // The console is reopened without --updated, since the old version is back.
                     EskiKurulumuBaslat(installDir, false);
                 }
