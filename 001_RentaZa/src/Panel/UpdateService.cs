@@ -307,8 +307,8 @@ public static class UpdateService
         if (!File.Exists(Path.Combine(kurDir, "RentaZaAgent.exe"))) return false;
         // sc qc prints the service's binary path. The handoff is allowed only if that output
         // contains this install folder, compared case-insensitively.
-        var yol = RunSc("qc RentaZaAgent", 3000);
-        return yol.Item1 == 0 && yol.Item2.Contains(kurDir, StringComparison.OrdinalIgnoreCase);
+        var qc = RunSc("qc RentaZaAgent", 3000);
+        return qc.Item1 == 0 && qc.Item2.Contains(kurDir, StringComparison.OrdinalIgnoreCase);
     }
 
     /// Stage'deki yeni sürümü uygulayıcı olarak başlatır; o da kurulumu stage'den günceller.
@@ -457,29 +457,29 @@ public static class UpdateService
         // The service is started again whether or not the apply worked.
         if (svcVar) StartAgentService();
         // A null result, when starting fails, skips the watchdog.
-        var agent = EskiKurulumuBaslat(installDir, basarili);
+        var konsol = EskiKurulumuBaslat(installDir, basarili);
         // Açılış-doğrulama gözcüsü: yeni sürüm 15 sn içinde hata koduyla çıkarsa yedekten geri al.
-        if (basarili && agent != null && yedekAlindi)
+        if (basarili && konsol != null && yedekAlindi)
         {
             try
             {
                 // WaitForExit returns false when the new console is still running after 15 s, and
                 // that counts as a good start. An exit with code 0 inside the window also counts;
                 // only a non-zero exit triggers the rollback.
-                if (agent.WaitForExit(15000) && agent.ExitCode != 0)
+                if (konsol.WaitForExit(15000) && konsol.ExitCode != 0)
                 {
-                    Log($"AÇILIŞ ÇÖKTÜ: yeni sürüm {agent.ExitCode} (0x{agent.ExitCode:X8}) ile çıktı → yedekten GERİ ALINIYOR.");
+                    Log($"AÇILIŞ ÇÖKTÜ: yeni sürüm {konsol.ExitCode} (0x{konsol.ExitCode:X8}) ile çıktı → yedekten GERİ ALINIYOR.");
                     if (svcVar) StopAgentService(installDir);
                     CopyDir(BackupDir, installDir);
                     if (svcVar) StartAgentService();
-                    try { File.WriteAllText(ErrorNotePath, $"Yeni sürüm ({RentaZa.Agent.AppBuild.Version}) açılışta hata verdi (çıkış kodu 0x{agent.ExitCode:X8}); önceki sürüme geri dönüldü.\r\nAyrıntı: {LogPath}"); } catch { }
+                    try { File.WriteAllText(ErrorNotePath, $"Yeni sürüm ({RentaZa.Agent.AppBuild.Version}) açılışta hata verdi (çıkış kodu 0x{konsol.ExitCode:X8}); önceki sürüme geri dönüldü.\r\nAyrıntı: {LogPath}"); } catch { }
                     // The console is reopened without --updated, since the old version is back.
                     EskiKurulumuBaslat(installDir, false);
                 }
                 else Log("Açılış doğrulandı (15 sn içinde hata çıkışı yok).");
             }
             catch (Exception gz) { Log("Açılış gözcüsü hatası: " + gz.Message); }
-            finally { agent.Dispose(); }
+            finally { konsol.Dispose(); }
         }
     }
 
