@@ -1210,11 +1210,11 @@ public partial class FileTransferWindow : Window
         else if (_tumAktarimlar.Count > 0)
         {
             // Son hatalı aktarım varsa onun durumu, yoksa "tamamlandı" gösterilir.
-            var bitmis = _tumAktarimlar.LastOrDefault(r => !r.Basarili);
-            if (bitmis is not null)
+            var sonHatali = _tumAktarimlar.LastOrDefault(r => !r.Basarili);
+            if (sonHatali is not null)
             {
                 lblBusy.Foreground = RedBar;
-                lblBusy.Text = bitmis.Status;
+                lblBusy.Text = sonHatali.Status;
             }
             else
             {
