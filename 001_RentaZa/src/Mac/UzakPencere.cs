@@ -111,7 +111,7 @@ public partial class UzakPencere : Window
         /// The concurrent queue lets tiles be queued and drained from different threads without a
         /// lock. Each tile carries its own stride, the byte length of one row.
         /// </summary>
-        public readonly ConcurrentQueue<(int X, int Y, int W, int H, byte[] Rgb, int Stride)> BekleyenKarolar = new();
+        public readonly ConcurrentQueue<(int X, int Y, int W, int H, byte[] Bgra, int Stride)> BekleyenKarolar = new();
         public readonly List<SohbetSatiri> Sohbetler = new();
     }
 
@@ -446,8 +446,8 @@ public partial class UzakPencere : Window
         if (codec == null) return;
         // Decoded straight into the tile's own array (no SKBitmap and no copy of its pixels).
         var bilgi = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
-        if (codec.GetPixels(bilgi, out byte[] rgb) is not (SKCodecResult.Success or SKCodecResult.IncompleteInput)) return;
-        s.BekleyenKarolar.Enqueue((x, y, bilgi.Width, bilgi.Height, rgb, bilgi.RowBytes));
+        if (codec.GetPixels(bilgi, out byte[] bgra) is not (SKCodecResult.Success or SKCodecResult.IncompleteInput)) return;
+        s.BekleyenKarolar.Enqueue((x, y, bilgi.Width, bilgi.Height, bgra, bilgi.RowBytes));
         if (Interlocked.Exchange(ref s.KaroCizimPlanlandi, 1) == 0) Dispatcher.UIThread.Post(() => KarolariCiz(s));
     }
 
@@ -485,7 +485,7 @@ public partial class UzakPencere : Window
                 int w = Math.Min(k.W, fb.Size.Width - k.X), h = Math.Min(k.H, fb.Size.Height - k.Y);
                 if (w <= 0 || h <= 0 || k.X < 0 || k.Y < 0) continue;
                 for (int satir = 0; satir < h; satir++)
-                    Marshal.Copy(k.Rgb, satir * k.Stride, fb.Address + (k.Y + satir) * fb.RowBytes + k.X * 4, w * 4);
+                    Marshal.Copy(k.Bgra, satir * k.Stride, fb.Address + (k.Y + satir) * fb.RowBytes + k.X * 4, w * 4);
             }
         }
         KareCizildi(s);
