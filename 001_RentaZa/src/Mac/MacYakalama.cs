@@ -473,10 +473,10 @@ public sealed class MacYakalama : IDisposable
         using var src = new SKBitmap();
         // The array is pinned so SKBitmap can wrap it without a copy. The pin is released in
         // finally.
-        var h = GCHandle.Alloc(bgra, GCHandleType.Pinned);
+        var handle = GCHandle.Alloc(bgra, GCHandleType.Pinned);
         try {
         var info = new SKImageInfo(_w, _h, SKColorType.Bgra8888, SKAlphaType.Premul);
-        src.InstallPixels(info, h.AddrOfPinnedObject(), stride);
+        src.InstallPixels(info, handle.AddrOfPinnedObject(), stride);
         int toplam = 0, gonderilen = 0;
         for (int y = 0; y < _h; y += Karo)
             for (int x = 0; x < _w; x += Karo)
@@ -510,7 +510,7 @@ public sealed class MacYakalama : IDisposable
         }
         }
         finally {
-            h.Free();
+            handle.Free();
         }
         _onceki = (byte[])bgra.Clone();
         return list;
