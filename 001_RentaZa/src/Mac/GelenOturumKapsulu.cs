@@ -1006,7 +1006,7 @@ namespace RentaZa.Mac
             // to the very left edge of an area starting at 0 is also centered again. Any other X
             // is kept and clamped so that the right edge stays inside the area. Max keeps the
             // range valid when the area is narrower than the bar.
-            int merkezX =
+            int yeniX =
                 _barPencere.Position.X <= 0
                     ? alan.X + (alan.Width - genislik) / 2
                     : Math.Clamp(
@@ -1015,7 +1015,7 @@ namespace RentaZa.Mac
                         Math.Max(alan.X, alan.Right - genislik)
                     );
             // The bar always sits at the top of the working area.
-            _barPencere.Position = new PixelPoint(merkezX, alan.Y);
+            _barPencere.Position = new PixelPoint(yeniX, alan.Y);
 
             // Only the open chat follows the bar; the preview keeps its position until it is shown
             // again.
