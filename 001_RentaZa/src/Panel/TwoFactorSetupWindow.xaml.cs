@@ -47,7 +47,7 @@ public partial class TwoFactorSetupWindow : Window
 
         // QR istemci tarafında QRCoder ile çiziliyor (8px/modül).
         byte[] pngBytes = new PngByteQRCode(
-            new QRCodeGenerator().CreateQrCode(res.OtpAuthUri, QRCodeGenerator.ECCLevel.Q, false, false, QRCodeGenerator.EciMode.Default, -1))
+            new QRCodeGenerator().CreateQrCode(res.OtpAuthUri, QRCodeGenerator.ECCLevel.Q))
             .GetGraphic(8, true);
         var bmp = new BitmapImage();
         using (var ms = new MemoryStream(pngBytes))
