@@ -186,7 +186,7 @@ public partial class SettingsWindow : Window
 
         // Disabled while the request is pending to prevent a second delete from a double click.
         btnDeleteAccount.IsEnabled = false;
-        var (ok, err) = await _membershipApi.HesabiSilAsync(token, sonuc.Value.Item1, sonuc.Value.Item2);
+        var (ok, err) = await _membershipApi.HesabiSilAsync(token, sonuc.Value.password, sonuc.Value.totp);
         btnDeleteAccount.IsEnabled = true;
 
         if (!ok)
