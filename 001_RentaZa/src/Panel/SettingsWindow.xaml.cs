@@ -257,8 +257,7 @@ public partial class SettingsWindow : Window
     {
         // XAML yüklenmeden çağrılırsa kontroller henüz yoktur.
         if (lblPermPwMasked is null) return;
-        var has = App.Config.HasPermanentPassword;
-        if (has)
+        if (App.Config.HasPermanentPassword)
         {
             // The mask has a fixed length, so it does not reveal the stored password's length.
             lblPermPwMasked.Text = "••••••••••••";
