@@ -25,7 +25,7 @@ public sealed class SupportClient
     private static HttpRequestMessage NewReq(HttpMethod method, string url, string? token)
     {
         var b = new HttpRequestMessage(method, url);
-        // A blank or whitespace token sends no Authorization header. The chat calls above never
+        // A blank or whitespace token sends no Authorization header. The chat calls below never
         // send one.
         if (!string.IsNullOrWhiteSpace(token))
             b.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token!.Trim());
