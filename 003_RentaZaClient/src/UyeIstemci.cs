@@ -172,7 +172,7 @@ public sealed class UyeIstemci
     /// <summary>
     /// Cihazı oturumdaki hesaba bağlar (sahiplenir).
     /// </summary>
-    public async Task<(bool ok, string? claimedBy, string? message)> ClaimDeviceAsync(string token, string deviceId, string ad)
+    public async Task<(bool ok, string? error, string? message)> ClaimDeviceAsync(string token, string deviceId, string ad)
     {
         try
         {
