@@ -224,12 +224,12 @@ public sealed class YerelAyar
 
         if (!string.IsNullOrWhiteSpace(label))
         {
-            var slot = label.Trim();
+            var etiket = label.Trim();
             // A label that only repeats the ID's digits, or the default "Uzak PC", is not stored,
             // so an earlier alias is kept.
-            if (!string.Equals(new string(slot.Where(char.IsDigit).ToArray()), temiz, StringComparison.Ordinal) &&
-                !string.Equals(slot, "Uzak PC", StringComparison.OrdinalIgnoreCase))
-                RecentDeviceLabels[temiz] = slot;
+            if (!string.Equals(new string(etiket.Where(char.IsDigit).ToArray()), temiz, StringComparison.Ordinal) &&
+                !string.Equals(etiket, "Uzak PC", StringComparison.OrdinalIgnoreCase))
+                RecentDeviceLabels[temiz] = etiket;
         }
 
         Kaydet();
