@@ -392,7 +392,7 @@ public sealed class ClipboardHost : IDisposable
     /// Panoyu STA iş parçacığında hemen okur. Döner: sıra numarası ve bulunan yerel içerik.
     /// <paramref name="zorla"/> true iken bu sıra daha önce okunmuş olsa bile pano yeniden açılıp okunur.
     /// </summary>
-    public System.Threading.Tasks.Task<(uint seq, ClipboardCapture? announce)> OkuSimdiAsync(bool zorla = false)
+    public System.Threading.Tasks.Task<(uint seq, ClipboardCapture? capture)> OkuSimdiAsync(bool zorla = false)
     {
         var tcs = new System.Threading.Tasks.TaskCompletionSource<(uint, ClipboardCapture?)>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
         if (_disposed || _hwnd == IntPtr.Zero) { tcs.TrySetResult((0, null)); return tcs.Task; }
