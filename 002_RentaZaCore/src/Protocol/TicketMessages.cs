@@ -34,16 +34,16 @@ public sealed record TicketStatusUpdateRequest
     /// <summary>
     /// A status change sent without Durum carries "INCELENIYOR" rather than an empty value.
     /// </summary>
-    public string Durum { get; init; } = "INCELENIYOR";
+    public string Durum { get; init; } = TalepDurum.Inceleniyor;
 }
 
 public sealed record TicketSummaryDto
 {
     public string Kod { get; init; } = "";
-    public string Kategori { get; init; } = "TEKNIK_SERVIS";
-    public string Oncelik { get; init; } = "NORMAL";
+    public string Kategori { get; init; } = TalepKategori.TeknikServis;
+    public string Oncelik { get; init; } = TalepOncelik.Normal;
     public string Baslik { get; init; } = "";
-    public string Durum { get; init; } = "ACIK";
+    public string Durum { get; init; } = TalepDurum.Acik;
     public string? Ad { get; init; }
     public string? Email { get; init; }
     public string? Telefon { get; init; }
