@@ -31,7 +31,7 @@ public sealed record ConnectResultMessage
     public string? Reason { get; init; }
     public int? RetryAfterSeconds { get; init; }
     /// <summary>
-    /// Nullable, so a null means the result carries no retry delay, unlike SessionId and
+    /// Nullable, so a null means the result carries no direct endpoint, unlike SessionId and
     /// TargetDeviceId, which default to an empty string.
     /// </summary>
     public string? DirectEndpoint { get; init; }
