@@ -1326,7 +1326,7 @@ public sealed class ConsoleClient : IAsyncDisposable
         public required string DeviceId;
         public required SrpClientHandshake Handshake;
         
-        public readonly List<(string SlotId, BigInteger B, byte[] M1)> Candidates = new();
+        public readonly List<(string SlotId, BigInteger S, byte[] M1)> Candidates = new();
     }
     /// <summary>
     /// Ignored when no SRP handshake is pending. A slot that fails to parse or compute is skipped.
@@ -1362,7 +1362,7 @@ public sealed class ConsoleClient : IAsyncDisposable
         try { m2ch = SrpParams.FromBase64ToBytes(m2B64); } catch { return false; }
         foreach (var c in _pendingSrp.Candidates)
         {
-            var expected = SrpClientHandshake.ComputeM2(_pendingSrp.Handshake.A, c.M1, c.B);
+            var expected = SrpClientHandshake.ComputeM2(_pendingSrp.Handshake.A, c.M1, c.S);
             if (expected.AsSpan().SequenceEqual(m2ch)) return true;
         }
         return false;
