@@ -1728,7 +1728,7 @@ public sealed class ConsoleClient : IAsyncDisposable
             }
             
             if (s.Direct is not null && s.Direct is not UdpKanal) { try { await tf.DisposeAsync(); } catch { } return true; }
-            if (!_rs.TryGetValue(sid, out var sIpc) || !ReferenceEquals(sIpc, s)) { try { await tf.DisposeAsync(); } catch { } return false; }
+            if (!_rs.TryGetValue(sid, out var anlik) || !ReferenceEquals(anlik, s)) { try { await tf.DisposeAsync(); } catch { } return false; }
 
             var eskiDirect = s.Direct;
             var eskiAday = s.DirectAday;
