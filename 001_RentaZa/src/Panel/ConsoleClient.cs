@@ -1793,13 +1793,13 @@ public sealed class ConsoleClient : IAsyncDisposable
         finally
         {
             bool p2pOldu = ReferenceEquals(s.Direct, direct);
-            if (direct is UdpKanal ucme)
+            if (direct is UdpKanal u)
             {
-                RemoteWindow.GpuLog($"[p2p] UDP hattı kapandı (sebep: {(string.IsNullOrEmpty(ucme.OlumSebebi) ? "bilinmiyor/iptal" : ucme.OlumSebebi)}, " +
-                                    $"etkin hat={(p2pOldu ? "evet" : "hayır")}, rtt={ucme.GidisDonusMs}ms, oturum {sid}).");
+                RemoteWindow.GpuLog($"[p2p] UDP hattı kapandı (sebep: {(string.IsNullOrEmpty(u.OlumSebebi) ? "bilinmiyor/iptal" : u.OlumSebebi)}, " +
+                                    $"etkin hat={(p2pOldu ? "evet" : "hayır")}, rtt={u.GidisDonusMs}ms, oturum {sid}).");
                 // A UDP line that died with "tıkanma" and never measured an RTT bans UDP for the
                 // session.
-                if (ucme.OlumSebebi == "tıkanma" && ucme.GidisDonusMs < 0) s.DirectYasak = true;   
+                if (u.OlumSebebi == "tıkanma" && u.GidisDonusMs < 0) s.DirectYasak = true;   
             }
             if (ReferenceEquals(s.DirectAday, direct)) s.DirectAday = null;
             if (p2pOldu)
