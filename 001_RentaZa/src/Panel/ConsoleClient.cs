@@ -2278,10 +2278,10 @@ public sealed class ConsoleClient : IAsyncDisposable
                             // Seq must exceed the last one. Example: after 7, both 7 and 5 are
                             // dropped and 8 is accepted.
                             if (!string.IsNullOrEmpty(ann.ClipId) && sAnn.GelenPanoIdleri.Contains(ann.ClipId)) eski = true;
-                            else if (ann.Seq is { } num && num > 0)
+                            else if (ann.Seq is { } sira && sira > 0)
                             {
-                                if (num <= sAnn.SonGelenPanoSira) eski = true;
-                                else sAnn.SonGelenPanoSira = num;
+                                if (sira <= sAnn.SonGelenPanoSira) eski = true;
+                                else sAnn.SonGelenPanoSira = sira;
                             }
                             if (!eski && !string.IsNullOrEmpty(ann.ClipId))
                             {
