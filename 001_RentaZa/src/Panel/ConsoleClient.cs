@@ -1255,8 +1255,8 @@ public sealed class ConsoleClient : IAsyncDisposable
             case ControlType.SessionClosed:
             {
                 var m = Codec.DecodeControl<SessionClosedMessage>(frame.Payload);
-                if (Guid.TryParse(m.SessionId, out var sid2) && _rs.TryRemove(sid2, out var s)) s.Dispose();
-                IndirmeleriBitir(sid2);
+                if (Guid.TryParse(m.SessionId, out var sid) && _rs.TryRemove(sid, out var s)) s.Dispose();
+                IndirmeleriBitir(sid);
                 SessionClosed?.Invoke(m.SessionId, m.Reason);
                 break;
             }
